@@ -1,0 +1,6 @@
+namespace MobileDeviceManager.Services
+{
+    public partial class ApiService
+    {
+    }
+}
