@@ -180,6 +180,9 @@ namespace MobileDeviceManager
 
         /// <summary>Еднократна миграция: v3.73+ — SetupAppName от FastBoss към AIChannel_AppName.</summary>
         public bool MigratedAiChannelAppNameFromFastBoss { get; set; }
+
+        /// <summary>Еднократна миграция: AI каналните LastAppName в devices.db → "AI агент".</summary>
+        public bool MigratedAiChannelAppNameFromVelvaRa { get; set; }
         public DateTime? GlobalGoodsCatalogLastSyncUtc { get; set; }
 
         [JsonIgnore]

@@ -1,6 +1,8 @@
 using System;
 using System.Windows;
+#if WINDOWS
 using System.Windows.Media;
+#endif
 using MobileDeviceManager.Services;
 
 namespace MobileDeviceManager.Models
@@ -108,6 +110,7 @@ namespace MobileDeviceManager.Models
                 ValidUntil.HasValue &&
                 ValidUntil.Value.Date >= DateTime.Now.Date;
 
+#if WINDOWS
         public Brush ValidUntilColor
         {
             get
@@ -128,6 +131,7 @@ namespace MobileDeviceManager.Models
                 return Brushes.Green;
             }
         }
+#endif
 
         public string ValidUntilWeight
         {
