@@ -85,8 +85,8 @@ public static class FastWebReportsDevice
                 androidId,
                 "Fast-WEB-Reports",
                 "Fast-WEB-Reports",
-                licenseKey: issued.DeviceId,
-            canCreate: true);
+                preferredDeviceId: issued.DeviceId,
+            issueLocalDeviceIdWhenMissing: true);
             created.DeviceId = issued.DeviceId;
             created.AndroidId = androidId;
             created.InstallId = androidId;

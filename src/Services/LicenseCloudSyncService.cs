@@ -269,7 +269,7 @@ public sealed class LicenseCloudSyncService
     }
 
     /// <summary>Ensures the Fast-WEB-Reports PC row exists on the platform.</summary>
-    public async Task<(bool ok, string deviceId, string managerId, string error)> ResolveFastWebReportsDeviceAsync(
+    public async Task<(bool Ok, string DeviceId, string ManagerId, string Message)> ResolveFastWebReportsDeviceAsync(
         AppSettings settings,
         string? knownDeviceId)
     {

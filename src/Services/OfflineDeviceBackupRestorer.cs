@@ -455,7 +455,9 @@ public sealed class OfflineDeviceBackupRestorer
                     lines[0].ObjectId,
                     lines.Count,
                     acct,
-                    "success");
+                    "success",
+                    null,
+                    null);
             }
             catch
             {
