@@ -291,7 +291,7 @@ namespace MobileDeviceManager.Services
         public async Task<JObject?> GetGoodByIdAsync(int id)
         {
             await using var conn = await OpenAsync();
-            var row = await conn.QueryFirstOrDefaultAsync($@"
+            object? row = await conn.QueryFirstOrDefaultAsync($@"
             SELECT {GoodColumns}
             FROM [Goods] g {GoodVatJoin}
             WHERE g.[ID] = @id", new { id });
