@@ -739,6 +739,7 @@ namespace MobileDeviceManager
                     settings.SqlUser,
                     settings.SqlPassword,
                     settings.SqlWindowsAuth);
+                sql.SetOperationsColumns(settings.OperationsColumns);
 
                 var restorer = new OfflineDeviceBackupRestorer(_db, sql);
                 var result = await restorer.RestoreLatestAsync(deviceId);

@@ -55,13 +55,19 @@ public sealed class OfflineDeviceBackupRestorer
         }
 
         // Only rows with an empty, PENDING or ERROR status (case-insensitive) are replayed; other
-        // statuses are skipped. They run in Id order, with creation time deciding ties, so created
-        // objects exist before the rows that refer to them.
+        // statuses are skipped, and so are rows that an earlier pass already put into the restore
+        // lock. They run in Id order, with creation time deciding ties, so created objects exist
+        // before the rows that refer to them.
+        var locked = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        if (OfflineDeviceBackupStore.TryLoadRestoreLock(deviceId, out var restoreLock))
+            foreach (var e in restoreLock!.Entries)
+                locked.Add(OfflineDeviceBackupStore.RestoreEntryKey(e));
         var pending = (backup.Outbox ?? new List<OfflineDeviceBackupOutboxItem>())
             .Where(e =>
             {
                 var st = (e.Status ?? "").Trim().ToUpperInvariant();
-                return st == "" || st == "PENDING" || st == "ERROR";
+                return (st == "" || st == "PENDING" || st == "ERROR")
+                       && !locked.Contains(OfflineDeviceBackupStore.RestoreEntryKey(OfflineDeviceBackupStore.ToRestoredEntry(e)));
             })
             .OrderBy(e => e.Id)
             .ThenBy(e => e.CreatedAtEpochMs)

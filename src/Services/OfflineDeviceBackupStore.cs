@@ -402,7 +402,7 @@ public static class OfflineDeviceBackupStore
         return null;
     }
 
-    private static string RestoreEntryKey(OfflineDeviceBackupRestoredEntry e) =>
+    internal static string RestoreEntryKey(OfflineDeviceBackupRestoredEntry e) =>
         $"{(e.Kind ?? "").Trim().ToUpperInvariant()}|{e.Id}|{e.OperationType}|{e.ClientAcct}|{e.CreatedAtEpochMs}|{e.ClientOpId ?? ""}";
 
     private static bool IsOperationKind(string? kind)
