@@ -1552,8 +1552,10 @@ internal static class PriceRuleInterpreter
 
             var start = i;
             while (i < s.Length && (char.IsLetterOrDigit(s[i]) || s[i] == '_')) i++;
-            // Any other character, such as '=' or '&', gives an empty token and never advances i.
-            // Such input loops forever, so expressions must use only the characters handled above.
+            // Any other character, such as '=', '&' or ':', cannot start a token, so the
+            // expression fails to evaluate.
+            if (i == start)
+                throw new FormatException();
             list.Add(s[start..i].ToLowerInvariant());
         }
 

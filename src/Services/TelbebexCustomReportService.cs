@@ -142,8 +142,8 @@ public static class TelbebexCustomReportService
         sql = sql.Replace("OperationType.^strOpertype^", "OperationType.bg", StringComparison.OrdinalIgnoreCase);
         sql = sql.Replace("^strOpertype^", "bg", StringComparison.OrdinalIgnoreCase);
         sql = sql.Replace("^strAdvancePayment^", "N'Авансово плащане'", StringComparison.OrdinalIgnoreCase);
-        // Generic local macro form: ^strWhere^ => N'Where'.
-        sql = StrToken.Replace(sql, m => "N'" + m.Value.Trim('^').Replace("str", "") + "'");
+        // Generic local macro form: ^strWhere^ => N'Where'; only the leading "str" is dropped.
+        sql = StrToken.Replace(sql, m => "N'" + m.Value.Trim('^').Substring(3) + "'");
 
         var pmap = rawParams ?? new JObject();
         foreach (var comp in root.Elements().Where(e => e.Name.LocalName.Equals("Component", StringComparison.OrdinalIgnoreCase)))
@@ -300,9 +300,9 @@ public static class TelbebexCustomReportService
         // Replacing 'T' lets ISO "2024-03-05T10:00" reduce to its first ten characters
         // "2024-03-05".
         v = v.Trim().Replace('T', ' ');
-        // Only the first ten characters are tried invariantly, dropping any time part;
+        // Only the first ten characters are tried as ISO yyyy-MM-dd, dropping any time part;
         // "05.03.2024" then tries Bulgarian culture, giving "2024-03-05".
-        if (v.Length >= 10 && DateTime.TryParse(v.AsSpan(0, 10), CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
+        if (v.Length >= 10 && DateTime.TryParseExact(v.AsSpan(0, 10), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
             return d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         if (DateTime.TryParse(v, CultureInfo.GetCultureInfo("bg-BG"), DateTimeStyles.None, out d))
             return d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
@@ -343,8 +343,8 @@ public static class TelbebexCustomReportService
         s = StrToken.Replace(s, m =>
         {
             var t = m.Value.Trim('^');
-            // Only a leading "str" is dropped here, unlike the SQL macro pass, so ^strWhere^ shows
-            // as "Where" in captions.
+            // Only a leading "str" is dropped, as in the SQL macro pass, so ^strWhere^ shows as
+            // "Where" in captions.
             if (t.StartsWith("str", StringComparison.OrdinalIgnoreCase)) t = t.Substring(3);
             return t;
         });
