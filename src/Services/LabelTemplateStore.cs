@@ -278,7 +278,7 @@ public static class LabelTemplateStore
     /// Lowercase hex SHA-256 (64 characters) of the UTF-8 bytes of the text as it was read.
     /// File.ReadAllText drops a UTF-8 BOM, so a BOM never changes the checksum.
     /// </summary>
-    private static string ComputeSha256(string text)
+    internal static string ComputeSha256(string text)
     {
         var bytes = System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(text));
