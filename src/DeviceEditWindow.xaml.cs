@@ -630,6 +630,9 @@ namespace MobileDeviceManager
                 _device.IsActive = refreshed.IsActive;
                 _device.Nickname = refreshed.Nickname;
                 _device.DeviceName = refreshed.DeviceName;
+                _device.PackageId = refreshed.PackageId;
+                _device.PackageCode = refreshed.PackageCode;
+                _device.LicenseSource = refreshed.LicenseSource;
 
                 TxtDeviceName.Text = _device.DeviceName;
                 TxtNickname.Text = _device.Nickname;
