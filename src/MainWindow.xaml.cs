@@ -183,7 +183,7 @@ namespace MobileDeviceManager
             {
                 _userStoppedApi = false;
                 SyncSqlAutoStartTimer();
-                await StartApiAsync(settings.ManagerPort);
+                await StartApiAsync(GetConfiguredManagerPort());
             }
 
             TelbebexReports.EnsureFolder();
@@ -222,7 +222,7 @@ namespace MobileDeviceManager
                 await RunLicenseCloudSyncAsync(silent: true);
             };
             // The cloud timer always gets its handler, but it starts only in Online mode.
-            // BtnSettings_Click starts or stops it when the mode changes.
+            // ApplyLicenseCloudTimerForMode starts or stops it after Settings or a mode change.
             if (IsOnlineMode(settings))
             {
                 _licenseCloudTimer.Start();
@@ -249,7 +249,7 @@ namespace MobileDeviceManager
                     return;
 
                 var service = new LicenseCloudSyncService(_db);
-                var (ok, message) = await service.SyncAsync(config, manual: false);
+                var (ok, message) = await service.SyncAsync(config, ignoreEnabled: false);
                 if (ok)
                 {
                     await LoadDevicesAsync(reportStatus: false);
@@ -771,9 +771,28 @@ namespace MobileDeviceManager
 
         private void BtnAbout_Click(object sender, RoutedEventArgs e)
         {
+            var modeBefore = AppSettings.Load().ManagerWorkMode;
             var win = new AboutWindow { Owner = this };
             win.ShowDialog();
             RefreshDatabaseInfoText();
+            // The hidden manager-mode switch lives in About, so the cloud timer follows a mode change here.
+            if (!string.Equals(modeBefore, AppSettings.Load().ManagerWorkMode, StringComparison.OrdinalIgnoreCase))
+                ApplyLicenseCloudTimerForMode();
+        }
+
+        /// <summary>The licence cloud timer runs only in Online mode; entering it also runs a silent sync.</summary>
+        private void ApplyLicenseCloudTimerForMode()
+        {
+            if (IsOnlineMode(AppSettings.Load()))
+            {
+                if (!_licenseCloudTimer.IsEnabled)
+                    _licenseCloudTimer.Start();
+                _ = RunLicenseCloudSyncAsync(silent: true);
+            }
+            else
+            {
+                _licenseCloudTimer.Stop();
+            }
         }
 
         private void BtnLogs_Click(object sender, RoutedEventArgs e)
@@ -897,7 +916,7 @@ namespace MobileDeviceManager
             {
                 TxtStatus.Text = "Fast-WEB-Reports: проверка на лиценз…";
                 var syncService = new LicenseCloudSyncService(_db);
-                var (accessOk, accessMsg) = await syncService.SyncAsync(settings, manual: false);
+                var (accessOk, accessMsg) = await syncService.SyncAsync(settings, ignoreEnabled: false);
                 device = await FastWebReportsDevice.FindAsync(_db) ?? device;
                 if (!DeviceLicenseRules.AllowsDeviceApiAccess(device))
                 {
@@ -1043,16 +1062,7 @@ namespace MobileDeviceManager
                 // The reports servers are always restarted after a save, even if nothing related
                 // changed, so port and licence changes take effect.
                 await ApplyFastWebReportsAsync(AppSettings.Load());
-                if (IsOnlineMode(AppSettings.Load()))
-                {
-                    if (!_licenseCloudTimer.IsEnabled)
-                        _licenseCloudTimer.Start();
-                    _ = RunLicenseCloudSyncAsync(silent: true);
-                }
-                else
-                {
-                    _licenseCloudTimer.Stop();
-                }
+                ApplyLicenseCloudTimerForMode();
 
                 // With auto-start on, saving settings clears an earlier Stop, so the retry timer
                 // may start the API again.
