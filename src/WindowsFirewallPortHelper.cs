@@ -17,22 +17,21 @@ public static class WindowsFirewallPortHelper
 
     /// <summary>
     /// true — защитната стена е изключена за текущия профил или разрешаващо правило покрива порта;
-    /// false — няма такова правило или блокиращо правило го покрива; null — неизвестно
-    /// (netsh липсва, не отговаря или изходът му е в непознат формат, напр. локализиран).
+    /// false — няма такова правило или блокиращо правило го покрива; null — неизвестно (netsh липсва
+    /// или не отговаря). Изходът на netsh се чете на английски; при друг (локализиран) изход остава
+    /// само проверката за правилото на Мениджъра за този порт по име.
     /// </summary>
     public static bool? IsInboundTcpPortEffectivelyAllowed(int port)
     {
-        var state = RunNetsh("advfirewall show currentprofile state");
-        if (state == null)
+        var (stateCode, state) = RunNetsh("advfirewall show currentprofile state");
+        if (stateCode < 0)
             return null;
-        var stateLine = state.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("State", StringComparison.OrdinalIgnoreCase));
-        if (stateLine == null)
-            return null;
-        if (stateLine.EndsWith("OFF", StringComparison.OrdinalIgnoreCase))
+        var stateLine = state.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("State ", StringComparison.OrdinalIgnoreCase));
+        if (stateLine != null && stateLine.EndsWith("OFF", StringComparison.OrdinalIgnoreCase))
             return true;
 
-        var rules = RunNetsh("advfirewall firewall show rule name=all dir=in");
-        if (rules == null)
+        var (rulesCode, rules) = RunNetsh("advfirewall firewall show rule name=all dir=in");
+        if (rulesCode < 0)
             return null;
         var allowed = false;
         var any = false;
@@ -48,15 +47,21 @@ public static class WindowsFirewallPortHelper
             allowed |= Is(rule, "Action", "Allow");
         }
 
-        return any ? allowed : null;
+        if (any)
+            return allowed;
+        // netsh exits with 0 when a rule of that name exists and with 1 when none matches.
+        var (ownCode, _) = RunNetsh($"advfirewall firewall show rule name=\"{DefaultRuleName(port)}\"");
+        return ownCode < 0 ? null : ownCode == 0;
     }
+
+    private static string DefaultRuleName(int port) => $"{ProductBranding.WindowsApplicationTitle} TCP {port}";
 
     /// <summary>Създава (или презаписва под същото име) входящо правило, разрешаващо TCP порта.</summary>
     public static (bool, string) TryAddInboundRuleElevated(int port, string? ruleName = null)
     {
         if (port is <= 0 or > 65535)
             return (false, $"Невалиден порт {port}.");
-        var name = string.IsNullOrWhiteSpace(ruleName) ? $"{ProductBranding.WindowsApplicationTitle} TCP {port}" : ruleName.Trim();
+        var name = string.IsNullOrWhiteSpace(ruleName) ? DefaultRuleName(port) : ruleName.Trim();
         // The old rule of the same name is deleted first, in the same elevated call, so re-adding
         // never leaves duplicates and the user sees one UAC prompt.
         return RunElevated("cmd.exe",
@@ -97,7 +102,8 @@ public static class WindowsFirewallPortHelper
         }
     }
 
-    private static string? RunNetsh(string arguments)
+    /// <summary>Изходен код и изход на netsh; код -1, когато netsh не стартира или не приключи навреме.</summary>
+    private static (int, string) RunNetsh(string arguments)
     {
         try
         {
@@ -108,18 +114,18 @@ public static class WindowsFirewallPortHelper
                 CreateNoWindow = true
             });
             if (p == null)
-                return null;
+                return (-1, "");
             var output = p.StandardOutput.ReadToEndAsync();
             if (!p.WaitForExit(NetshTimeoutMs))
             {
                 try { p.Kill(); } catch { }
-                return null;
+                return (-1, "");
             }
-            return p.ExitCode == 0 ? output.Result : null;
+            return (p.ExitCode, output.Result);
         }
         catch
         {
-            return null;
+            return (-1, "");
         }
     }
 
