@@ -21,7 +21,8 @@ namespace MobileDeviceManager.Services
         public void SetConnectionString(string server, string database, string user, string password, bool windowsAuth)
         {
             _database = string.IsNullOrWhiteSpace(database) ? null : database.Trim();
-            _connectionString = SqlConnectionRouter.BuildLegacyConnectionString(new AppSettings
+            // No server means no connection: OpenAsync then refuses instead of trying an empty one.
+            _connectionString = string.IsNullOrWhiteSpace(server) ? "" : SqlConnectionRouter.BuildLegacyConnectionString(new AppSettings
             {
                 SqlServer = server,
                 SqlDatabase = database,
