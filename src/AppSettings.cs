@@ -305,7 +305,6 @@ namespace MobileDeviceManager
             // Tokens are ensured after loading so every source, including defaults, ends up with a
             // non-empty Manager API token.
             EnsureManagerApiToken(loaded);
-            // This call currently does nothing because the method body is empty.
             EnsureChannelApiTokens(loaded);
             return loaded;
         }
@@ -384,8 +383,17 @@ namespace MobileDeviceManager
             try { s.Save(); } catch { }
         }
 
+        /// <summary>ЕЛМ и AI агент (gala) — собствени токени; липсващ се генерира и записва, както операторския.</summary>
         private static void EnsureChannelApiTokens(AppSettings s)
         {
+            if (!string.IsNullOrWhiteSpace(s.ElmApiToken) && !string.IsNullOrWhiteSpace(s.GalaApiToken))
+                return;
+
+            if (string.IsNullOrWhiteSpace(s.ElmApiToken))
+                s.ElmApiToken = GenerateManagerApiToken();
+            if (string.IsNullOrWhiteSpace(s.GalaApiToken))
+                s.GalaApiToken = GenerateManagerApiToken();
+            try { s.Save(); } catch { }
         }
 
         public static string GenerateManagerApiToken()

@@ -12,7 +12,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Primitives;
 using Microsoft.Net.Http.Headers;
 using MobileDeviceManager.Models;
-using DeviceStatus = MobileDeviceManager.Models.DeviceStatus;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -25,7 +24,7 @@ public partial class ApiService
         var router = new SqlConnectionRouter(settings);
         startup.SqlReplicationEnabled = router.IsReplicationEnabled;
         startup.ReplicationMaps = router.BuildObjectPartnerGroupMaps()
-            .Select(m => new ReplicationObjectMapEntry { ObjectId = m.ObjectId, PartnerGroupIds = m.PartnerGroupIds })
+            .Select(m => new ReplicationObjectMapEntry { ObjectId = m.ObjectId, PartnerGroupIds = m.GroupIds })
             .ToList();
 
         var allowedObjectIds = ChannelDeviceService.GetAllowedObjectIds(device);
@@ -114,6 +113,11 @@ public partial class ApiService
 
         if (!device.ValidUntil.HasValue)
             return (false, "Липсва валидност на лиценза.");
+
+        // As DeviceLicenseRules.AllowsDeviceApiAccess: a device revoked by the licence platform
+        // is refused even within the Online grace days.
+        if (device.RevokedByPlatform)
+            return (false, "Устройството е отнето от лицензната платформа.");
 
         var now = DateTime.Now;
         // ValidUntil counts as valid through the whole of that day, so access ends at the
@@ -330,7 +334,9 @@ public partial class ApiService
             return "FastGett";
         if (string.Equals(appQuery, "FastControl", StringComparison.OrdinalIgnoreCase))
             return "FastControl";
+        // NormalizeClientAppName turns FastAI, AI and com.warehouse.fastai into "AI агент".
         if (string.Equals(appQuery, "FastBoss", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(appQuery, DeviceLicenseRules.AiAgentAppName, StringComparison.OrdinalIgnoreCase)
             || string.Equals(appQuery, "FastAI", StringComparison.OrdinalIgnoreCase)
             || string.Equals(appQuery, "AI", StringComparison.OrdinalIgnoreCase)
             || string.Equals(appQuery, "com.warehouse.fastai", StringComparison.OrdinalIgnoreCase))
@@ -432,7 +438,7 @@ public partial class ApiService
             var existingLocalId = await _db.GetDeviceByAndroidIdAsync(instanceId, appName);
             string? preferredLocalId = existingLocalId?.DeviceId;
             var resolved = await TryResolveDeviceViaPlatformAsync(
-                settings, instanceId, appName, nameHint: nameHint ?? existingLocalId?.DeviceName ?? "ELM", preferredDeviceId: preferredLocalId);
+                settings, instanceId, appName, deviceName: nameHint ?? existingLocalId?.DeviceName ?? "ELM", knownDeviceId: preferredLocalId);
             if (!resolved.Ok || string.IsNullOrWhiteSpace(resolved.DeviceId))
             {
                 // По-строго: сървърен локален device_id НЕ е валиден override при провал на платформата в ONLINE.
@@ -453,7 +459,7 @@ public partial class ApiService
         }
 
         var (device, message) = await ChannelDeviceService.EnsureRegisteredAsync(
-            _db, channel, instanceId, nameHint, preferredDeviceId: platformConflict, issueLocalId: issueLocalId, clientAppHint);
+            _db, channel, instanceId, nameHint, preferredDeviceId: platformConflict, issueLocalDeviceIdWhenMissing: issueLocalId, clientAppHint);
         if (device == null)
             return (false, StatusCodes.Status400BadRequest, new { message = message ?? "Регистрацията на канала е неуспешна." });
 

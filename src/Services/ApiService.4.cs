@@ -38,7 +38,6 @@ namespace MobileDeviceManager.Services
 {
     public partial class ApiService
     {
-        private readonly TelbebexDbService _telbebexDb;
         private async Task<PlatformDeviceResolveResult> TryResolveDeviceViaPlatformAsync(AppSettings settings, string androidId, string appName, string deviceName, string? knownDeviceId = null)
         {
             var result = new PlatformDeviceResolveResult();
@@ -534,18 +533,6 @@ namespace MobileDeviceManager.Services
             if (!string.Equals(f, Path.GetFileName(f), StringComparison.Ordinal))
                 return false;
             return true;
-        }
-
-        /// <summary>Спира HTTP сървъра.</summary>
-        public async Task StopAsync()
-        {
-            // Clearing _app after disposal makes repeated calls do nothing.
-            if (_app != null)
-            {
-                await _app.StopAsync();
-                await _app.DisposeAsync();
-                _app = null;
-            }
         }
     }
 }

@@ -138,9 +138,9 @@ namespace MobileDeviceManager.Services
             }
 
             (bool ok, JObject? ensureResult, string? err) = await _globalGoods.EnsurePartnerAsync(
-                cfg, dbName, name, bulstat, partnerId: partnerId, objectId: objectId,
-                operatorId: operatorId, localPartnerId: localPartnerId,
-                providerKey: providerKey);
+                cfg, dbName, name, bulstat, defaultPartnerId: partnerId, defaultObjectId: objectId,
+                defaultOperatorId: operatorId, localPartnerId: localPartnerId,
+                installKey: providerKey);
 
             if (!ok || ensureResult == null)
             {
@@ -197,7 +197,7 @@ namespace MobileDeviceManager.Services
                     key = ensureResult.Value<string>("key") ?? ensureResult.Value<string>("Key"),
                     name = ensureResult.Value<string>("name") ?? ensureResult.Value<string>("Name"),
                     api_key = apiKey,
-                    provider_key = dbName,
+                    provider_key = providerKey,
                     default_partner_id = ensureResult.Value<int?>("defaultPartnerId") ?? partnerId,
                     default_object_id = ensureResult.Value<int?>("defaultObjectId") ?? objectId,
                     default_operator_id = ensureResult.Value<int?>("defaultOperatorId") ?? operatorId,

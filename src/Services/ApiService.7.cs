@@ -18,6 +18,7 @@ using Microsoft.AspNetCore.ResponseCompression;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json.Linq;
+using MobileDeviceManager.Data;
 using MobileDeviceManager.Models;
 
 namespace MobileDeviceManager.Services
@@ -91,8 +92,7 @@ namespace MobileDeviceManager.Services
         private static IResult GetAdminElmSetup()
         {
             var cached = ElmChannelCache.List();
-            using var containsDevice = new MobileDeviceContext(
-                Path.Combine(Services.ApiService.GetAppDataPath(), "mobile_device_manager.db"));
+            using var containsDevice = new AppDbContext();
             // The devices are materialised first, so the matching against the in-memory cache runs
             // on the client and not as a database query.
             var rows = containsDevice.Devices

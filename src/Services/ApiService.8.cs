@@ -1,6 +1,0 @@
-namespace MobileDeviceManager.Services
-{
-    public partial class ApiService
-    {
-    }
-}
