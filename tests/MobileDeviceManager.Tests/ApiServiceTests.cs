@@ -125,6 +125,10 @@ public class ApiServiceTests
                 Assert.Equal(HttpStatusCode.OK, resp.StatusCode);
                 Assert.Equal(new byte[] { 1, 2, 3, 4 }, await resp.Content.ReadAsByteArrayAsync());
             }
+            var update = JObject.Parse((await api.SendAsync(HttpMethod.Get, "/api/manager/info?app=FastAI", null, null,
+                ("X-App-Version-Code", "6"))).Body)["mobileApp"]!;
+            Assert.True(update.Value<bool>("updateAvailable"));
+            Assert.Equal(7, update.Value<int>("versionCode"));
             var (status, body) = await api.SendAsync(HttpMethod.Get, "/api/mobile-app/apk?app=FastControl");
             Assert.Equal(HttpStatusCode.NotFound, status);
             Assert.Contains("FastControl", body);
