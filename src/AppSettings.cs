@@ -562,9 +562,13 @@ namespace MobileDeviceManager
         /// <summary>
         /// Копира SQL настройките от формата в първичния възел на <see cref="SqlReplicationNodes"/>;
         /// ако няма първичен възел, създава го най-отпред.
+        /// <paramref name="autoPersist"/> — записва настройките след копирането;
+        /// <paramref name="force"/> — копира и при изключена репликация.
         /// </summary>
-        public void SyncPrimaryReplicationNodeFromLegacySql(bool clearMapsIfNew)
+        public void SyncPrimaryReplicationNodeFromLegacySql(bool clearMapsIfNew = false, bool autoPersist = false, bool force = false)
         {
+            if (!SqlReplicationEnabled && !force)
+                return;
             SqlReplicationNodes ??= new();
             // Only the first node flagged primary is taken; the loop at the end clears the flag on
             // all others so exactly one primary remains.
@@ -601,6 +605,9 @@ namespace MobileDeviceManager
 
             foreach (var other in SqlReplicationNodes)
                 if (!ReferenceEquals(other, primary)) other.IsPrimary = false;
+
+            if (autoPersist)
+                Save();
         }
 
         /// <summary>
