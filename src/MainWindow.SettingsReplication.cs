@@ -430,65 +430,11 @@ public partial class SettingsWindow
                 await using var conn = new Microsoft.Data.SqlClient.SqlConnection(node.BuildConnectionString());
                 await conn.OpenAsync();
 
-                var objectGroups = new List<(int Id, string Code, string Name)>();
-                await using (var cmd = conn.CreateCommand())
-                {
-                    cmd.CommandText = "SELECT ID, Code, Name FROM ObjectsGroups ORDER BY Code;";
-                    await using var reader = await cmd.ExecuteReaderAsync();
-                    while (await reader.ReadAsync())
-                    {
-                        var id = reader.IsDBNull(0) ? 0 : reader.GetInt32(0);
-                        var code = reader.IsDBNull(1) ? "" : reader.GetString(1).Trim();
-                        var name = reader.IsDBNull(2) ? "" : reader.GetString(2).Trim();
-                        // Rows with a null or non-positive ID are skipped, because a zero key
-                        // cannot be selected later.
-                        if (id > 0)
-                            objectGroups.Add((id, code, name));
-                    }
-                }
-
-                var objects = new List<(int Id, string Name, int GroupId)>();
-                await using (var cmd = conn.CreateCommand())
-                {
-                    cmd.CommandText = """
-                        SELECT ID, Name, ISNULL(GroupID, 0)
-                        FROM Objects
-                        WHERE ISNULL(Deleted, 0) = 0
-                        ORDER BY Name;
-                        """;
-                    await using var reader = await cmd.ExecuteReaderAsync();
-                    while (await reader.ReadAsync())
-                    {
-                        var id = reader.IsDBNull(0) ? 0 : reader.GetInt32(0);
-                        var name = reader.IsDBNull(1) ? "" : reader.GetString(1).Trim();
-                        // Objects with a null group ID come back as 0 and are placed at the top
-                        // level.
-                        var gid = reader.IsDBNull(2) ? 0 : reader.GetInt32(2);
-                        if (id > 0)
-                            objects.Add((id, name, gid));
-                    }
-                }
-
+                var objectGroups = await ReadCodedGroupsAsync(conn, ObjectGroupsSql);
+                var objects = await ReadObjectsAsync(conn);
                 _repObjectTreeRoots = BuildObjectsTree(objectGroups, objects, selectedObjects, ownedObjects);
 
-                var allPartnerGroups = new List<(int Id, string Code, string Name)>();
-                await using (var cmd = conn.CreateCommand())
-                {
-                    cmd.CommandText = """
-                        SELECT ID, Code, Name FROM PartnersGroups
-                        ORDER BY Code;
-                        """;
-                    await using var reader = await cmd.ExecuteReaderAsync();
-                    while (await reader.ReadAsync())
-                    {
-                        var id = reader.GetInt32(0);
-                        var code = reader.IsDBNull(1) ? "" : reader.GetString(1).Trim();
-                        var name = reader.IsDBNull(2) ? "" : reader.GetString(2).Trim();
-                        if (id > 0)
-                            allPartnerGroups.Add((id, code, name));
-                    }
-                }
-
+                var allPartnerGroups = await ReadCodedGroupsAsync(conn, PartnerGroupsSql);
                 _repGroupTreeRoots = BuildPartnerGroupTreeByName(allPartnerGroups, selectedGroups, ownedGroups);
             }
             catch (Exception ex)
@@ -512,6 +458,59 @@ public partial class SettingsWindow
         {
             _repMapsLoading = false;
         }
+    }
+
+    private const string ObjectGroupsSql = "SELECT ID, Code, Name FROM ObjectsGroups ORDER BY Code;";
+
+    private const string PartnerGroupsSql = """
+        SELECT ID, Code, Name FROM PartnersGroups
+        ORDER BY Code;
+        """;
+
+    /// <summary>ObjectsGroups / PartnersGroups: (ID, Code, Name), подредени по код.</summary>
+    private static async Task<List<(int Id, string Code, string Name)>> ReadCodedGroupsAsync(
+        Microsoft.Data.SqlClient.SqlConnection conn, string sql)
+    {
+        var groups = new List<(int Id, string Code, string Name)>();
+        await using var cmd = conn.CreateCommand();
+        cmd.CommandText = sql;
+        await using var reader = await cmd.ExecuteReaderAsync();
+        while (await reader.ReadAsync())
+        {
+            var id = reader.IsDBNull(0) ? 0 : reader.GetInt32(0);
+            var code = reader.IsDBNull(1) ? "" : reader.GetString(1).Trim();
+            var name = reader.IsDBNull(2) ? "" : reader.GetString(2).Trim();
+            // Rows with a null or non-positive ID are skipped, because a zero key
+            // cannot be selected later.
+            if (id > 0)
+                groups.Add((id, code, name));
+        }
+        return groups;
+    }
+
+    private static async Task<List<(int Id, string Name, int GroupId)>> ReadObjectsAsync(
+        Microsoft.Data.SqlClient.SqlConnection conn)
+    {
+        var objects = new List<(int Id, string Name, int GroupId)>();
+        await using var cmd = conn.CreateCommand();
+        cmd.CommandText = """
+            SELECT ID, Name, ISNULL(GroupID, 0)
+            FROM Objects
+            WHERE ISNULL(Deleted, 0) = 0
+            ORDER BY Name;
+            """;
+        await using var reader = await cmd.ExecuteReaderAsync();
+        while (await reader.ReadAsync())
+        {
+            var id = reader.IsDBNull(0) ? 0 : reader.GetInt32(0);
+            var name = reader.IsDBNull(1) ? "" : reader.GetString(1).Trim();
+            // Objects with a null group ID come back as 0 and are placed at the top
+            // level.
+            var gid = reader.IsDBNull(2) ? 0 : reader.GetInt32(2);
+            if (id > 0)
+                objects.Add((id, name, gid));
+        }
+        return objects;
     }
 
     private static List<CheckableTreeNode> BuildObjectsTree(

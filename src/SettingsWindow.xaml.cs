@@ -17,7 +17,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using MobileDeviceManager.Models;
 using QRCoder;
-using MobileDeviceManager.Sales;
 
 namespace MobileDeviceManager;
 
