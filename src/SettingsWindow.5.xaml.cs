@@ -26,7 +26,6 @@ public partial class SettingsWindow : Window
     // Non-null until a tree has loaded; a tree that did not load leaves its saved list untouched.
     private string? _objectsLoadError = "Зареждане…";
     private string? _partnerGroupsLoadError = "Зареждане…";
-    private bool _trackedCascade;
 
     private static bool IsValidEmail(string? email)
     {
@@ -53,22 +52,19 @@ public partial class SettingsWindow : Window
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-    /// <summary>Opens the saved ERP database (the one order auto-print reads).</summary>
-    private async Task<Microsoft.Data.SqlClient.SqlConnection> OpenSavedDatabaseAsync()
-    {
-        if (string.IsNullOrWhiteSpace(_settings.SqlDatabase))
-            throw new InvalidOperationException("Изберете база данни и запишете настройките.");
-        var conn = new Microsoft.Data.SqlClient.SqlConnection(SqlConnectionRouter.BuildLegacyConnectionString(_settings));
-        await conn.OpenAsync();
-        return conn;
-    }
+    /// <summary>The saved ERP database (the one order auto-print reads).</summary>
+    private string SavedDatabaseConnectionString() =>
+        string.IsNullOrWhiteSpace(_settings.SqlDatabase)
+            ? throw new InvalidOperationException("Изберете база данни и запишете настройките.")
+            : SqlConnectionRouter.BuildLegacyConnectionString(_settings);
 
     /// <summary>Обекти, чиито поръчки се печатат/изпращат (TrackedObjectIds).</summary>
     private async Task LoadObjectTreeAsync()
     {
         try
         {
-            await using var conn = await OpenSavedDatabaseAsync();
+            await using var conn = new Microsoft.Data.SqlClient.SqlConnection(SavedDatabaseConnectionString());
+            await conn.OpenAsync();
             var groups = await ReadCodedGroupsAsync(conn, ObjectGroupsSql);
             var objects = await ReadObjectsAsync(conn);
             _objectTreeRoots = BuildObjectsTree(groups, objects,
@@ -89,7 +85,8 @@ public partial class SettingsWindow : Window
     {
         try
         {
-            await using var conn = await OpenSavedDatabaseAsync();
+            await using var conn = new Microsoft.Data.SqlClient.SqlConnection(SavedDatabaseConnectionString());
+            await conn.OpenAsync();
             var groups = await ReadCodedGroupsAsync(conn, PartnerGroupsSql);
             var codes = new HashSet<string>(_settings.TrackedPartnerGroupCodes ?? new List<string>(), StringComparer.OrdinalIgnoreCase);
             var selected = groups.Where(g => codes.Contains(g.Code)).Select(g => g.Id).ToHashSet();
@@ -119,24 +116,11 @@ public partial class SettingsWindow : Window
             ?? (count == 0 ? "Няма отметнати групи партньори." : $"Отметнати групи партньори: {count}");
     }
 
-    private void TrackedTreeCheck_Changed(object sender, RoutedEventArgs e)
+    /// <summary>Click (the user's own click only): a group's check goes down to every enabled node below it.</summary>
+    private void TrackedTreeCheck_Click(object sender, RoutedEventArgs e)
     {
-        if (_trackedCascade)
-            return;
         if (sender is System.Windows.Controls.CheckBox { DataContext: CheckableTreeNode node })
-        {
-            // A group's check goes down to every enabled node below it.
-            _trackedCascade = true;
-            try
-            {
-                SetRepGroupChildrenChecked(node.Children, node.IsChecked);
-            }
-            finally
-            {
-                _trackedCascade = false;
-            }
-        }
-
+            SetRepGroupChildrenChecked(node.Children, node.IsChecked);
         UpdateObjectsSummary();
         UpdatePartnerGroupsSummary();
     }
@@ -197,7 +181,8 @@ public partial class SettingsWindow : Window
             || _opened.SqlWindowsAuth != _settings.SqlWindowsAuth
             || _opened.SqlUser != _settings.SqlUser
             || _opened.SqlPassword != _settings.SqlPassword;
-        NewDatabaseName = _settings.SqlDatabase;
+        if (DatabaseChanged)
+            NewDatabaseName = _settings.SqlDatabase;
 
         try
         {
