@@ -24,6 +24,10 @@ public sealed class OrderAutoPrintService
     private readonly object _gate = new();
     private readonly HashSet<long> _handled = new();
     private CancellationTokenSource? _cts;
+    // Orders already in the ERP when polling starts are not new: only lines after this ID (read on
+    // that connection) count. A reload of running polling on the same database keeps it.
+    private string? _startConnection;
+    private long _startLastId;
 
     public OrderAutoPrintService(TelbebexDbService db, Action<string> status, Action<long> orderPrinted)
     {
@@ -44,6 +48,8 @@ public sealed class OrderAutoPrintService
         var settings = AppSettings.Load();
         lock (_gate)
         {
+            if (_cts == null)
+                _startConnection = null;
             _cts?.Cancel();
             _cts = null;
             if (!settings.AutoPrintOrdersEnabled && !settings.OrderEmailEnabled)
@@ -105,8 +111,12 @@ public sealed class OrderAutoPrintService
         var interval = TimeSpan.FromSeconds(settings.AutoPrintPollSeconds > 0 ? settings.AutoPrintPollSeconds : 5);
         var connectionString = SqlConnectionRouter.BuildLegacyConnectionString(settings);
         _db.SetOperationsColumns(settings.OperationsColumns);
-        // Orders already in the ERP when polling starts are not new: only lines after this ID count.
         long? lastIdAtStart = null;
+        lock (_gate)
+        {
+            if (_startConnection == connectionString)
+                lastIdAtStart = _startLastId;
+        }
         string? lastError = null;
         while (!ct.IsCancellationRequested)
         {
@@ -114,7 +124,15 @@ public sealed class OrderAutoPrintService
             {
                 using (_db.UseConnectionString(connectionString))
                 {
-                    lastIdAtStart ??= await _db.GetLastOrderOperationIdAsync();
+                    if (lastIdAtStart == null)
+                    {
+                        lastIdAtStart = await _db.GetLastOrderOperationIdAsync();
+                        lock (_gate)
+                        {
+                            _startConnection = connectionString;
+                            _startLastId = lastIdAtStart.Value;
+                        }
+                    }
                     var accts = await _db.GetNewOrderAcctsAsync(lastIdAtStart.Value,
                         settings.TrackedObjectIds ?? new List<int>(),
                         settings.TrackedPartnerGroupCodes ?? new List<string>(),
