@@ -52,9 +52,11 @@ public sealed partial class FastWebReportsHost
         public int UserId { get; set; }
         public int UserLevel { get; set; }
         public string Name { get; set; } = "";
+        // The rights read at the PIN login; the live routes take them from here.
+        public ReportAccess? Access { get; set; }
     }
 
-    private sealed class LoginBody
+    private sealed class PasswordLoginBody
     {
         public string? Name { get; set; }
         public string? Password { get; set; }
@@ -106,7 +108,7 @@ public sealed partial class FastWebReportsHost
     {
         if (!TrySession(context, out var user))
             return Results.Json(new { error = "Няма вход." }, statusCode: 401);
-        var access = await LoadAccessAsync(connectionString, user.UserId);
+        var access = await BuildReportAccessAsync(connectionString, user.UserId);
         var schema = await ReportSchema.GetAsync(connectionString);
         string company = await ReadCompanyAsync(connectionString);
         return Results.Json(AccessPayload(user.Name, access, schema, user.UserId, database, company, OperatorLocked(user)));

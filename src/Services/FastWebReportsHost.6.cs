@@ -14,7 +14,7 @@ public sealed partial class FastWebReportsHost
 {
     private sealed partial class ReportRoutes
     {
-        internal async Task<Microsoft.AspNetCore.Http.IResult> LoginAsync(LoginBody body, Microsoft.AspNetCore.Http.HttpContext ctx)
+        internal async Task<Microsoft.AspNetCore.Http.IResult> LoginAsync(PasswordLoginBody body, Microsoft.AspNetCore.Http.HttpContext ctx)
         {
             string name = (body.Name ?? "").Trim();
             string password = body.Password ?? "";
@@ -22,16 +22,32 @@ public sealed partial class FastWebReportsHost
             // trimmed, so its spaces are part of it.
             if (name.Length == 0 || password.Length == 0)
                 return Microsoft.AspNetCore.Http.Results.Json(new { error = "Въведете име и парола." }, statusCode: 400);
+            var (sessionId, session, error, status) = await SignInAsync(settings, name, password);
+            if (session == null)
+                return Microsoft.AspNetCore.Http.Results.Json(new { error }, statusCode: status);
+            WriteSession(ctx, sessionId!, session.Name);
+            ReportAccess access = await BuildReportAccessAsync(connectionString, session.UserId);
+            ReportSchema schema = await ReportSchema.GetAsync(connectionString);
+            string company = await ReadCompanyAsync(connectionString);
+            return Microsoft.AspNetCore.Http.Results.Json(AccessPayload(session.Name, access, schema, session.UserId, database, company, OperatorLocked(session)));
+        }
+
+        /// <summary>
+        /// Checks the reports device and the user's name (or code) and password against the ERP,
+        /// and opens an in-memory session. Both logins, by password and by PIN, go through here.
+        /// </summary>
+        internal static async Task<(string? SessionId, WebSession? Session, string Error, int Status)> SignInAsync(AppSettings settings, string name, string password)
+        {
             // The device is read on every login, so turning reports off or changing the allowed
             // users affects the next sign-in without a restart.
             MobileDeviceManager.Models.Device device = await FastWebReportsDevice.FindAsync(new DatabaseService());
             if (device == null || !device.IsActive)
-                return Microsoft.AspNetCore.Http.Results.Json(new { error = "Справките не са активирани." }, statusCode: 403);
+                return (null, null, "Справките не са активирани.", 403);
             // Login is refused only when the device is not set to -1, has no selected users and
             // has no single positive user id. Any one of those lets the check pass, and each user
             // is then filtered by AllowsUser.
             if (device.UserId != -1 && FastWebReportsDevice.SelectedUserIds(device).Count == 0 && device.UserId <= 0)
-                return Microsoft.AspNetCore.Http.Results.Json(new { error = "Няма избрани потребители за справките." }, statusCode: 403);
+                return (null, null, "Няма избрани потребители за справките.", 403);
             TelbebexDbService sql = new TelbebexDbService();
             // The user list comes from the accounting database named in the settings. Missing
             // values are passed as empty strings rather than null.
@@ -48,7 +64,7 @@ public sealed partial class FastWebReportsHost
                     string userName = (((string)user.name) ?? "").Trim();
                     string code = (((string)user.code) ?? "").Trim();
                     // A user may sign in with either the accounting-system name or the code,
-                    // compared without regard to case. The typed name was trimmed above, so
+                    // compared without regard to case. The caller trims the typed name, so
                     // surrounding spaces in either value never block a match.
                     if ((userName.Equals(name, StringComparison.OrdinalIgnoreCase) || code.Equals(name, StringComparison.OrdinalIgnoreCase)))
                     {
@@ -62,8 +78,7 @@ public sealed partial class FastWebReportsHost
                                 matchedId = id;
                                 matchedName = (userName.Length > 0 ? userName : code);
                                 // A missing or non-numeric level becomes 0. Level 0 together with
-                                // the operator-restricted setting yields the restricted payload at
-                                // the end of this method.
+                                // the operator-restricted setting locks the session (OperatorLocked).
                                 try { matchedLevel = Convert.ToInt32(user.user_level); } catch { matchedLevel = 0; }
                                 // The first user whose name or code matches, whose access the
                                 // device allows and whose password checks out wins. A later user
@@ -77,29 +92,18 @@ public sealed partial class FastWebReportsHost
             // One message covers a wrong name, a wrong password and a denied user, so the reply
             // does not show which of them failed.
             if (matchedId == null)
-                return Microsoft.AspNetCore.Http.Results.Json(new { error = "Грешно име или парола, или потребителят няма достъп." }, statusCode: 401);
+                return (null, null, "Грешно име или парола, или потребителят няма достъп.", 401);
             // The format "N" gives 32 hex digits with no dashes, and this is the value stored in
             // the cookie.
             string sessionId = Guid.NewGuid().ToString("N");
-            Sessions[sessionId] = new WebSession
+            WebSession session = new WebSession
             {
                 UserId = matchedId.Value,
                 Name = matchedName,
                 UserLevel = matchedLevel
             };
-            // MaxAge limits only the browser cookie to 12 hours. The session stays in Sessions no
-            // matter what this setting says.
-            ctx.Response.Cookies.Append(SessionCookie, sessionId, new Microsoft.AspNetCore.Http.CookieOptions
-            {
-                HttpOnly = true,
-                SameSite = Microsoft.AspNetCore.Http.SameSiteMode.Lax,
-                MaxAge = TimeSpan.FromHours(12),
-                IsEssential = true
-            });
-            ReportAccess access = await LoadAccessAsync(connectionString, matchedId.Value);
-            ReportSchema schema = await ReportSchema.GetAsync(connectionString);
-            string company = await ReadCompanyAsync(connectionString);
-            return Microsoft.AspNetCore.Http.Results.Json(AccessPayload(matchedName, access, schema, matchedId.Value, database, company, matchedLevel == 0 && AppSettings.Load().FastWebReportsOperatorRestricted));
+            Sessions[sessionId] = session;
+            return (sessionId, session, "", 200);
         }
 
         internal Microsoft.AspNetCore.Http.IResult ApiMeta()
@@ -116,7 +120,7 @@ public sealed partial class FastWebReportsHost
                 return Microsoft.AspNetCore.Http.Results.Json(new { error = "Няма вход." }, statusCode: 401);
             try
             {
-                ReportAccess access = await LoadAccessAsync(connectionString, session.UserId);
+                ReportAccess access = await BuildReportAccessAsync(connectionString, session.UserId);
                 List<Dictionary<string, object>> rows = await ListObjectsAsync(connectionString);
                 // When the user may not see every location, only rows whose id is in the allowed
                 // set are kept. An empty set gives an empty list.
@@ -193,7 +197,7 @@ public sealed partial class FastWebReportsHost
             try
             {
                 ReadSavedReports(session.UserId);
-                ReportAccess costAccess = await LoadAccessAsync(connectionString, session.UserId);
+                ReportAccess costAccess = await BuildReportAccessAsync(connectionString, session.UserId);
                 // Cost columns are left out of the field list when the user's access does not
                 // include ShowCost.
                 return Microsoft.AspNetCore.Http.Results.Json(new { fields = await TelbebexReports.TableFieldsAsync(connectionString, kind, session.UserId, !costAccess.ShowCost) });
@@ -220,12 +224,12 @@ public sealed partial class FastWebReportsHost
             // The 80-character limit applies after trimming.
             if (name.Length > 80)
                 return Microsoft.AspNetCore.Http.Results.Json(new { error = "Името е твърде дълго." }, statusCode: 400);
-            ReportAccess access = await LoadAccessAsync(connectionString, session.UserId);
+            ReportAccess access = await BuildReportAccessAsync(connectionString, session.UserId);
             // Rights are read fresh from the database on every save, so a change to a user's
             // rights takes effect without signing in again.
             if (!CanSave(access, body.Group, body.Item, session.UserId))
                 return Microsoft.AspNetCore.Http.Results.Json(new { error = "Нямате право за тази справка." }, statusCode: 403);
-            SavedReport saved = WriteSavedReport(session.UserId, name, body);
+            SavedReportFile saved = WriteSavedReport(session.UserId, name, body);
             return Microsoft.AspNetCore.Http.Results.Json(PublicSaved(saved));
         }
     }

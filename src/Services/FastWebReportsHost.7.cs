@@ -118,9 +118,10 @@ namespace MobileDeviceManager.Services
                 try { await app.StopAsync(); } catch { }
                 try { await app.DisposeAsync(); } catch { }
                 try { _cts?.Cancel(); } catch { }
-                try { _cts?.Dispose(); } catch { }
-                _cts = null;
             }
+
+            try { _cts?.Dispose(); } catch { }
+            _cts = null;
         }
     }
 }

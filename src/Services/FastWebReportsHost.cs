@@ -89,16 +89,6 @@ public sealed partial class FastWebReportsHost
 
         TelbebexReports.EnsureFolder();
 
-        var connectionString = new SqlConnectionStringBuilder
-        {
-            DataSource = server,
-            InitialCatalog = database,
-            UserID = "FastWebReports",
-            Password = settings.FastWebReportsSqlPassword,
-            TrustServerCertificate = true,
-            ConnectTimeout = 8,
-        }.ConnectionString;
-
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
             Args = Array.Empty<string>(),
@@ -113,6 +103,7 @@ public sealed partial class FastWebReportsHost
             context.Response.Headers.CacheControl = "no-store";
             return next();
         });
+        _app.Use(RequireSession);
 
         _app.MapGet("/", () => Results.Redirect("/index.html"));
         _app.MapGet("/index.html", () =>
@@ -179,12 +170,14 @@ public sealed partial class FastWebReportsHost
             });
         });
 
+        _app.MapPost("/api/report/pdf", (Delegate)HandleExportPdf);
+
         _app.MapGet("/auth", () => Results.Redirect("/auth/"));
         _app.MapGet("/auth/{*rest}", () => Results.Redirect("/index.html"));
 
         _app.MapGet("/api/session", async (HttpContext context) =>
         {
-            if (!TryGetSqlCreds(context, out _))
+            if (!TrySession(context, out _))
                 return Results.BadRequest(new { error = "Няма SQL сесия." });
 
             var cmd = context.Request.Cookies[SessionCookie];
@@ -225,9 +218,8 @@ public sealed partial class FastWebReportsHost
 
         _app.MapPost("/api/logout", (HttpContext context) =>
         {
-            context.Response.Cookies.Delete(SessionCookie);
             context.Response.Cookies.Delete("user");
-            return Results.Ok(new { ok = true });
+            return HandleLogout(context);
         });
 
         _app.MapGet("/api/databases", () => Results.Ok(new
@@ -288,9 +280,8 @@ public sealed partial class FastWebReportsHost
                 await using var lookupConn = new Microsoft.Data.SqlClient.SqlConnection(connectionString);
                 await lookupConn.OpenAsync();
                 await using var lookupCmd = lookupConn.CreateCommand();
-                lookupCmd.CommandText = sql;
                 AddParameter(lookupCmd, "@value", SqlDbType.NVarChar, lookupValue);
-                ApplyObjectScope(sql, "o.[ObjectID]", objectScope, lookupCmd);
+                lookupCmd.CommandText = ApplyObjectScope(sql, "o.[ObjectID]", objectScope, lookupCmd);
 
                 await using var lookupReader = await lookupCmd.ExecuteReaderAsync();
                 if (!await lookupReader.ReadAsync())
@@ -357,6 +348,18 @@ public sealed partial class FastWebReportsHost
             var partnerPick = ReadId(partnerId);
             var goodPick = ReadId(goodId);
 
+            // The user's rights come from the session: blocked reports, allowed operation types,
+            // cost columns and (in ResolveScope) objects.
+            if (!TrySession(context, out var session) || session.Access is not { } access)
+                return Results.Json(new { error = "Няма вход." }, statusCode: StatusCodes.Status401Unauthorized);
+            if (OperatorLocked(session) && !OperatorMayRun(session.UserId, kindName, [], null))
+                return Results.Json(new { error = OperatorDenied }, statusCode: StatusCodes.Status403Forbidden);
+            if (!kindName.Equals("all", StringComparison.OrdinalIgnoreCase) && !access.Kinds.Contains(kindName))
+                return Results.Json(new { error = "Нямате право за тази справка." }, statusCode: StatusCodes.Status403Forbidden);
+            var allowedTypes = AllowedOperationTypes(access);
+            var operTypeList = filters.OperTypes is { Length: > 0 } picked ? picked.Intersect(allowedTypes).ToArray() : allowedTypes;
+            hideCostOutput |= !access.ShowCost;
+
             try
             {
                 var objectScope = FastWebReportsSession.ResolveScope(settings, context, objects);
@@ -367,7 +370,7 @@ public sealed partial class FastWebReportsHost
                     toDate,
                     filters.Objects,
                     objectScope,
-                    filters.OperTypes,
+                    operTypeList,
                     filters.RequirePartner,
                     partnerPick > 0 ? partnerPick : null,
                     goodPick > 0 ? goodPick : null,
@@ -408,6 +411,7 @@ public sealed partial class FastWebReportsHost
             if (!TryResolveSqlAccess(settings, context, out var connectionString, out var error))
                 return Results.Json(new { error }, statusCode: StatusCodes.Status401Unauthorized);
 
+            var hideCost = !TrySession(context, out var session) || session.Access?.ShowCost != true;
             try
             {
                 var report = TelbebexReportFields.Load(id);
@@ -416,12 +420,12 @@ public sealed partial class FastWebReportsHost
                     var schema = await ReportSchema.GetAsync(connectionString!);
                     return Results.Ok(new
                     {
-                        groups = BuildFieldGroups(report.Fields, schema),
-                        hideCost = false,
+                        groups = BuildFieldGroups(report.Fields, schema, hideCost),
+                        hideCost,
                     });
                 }
 
-                return Results.Ok(new { groups = Array.Empty<object>(), hideCost = false });
+                return Results.Ok(new { groups = Array.Empty<object>(), hideCost });
             }
             catch (Exception ex)
             {
@@ -431,9 +435,11 @@ public sealed partial class FastWebReportsHost
 
         _app.MapGet("/api/my-reports", (HttpContext context) =>
         {
+            if (!TrySession(context, out var session))
+                return Results.Json(new { error = "Няма вход." }, statusCode: StatusCodes.Status401Unauthorized);
             return Results.Ok(new
             {
-                reports = FastWebReportsCustomStore.LoadAll().Select(r => new
+                reports = FastWebReportsCustomStore.LoadAll(session.UserId).Select(r => new
                 {
                     id = r.Id,
                     name = r.Name,
@@ -446,6 +452,8 @@ public sealed partial class FastWebReportsHost
 
         _app.MapPost("/api/my-reports", async (HttpContext context) =>
         {
+            if (!TrySession(context, out var session))
+                return Results.Json(new { error = "Няма вход." }, statusCode: StatusCodes.Status401Unauthorized);
             var body = await context.Request.ReadFromJsonAsync<MyReportSaveBody>();
             var name = (body?.Name ?? "").Trim();
             if (name.Length == 0)
@@ -464,7 +472,7 @@ public sealed partial class FastWebReportsHost
             {
                 var existing = string.IsNullOrWhiteSpace(body.Id)
                     ? null
-                    : FastWebReportsCustomStore.LoadAll().FirstOrDefault(r => r.Id == body.Id.Trim());
+                    : FastWebReportsCustomStore.LoadAll(session.UserId).FirstOrDefault(r => r.Id == body.Id.Trim());
                 var id = string.IsNullOrWhiteSpace(body.Id)
                     ? Guid.NewGuid().ToString("N")
                     : body.Id.Trim();
@@ -498,7 +506,7 @@ public sealed partial class FastWebReportsHost
                 }
 
                 var allFields = body.Fields.Concat(expressionOnly).ToArray();
-                FastWebReportsCustomStore.Save(new CustomReport
+                FastWebReportsCustomStore.Save(session.UserId, new CustomReport
                 {
                     Id = id,
                     Name = name,
@@ -560,9 +568,11 @@ public sealed partial class FastWebReportsHost
 
         _app.MapDelete("/api/my-reports/{id}", (HttpContext context, string id) =>
         {
+            if (!TrySession(context, out var session))
+                return Results.Json(new { error = "Няма вход." }, statusCode: StatusCodes.Status401Unauthorized);
             try
             {
-                var ok = FastWebReportsCustomStore.Delete(id ?? "");
+                var ok = FastWebReportsCustomStore.Delete(session.UserId, id ?? "");
                 return Results.Ok(new { ok });
             }
             catch (Exception ex)
@@ -574,21 +584,6 @@ public sealed partial class FastWebReportsHost
 
         await _app.StartAsync(_cts.Token);
         Port = port;
-    }
-
-    public async Task StopAsync()
-    {
-        if (_app is not null)
-        {
-            _cts?.Cancel();
-            await _app.StopAsync();
-            await _app.DisposeAsync();
-            _app = null;
-        }
-
-        _cts?.Dispose();
-        _cts = null;
-        Port = 0;
     }
 
     private static int ReadId(object? value) =>
@@ -635,6 +630,7 @@ public sealed partial class FastWebReportsHost
         bool hideCost)
     {
         var schema = await ReportSchema.GetAsync(connectionString);
+        await LoadOperTypeNamesAsync(connectionString);
         var (summarySql, listSql, withDates) = SqlFor(kind, allTypes, schema, hideCost);
         var column = kind switch
         {
