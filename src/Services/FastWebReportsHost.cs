@@ -235,7 +235,9 @@ public sealed partial class FastWebReportsHost
 
             try
             {
-                return Results.Ok(await ListObjectsAsync(connectionString!));
+                var rows = await ListObjectsAsync(connectionString!);
+                var scope = FastWebReportsSession.ResolveScope(settings, context, null);
+                return Results.Ok(scope is null ? rows : rows.Where(row => scope.Contains(ReadId(row["id"]))).ToList());
             }
             catch (Exception ex)
             {
