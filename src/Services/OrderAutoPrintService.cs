@@ -109,7 +109,8 @@ public sealed class OrderAutoPrintService
     private async Task PollLoopAsync(AppSettings settings, CancellationToken ct)
     {
         var interval = TimeSpan.FromSeconds(settings.AutoPrintPollSeconds > 0 ? settings.AutoPrintPollSeconds : 5);
-        var connectionString = SqlConnectionRouter.BuildLegacyConnectionString(settings);
+        // As in TelbebexDbService.SetConnectionString: no server, no connection (OpenAsync refuses).
+        var connectionString = string.IsNullOrWhiteSpace(settings.SqlServer) ? "" : SqlConnectionRouter.BuildLegacyConnectionString(settings);
         _db.SetOperationsColumns(settings.OperationsColumns);
         long? lastIdAtStart = null;
         lock (_gate)
