@@ -73,7 +73,7 @@ ORDER BY {order} {(descending ? "DESC" : "ASC")}";
     ISNULL(p.[eMail], N'') AS PartnerEmail,
     ISNULL(usr.[Name], N'') AS OrderedBy,
     ISNULL(o.{OperationsTableColumns.Bracket(_ops.Note)}, N'') AS Note,
-    ISNULL((SELECT TOP (1) LTRIM(RTRIM(r.[Company])) FROM [Registration] r WHERE r.[IsDefault] = -1), N'') AS SupplierCompany
+    ISNULL((SELECT TOP (1) LTRIM(RTRIM(r.[Company])) FROM [Registration] r WHERE r.[IsDefault] = @IsDefault), N'') AS SupplierCompany
 FROM {ops} o
 LEFT JOIN [Objects] obj ON obj.[ID] = o.{OperationsTableColumns.Bracket(_ops.ObjectId)}
 LEFT JOIN [Partners] p ON p.[ID] = o.{OperationsTableColumns.Bracket(_ops.PartnerId)}
@@ -100,7 +100,7 @@ LEFT JOIN (
 {where}
 ORDER BY o.{id};";
             await using var conn = await OpenAsync();
-            using var grid = await conn.QueryMultipleAsync(sql, new { OperType = OrderPrintOperType, Acct = acct });
+            using var grid = await conn.QueryMultipleAsync(sql, new { OperType = OrderPrintOperType, Acct = acct, IsDefault = ErpTrue });
             var order = await grid.ReadFirstOrDefaultAsync<OrderForPrint>();
             if (order == null)
                 return null;
