@@ -118,12 +118,8 @@ namespace MobileDeviceManager.Services
             builder.WebHost.UseUrls($"http://0.0.0.0:{_port}");
             // Property names go out as written (anonymous objects keep their snake_case/camelCase).
             builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
-            builder.Services.AddResponseCompression(o =>
-            {
-                o.EnableForHttps = true;
-                o.Providers.Add<BrotliCompressionProvider>();
-                o.Providers.Add<GzipCompressionProvider>();
-            });
+            // Brotli and gzip (the defaults); gzip at its fastest level.
+            builder.Services.AddResponseCompression();
             builder.Services.Configure<GzipCompressionProviderOptions>(o => o.Level = CompressionLevel.Fastest);
             builder.Services.AddCors(o => o.AddDefaultPolicy(p => p.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod()));
 
@@ -288,16 +284,15 @@ namespace MobileDeviceManager.Services
                 var request = JsonConvert.DeserializeObject<OfflineDiscardLogRequest>(string.IsNullOrWhiteSpace(raw) ? "{}" : raw)
                               ?? new OfflineDiscardLogRequest();
                 var fileName = OfflineDiscardLogStore.Save(BuildOfflineDiscardLogDocument(request));
-                if (fileName == null)
-                    return Results.Json(new { ok = false, error = "Логът не е записан във файл." }, statusCode: StatusCodes.Status500InternalServerError);
 
-                // The file is the record; the line in the ERP's application log is best effort.
+                // The file and the line in the ERP's application log are each best effort; the line
+                // names the file when there is one.
                 string? applicationLogError = null;
                 try
                 {
                     var source = NormalizeClientAppName(ctx.Request.Headers["X-App-Name"].ToString());
                     await _telbebexDb.InsertApplicationLogAsync(request.UserId,
-                        BuildOfflineDiscardApplicationLogMessage(request, fileName),
+                        BuildOfflineDiscardApplicationLogMessage(request, fileName ?? ""),
                         string.IsNullOrWhiteSpace(source) ? new ApplicationLogInsertRequest().MessageSource : source);
                 }
                 catch (Exception ex)
@@ -306,6 +301,8 @@ namespace MobileDeviceManager.Services
                     ManagerLog.Warn("Офлайн discard лог — ApplicationLog в базата неуспешен: " + ex.Message);
                 }
 
+                if (fileName == null && applicationLogError != null)
+                    return Results.Json(new { ok = false, error = "Логът не е записан нито във файл, нито в базата: " + applicationLogError }, statusCode: StatusCodes.Status500InternalServerError);
                 return Results.Json(new { ok = true, file = fileName, application_log = applicationLogError == null, application_log_error = applicationLogError });
             });
 

@@ -179,6 +179,22 @@ public class ApiServiceTests
     }
 
     [Fact]
+    public async Task DeviceWrite_AlreadyRestoredFromBackup_Refused()
+    {
+        await using var api = await RunningApi.StartAsync();
+        var device = await AddDeviceAsync(api.Db, DateTime.Today.AddDays(30));
+        OfflineDeviceBackupStore.WriteRestoreLock(device.DeviceId, new OfflineDeviceBackupRequest(),
+            [new OfflineDeviceBackupOutboxItem { Id = 1, PayloadJson = "{\"client_op_id\":\"op-7\"}" }]);
+        var (status, body) = await api.SendAsync(HttpMethod.Post, "/api/global-goods/push-sale", null,
+            new { client_op_id = "op-7" }, ("X-Device-Id", device.DeviceId));
+        Assert.Equal(HttpStatusCode.Conflict, status);
+        Assert.Contains("EMERGENCY_RESTORE", body);
+        // Another write reaches the route (which refuses the empty sale itself).
+        Assert.Equal(HttpStatusCode.BadRequest, (await api.SendAsync(HttpMethod.Post, "/api/global-goods/push-sale", null,
+            new { client_op_id = "op-8" }, ("X-Device-Id", device.DeviceId))).Status);
+    }
+
+    [Fact]
     public async Task ElmChannel_RegisterStatusCapabilities()
     {
         await using var api = await RunningApi.StartAsync();
