@@ -137,10 +137,12 @@ public partial class SettingsWindow : Window
         }
 
         // In multi-database mode the single fields are hidden and node #1 holds the connection.
-        if (ChkSqlReplication.IsChecked != true)
-            FlushSingleSqlFieldsToSettings();
+        // They are read after TrySaveReplicationSettings, whose flush copies a selected node #1
+        // over the SQL settings even in single mode.
         if (!TrySaveReplicationSettings())
             return;
+        if (ChkSqlReplication.IsChecked != true)
+            FlushSingleSqlFieldsToSettings();
 
         _settings.ManagerPort = managerPort;
         _settings.AutoStartApi = ChkAutoStart.IsChecked == true;

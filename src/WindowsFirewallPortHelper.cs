@@ -30,7 +30,7 @@ public static class WindowsFirewallPortHelper
         if (stateLine != null && stateLine.EndsWith("OFF", StringComparison.OrdinalIgnoreCase))
             return true;
 
-        var (rulesCode, rules) = RunNetsh("advfirewall firewall show rule name=all dir=in");
+        var (rulesCode, rules) = RunNetsh("advfirewall firewall show rule name=all dir=in verbose");
         if (rulesCode < 0)
             return null;
         var allowed = false;
@@ -39,7 +39,9 @@ public static class WindowsFirewallPortHelper
         {
             any = true;
             if (!Is(rule, "Enabled", "Yes") || !(Is(rule, "Protocol", "TCP") || Is(rule, "Protocol", "Any")) ||
-                !PortMatches(rule.GetValueOrDefault("LocalPort"), port))
+                !PortMatches(rule.GetValueOrDefault("LocalPort"), port) ||
+                // A rule limited to another program or to a service (verbose output) does not open the port for the Manager.
+                new[] { "Program", "Service" }.Any(k => rule.ContainsKey(k) && !Is(rule, k, "Any") && !Is(rule, k, Environment.ProcessPath ?? "")))
                 continue;
             // A matching block rule wins over any allow rule, as in the firewall itself.
             if (Is(rule, "Action", "Block"))
