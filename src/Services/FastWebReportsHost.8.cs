@@ -37,23 +37,25 @@ public sealed partial class FastWebReportsHost
         ("catalogs", "Номенклатури"),
     ];
 
+    // The ERP control (report file) names UsersSecurity blocks these by are not known here: a
+    // report with no file is never blocked. "deliveries" is operation type 1 (Доставка).
     private static readonly WebReport[] Reports =
     [
-        new("sales", "Продажби", "operations", ["Sales.xml"], []),
-        new("deliveries", "Доставки", "operations", ["Deliveries.xml"], [1]),
-        new("transformations", "Трансформации", "operations", ["Transformations.xml"], []),
-        new("documents", "Фактури", "documents", ["Documents.xml"], []),
-        new("stock", "Наличности", "stock", ["Stock.xml"], []),
-        new("payments", "Плащания", "payments", ["Payments.xml"], []),
-        new("partners", "Партньори", "catalogs", ["Partners.xml"], []),
-        new("goods", "Стоки", "catalogs", ["Goods.xml"], []),
-        new("operators", "Потребители", "catalogs", ["Users.xml"], []),
-        new("objects", "Обекти", "catalogs", ["Objects.xml"], []),
-        new("currencies", "Валути", "catalogs", ["Currencies.xml"], []),
+        new("sales", "Продажби", "operations", [], []),
+        new("deliveries", "Доставки", "operations", [], [1]),
+        new("transformations", "Трансформации", "operations", [], []),
+        new("documents", "Фактури", "documents", [], []),
+        new("stock", "Наличности", "stock", [], []),
+        new("payments", "Плащания", "payments", [], []),
+        new("partners", "Партньори", "catalogs", [], []),
+        new("goods", "Стоки", "catalogs", [], []),
+        new("operators", "Потребители", "catalogs", [], []),
+        new("objects", "Обекти", "catalogs", [], []),
+        new("currencies", "Валути", "catalogs", [], []),
     ];
 
     private static readonly HashSet<string> KnownControls = new(
-        Reports.SelectMany(r => new[] { r.File, Path.ChangeExtension(r.File, ".rpt") }),
+        Reports.Where(r => r.File.Length > 0).SelectMany(r => new[] { r.File, Path.ChangeExtension(r.File, ".rpt") }),
         StringComparer.OrdinalIgnoreCase);
 
     // Read from the ERP's OperationType table (ID, BG) on the first report run.
