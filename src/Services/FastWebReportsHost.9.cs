@@ -15,7 +15,7 @@ public sealed partial class FastWebReportsHost
     {
         DataSource = (settings.SqlServer ?? "").Trim(),
         InitialCatalog = (settings.SqlDatabase ?? "").Trim(),
-        UserID = "FastWebReports",
+        UserID = FastWebReportsSql.LoginName,
         Password = settings.FastWebReportsSqlPassword,
         TrustServerCertificate = true,
         ConnectTimeout = 8,

@@ -20,7 +20,7 @@ public sealed partial class FastWebReportsHost
     private WebApplication? _app;
     private CancellationTokenSource? _cts;
 
-    private const string GoodJoins = """
+    internal const string GoodJoins = """
         LEFT JOIN [GoodsGroups] gg ON gg.[ID] = g.[GroupID]
         OUTER APPLY (
             SELECT TOP 1 v.[Code] AS [Code], v.[VATValue] AS [VATValue]

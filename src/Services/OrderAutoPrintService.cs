@@ -109,8 +109,7 @@ public sealed class OrderAutoPrintService
     private async Task PollLoopAsync(AppSettings settings, CancellationToken ct)
     {
         var interval = TimeSpan.FromSeconds(settings.AutoPrintPollSeconds > 0 ? settings.AutoPrintPollSeconds : 5);
-        // As in TelbebexDbService.SetConnectionString: no server, no connection (OpenAsync refuses).
-        var connectionString = string.IsNullOrWhiteSpace(settings.SqlServer) ? "" : SqlConnectionRouter.BuildLegacyConnectionString(settings);
+        var connectionString = TelbebexDbService.ConnectionStringFor(settings);
         _db.SetOperationsColumns(settings.OperationsColumns);
         long? lastIdAtStart = null;
         lock (_gate)

@@ -21,8 +21,7 @@ namespace MobileDeviceManager.Services
         public void SetConnectionString(string server, string database, string user, string password, bool windowsAuth)
         {
             _database = string.IsNullOrWhiteSpace(database) ? null : database.Trim();
-            // No server means no connection: OpenAsync then refuses instead of trying an empty one.
-            _connectionString = string.IsNullOrWhiteSpace(server) ? "" : SqlConnectionRouter.BuildLegacyConnectionString(new AppSettings
+            _connectionString = ConnectionStringFor(new AppSettings
             {
                 SqlServer = server,
                 SqlDatabase = database,
@@ -31,6 +30,13 @@ namespace MobileDeviceManager.Services
                 SqlWindowsAuth = windowsAuth
             });
         }
+
+        /// <summary>
+        /// The ERP connection string of the settings, built as SqlConnectionRouter builds it; no
+        /// server means no connection (""), so OpenAsync refuses instead of trying an empty one.
+        /// </summary>
+        public static string ConnectionStringFor(AppSettings settings) =>
+            string.IsNullOrWhiteSpace(settings.SqlServer) ? "" : SqlConnectionRouter.BuildLegacyConnectionString(settings);
 
         public void SetOperationsColumns(OperationsTableColumns columns) => _ops = columns ?? new OperationsTableColumns();
 
@@ -228,9 +234,10 @@ namespace MobileDeviceManager.Services
         }
 
         /// <summary>
-        /// One good per row; the VAT group is matched by ID or by code, as the reports match it.
+        /// One good per row; the VAT group comes from the reports' joins (<see cref="FastWebReportsHost.GoodJoins"/>),
+        /// matched by ID or by code.
         /// </summary>
-        private const string GoodColumns = @"
+        private static readonly string GoodColumns = $@"
                 g.[ID] AS [id], g.[Code] AS [code], g.[Name] AS [name], g.[Name2] AS [name2], g.[Description] AS [description],
                 g.[BarCode1] AS [barcode1], g.[BarCode2] AS [barcode2], g.[BarCode3] AS [barcode3],
                 g.[Catalog1] AS [catalog1], g.[Catalog2] AS [catalog2], g.[Catalog3] AS [catalog3],
@@ -241,16 +248,7 @@ namespace MobileDeviceManager.Services
                 g.[PriceOut4] AS [price_out4], g.[PriceOut5] AS [price_out5], g.[PriceOut6] AS [price_out6],
                 g.[PriceOut7] AS [price_out7], g.[PriceOut8] AS [price_out8], g.[PriceOut9] AS [price_out9],
                 g.[PriceOut10] AS [price_out10],
-                CAST(CASE WHEN ISNULL(g.[Deleted], 0) <> 0 THEN 1 ELSE 0 END AS bit) AS [deleted]";
-
-        private const string GoodVatJoin = @"
-            OUTER APPLY (
-                SELECT TOP 1 v.[Code] AS [Code], v.[VATValue] AS [VATValue]
-                FROM [VATGroups] v
-                WHERE v.[ID] = TRY_CONVERT(int, g.[TaxGroup])
-                   OR CONVERT(varchar(50), v.[Code]) = CONVERT(varchar(50), g.[TaxGroup])
-                ORDER BY CASE WHEN v.[ID] = TRY_CONVERT(int, g.[TaxGroup]) THEN 0 ELSE 1 END
-            ) vat";
+                {DeletedBit("g")}";
 
         /// <summary>
         /// Goods that are not deleted. <paramref name="search"/> narrows by name, code, barcode or
@@ -274,7 +272,7 @@ namespace MobileDeviceManager.Services
             await using var conn = await OpenAsync();
             return await conn.QueryAsync($@"
             SELECT TOP (@limit) {GoodColumns}{demandColumns}
-            FROM [Goods] g {GoodVatJoin}{demandJoin}
+            FROM [Goods] g {FastWebReportsHost.GoodJoins}{demandJoin}
             WHERE ISNULL(g.[Deleted], 0) = 0
               AND (@search IS NULL
                    OR CHARINDEX(@search, ISNULL(g.[Name], N'')) > 0
@@ -294,7 +292,7 @@ namespace MobileDeviceManager.Services
             await using var conn = await OpenAsync();
             object? row = await conn.QueryFirstOrDefaultAsync($@"
             SELECT {GoodColumns}
-            FROM [Goods] g {GoodVatJoin}
+            FROM [Goods] g {FastWebReportsHost.GoodJoins}
             WHERE g.[ID] = @id", new { id });
             return row == null ? null : JObject.FromObject(row);
         }

@@ -20,21 +20,12 @@ public static class TelbebexSqlIntegration
     /// <summary>The user databases on the default server, read with the SQL login of the settings.</summary>
     public static List<string> ReadTelbebexDatabaseNames()
     {
-        var settings = AppSettings.Load();
-        var builder = new SqlConnectionStringBuilder
+        var builder = new SqlConnectionStringBuilder(SqlConnectionRouter.BuildLegacyConnectionString(AppSettings.Load()))
         {
             DataSource = LocalSqlDiscovery.DefaultSqlServerName,
             InitialCatalog = "master",
-            TrustServerCertificate = true,
             ConnectTimeout = 8,
         };
-        if (settings.SqlWindowsAuth)
-            builder.IntegratedSecurity = true;
-        else
-        {
-            builder.UserID = settings.SqlUser;
-            builder.Password = settings.SqlPassword;
-        }
 
         var names = new List<string>();
         try
