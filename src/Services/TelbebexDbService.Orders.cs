@@ -91,7 +91,7 @@ SELECT
     CAST(ISNULL(vat.[VATValue], 0) AS float) AS VatRatePercent
 FROM {ops} o
 LEFT JOIN [Goods] g ON g.[ID] = o.{OperationsTableColumns.Bracket(_ops.GoodId)}
-LEFT JOIN [VATGroups] vat ON vat.[ID] = g.[TaxGroup]
+{FastWebReportsHost.GoodJoins}
 LEFT JOIN (
     SELECT TOP 1 CASE WHEN [Value] = -1 THEN 1 ELSE 0 END AS [PricesIncludeVat]
     FROM [Configuration]

@@ -377,11 +377,12 @@ namespace MobileDeviceManager.Services
                     tx);
             }
 
+            // The VAT group is matched by ID or by code, as the reports match it.
             var vatRates = (await conn.QueryAsync<(int Id, double Rate)>(
-                    """
-                    SELECT g.[ID], CAST(ISNULL(v.[VATValue], 0) AS float)
+                    $"""
+                    SELECT g.[ID], CAST(ISNULL(vat.[VATValue], 0) AS float)
                     FROM [Goods] g
-                    LEFT JOIN [VATGroups] v ON v.[ID] = g.[TaxGroup]
+                    {FastWebReportsHost.GoodJoins}
                     WHERE g.[ID] IN @ids
                     """,
                     new { ids = lines.Select(l => l.GoodId).Distinct().ToList() },
