@@ -809,8 +809,8 @@ namespace MobileDeviceManager
                 _reports = null;
             }
 
-            // Metabase is stopped by port. 3010 is used when the saved port is out of range, the
-            // same fallback ApplyFastWebReportsAsync uses to start it.
+            // Metabase stops whatever port it was started on. 3010 is used when the saved port is
+            // out of range, the same fallback ApplyFastWebReportsAsync uses to start it.
             var metabasePort = settings.FastWebReportsMetabasePort is > 0 and <= 65535
                 ? settings.FastWebReportsMetabasePort
                 : 3010;

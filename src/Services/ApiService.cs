@@ -203,6 +203,8 @@ namespace MobileDeviceManager.Services
                         return;
                     }
 
+                    device.LastSeen = DateTime.Now;
+                    await _db.AddOrUpdateDeviceAsync(device);
                     await TouchClientAppVersionAsync(device.DeviceId, ctx);
 
                     if (!HttpMethods.IsGet(ctx.Request.Method))

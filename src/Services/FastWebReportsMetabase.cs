@@ -58,27 +58,34 @@ public sealed class FastWebReportsMetabase
         }
     }
 
+    /// <summary>
+    /// Stops every Metabase this manager started, whatever port it was started on: the port the
+    /// caller passes is the saved one, which may have changed since the start.
+    /// </summary>
     public void Stop(int port)
     {
-        Process? process;
+        List<Process> processes;
         lock (_running)
         {
-            if (!_running.Remove(port, out process))
-                return;
+            processes = _running.Values.ToList();
+            _running.Clear();
         }
 
-        try
+        foreach (var process in processes)
         {
-            if (!process.HasExited)
-                process.Kill(entireProcessTree: true);
-        }
-        catch (Exception ex)
-        {
-            ManagerLog.Warn("Metabase не спря: " + ex.Message);
-        }
-        finally
-        {
-            process.Dispose();
+            try
+            {
+                if (!process.HasExited)
+                    process.Kill(entireProcessTree: true);
+            }
+            catch (Exception ex)
+            {
+                ManagerLog.Warn("Metabase не спря: " + ex.Message);
+            }
+            finally
+            {
+                process.Dispose();
+            }
         }
     }
 

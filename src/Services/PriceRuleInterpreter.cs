@@ -26,6 +26,7 @@ internal static class PriceRuleInterpreter
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private static readonly Regex LeadingAndRegex = new(@"^(?i)AND\s+", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex TrailingAndRegex = new(@"(?i)\s+AND$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
     /// Применяет правила {numCode, name, rule, priority} в порядке priority.
@@ -386,9 +387,9 @@ internal static class PriceRuleInterpreter
         if (!MayHaveMultipleThenActions(t))
             return new List<string> { t };
 
-        // Segments are cut at each command start, and each segment runs until the next start. A
-        // leading AND joining actions is then stripped, so "Note X AND Message Y" gives ["Note X",
-        // "Message Y"].
+        // Segments are cut at each command start, and each segment runs until the next start. The
+        // AND joining actions (left at a segment's end, or at its start) is then stripped, so
+        // "Note X AND Message Y" gives ["Note X", "Message Y"].
         var starts = ThenActionStartRegex.Matches(t).Cast<Match>().Select(m => m.Index).ToList();
         if (starts.Count == 0)
             return new List<string> { t };
@@ -402,7 +403,7 @@ internal static class PriceRuleInterpreter
             var start = starts[i];
             var end = i + 1 < starts.Count ? starts[i + 1] : t.Length;
             var segment = t[start..end].Trim();
-            segment = LeadingAndRegex.Replace(segment, "").Trim();
+            segment = TrailingAndRegex.Replace(LeadingAndRegex.Replace(segment, ""), "").Trim();
             if (segment.Length > 0)
                 parts.Add(segment);
         }

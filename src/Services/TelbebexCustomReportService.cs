@@ -263,7 +263,7 @@ public static class TelbebexCustomReportService
 
         if (from == null && to == null)
         {
-            var single = pmap.Value<string>(name);
+            var single = pmap[name] is JObject ? null : pmap.Value<string>(name);
             // Pipe is checked before "..", so "a|b..c" splits on the pipe. Extra parts past the
             // second are dropped; "|2024-01-31" gives an empty from, normalised to null.
             if (!string.IsNullOrWhiteSpace(single) && single.Contains('|'))

@@ -165,7 +165,9 @@ public class ApiServiceTests
             Assert.False((await api.Db.GetDeviceByIdAsync(expired.DeviceId))!.IsActive);
             Assert.Equal(HttpStatusCode.OK, (await api.SendAsync(HttpMethod.Get, path, null, null,
                 ("X-Device-Id", licensed.DeviceId), ("X-App-Name", "FastSale"), ("X-App-Version-Code", "42"))).Status);
-            Assert.Equal(42, (await api.Db.GetDeviceByIdAsync(licensed.DeviceId))!.LastAppVersionCode);
+            var seen = (await api.Db.GetDeviceByIdAsync(licensed.DeviceId))!;
+            Assert.Equal(42, seen.LastAppVersionCode);
+            Assert.True(seen.LastSeen > DateTime.Now.AddMinutes(-1));
         }
 
         // Online: expired yesterday is within the grace days, unless the licence platform revoked the device.

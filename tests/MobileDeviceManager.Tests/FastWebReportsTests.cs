@@ -150,21 +150,33 @@ public class FastWebReportsTests
     }
 
     [Fact]
-    public void FastWebReports_MetabaseIsInstalledOnlyWithItsJar()
+    public void FastWebReports_MetabaseStartsWhenInstalled_AndStopsAfterItsPortChanged()
     {
         var root = Path.Combine(AppSettings.AppDataDir, "Metabase");
         if (Directory.Exists(root))
             Directory.Delete(root, true);
-        Assert.False(FastWebReportsMetabase.IsInstalled());
+        var metabase = new FastWebReportsMetabase();
+        Assert.Throws<InvalidOperationException>(() => metabase.Start(new AppSettings { FastWebReportsMetabasePort = 3011 }));
 
-        Directory.CreateDirectory(root);
+        // A bundled "java" that records its process id and waits, in place of the real runtime.
+        var java = Path.Combine(root, "jre", "bin", "java");
+        Directory.CreateDirectory(Path.GetDirectoryName(java)!);
         File.WriteAllBytes(Path.Combine(root, "metabase.jar"), [0x50, 0x4B]);
+        File.WriteAllText(java, "#!/bin/sh\necho $$ > \"$MB_JETTY_PORT.pid\"\nexec sleep 60\n");
+        File.SetUnixFileMode(java, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         try
         {
-            Assert.True(FastWebReportsMetabase.IsInstalled());
+            metabase.Start(new AppSettings { FastWebReportsMetabasePort = 3011 });
+            var pidFile = Path.Combine(root, "3011.pid");
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(pidFile) && File.ReadAllText(pidFile).Trim().Length > 0, 5000));
+            var pid = int.Parse(File.ReadAllText(pidFile).Trim());
+
+            metabase.Stop(3012); // the port in the settings was changed since the start
+            Assert.True(SpinWait.SpinUntil(() => !Directory.Exists($"/proc/{pid}") || File.ReadAllText($"/proc/{pid}/stat").Contains(") Z "), 5000));
         }
         finally
         {
+            metabase.Stop(0);
             Directory.Delete(root, true);
         }
     }

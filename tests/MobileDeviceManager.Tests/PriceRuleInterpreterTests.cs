@@ -45,6 +45,23 @@ public class PriceRuleInterpreterTests
     }
 
     [Fact]
+    public void ThenActionsJoinedByAnd_EachRunsWithoutTheAnd()
+    {
+        var rules = new[]
+        {
+            Rule(1, "IF operation=2 THEN Price=Price*0.5 AND Discount=5", 1),
+            Rule(2, "IF operation=2 THEN Note Промо AND Message Благодарим", 2),
+        };
+
+        var result = PriceRuleInterpreter.RunSingle(rules, Sale(10), 0, 0);
+
+        Assert.Equal(5, result.FinalPrice, 6);
+        Assert.Equal(5, result.FinalDiscount);
+        Assert.Equal("Промо", result.FinalNote);
+        Assert.Equal(new[] { "Благодарим" }, result.Messages);
+    }
+
+    [Fact]
     public void MalformedFormula_IsSkipped_WithoutHanging()
     {
         var rules = new[]

@@ -55,6 +55,9 @@ public class ReportsAndTemplatesTests
 
         var byIndex = TelbebexCustomReportService.Bind(settings, "R", JObject.Parse("{\"Period_from\":\"2026-01-02\",\"Kind\":\"2\"}"));
         Assert.Equal("SELECT * FROM Operations WHERE 1=1 AND Date >= '2026-01-02' AND OperType = 1 AND Note = N'Registration'", byIndex.Sql);
+
+        var asObject = TelbebexCustomReportService.Bind(settings, "R", JObject.Parse("{\"Period\":{\"from\":\"01.12.2026\",\"to\":\"31.12.2026\"}}"));
+        Assert.Equal("SELECT * FROM Operations WHERE 1=1 AND Date >= '2026-12-01' AND Date <= '2026-12-31' AND OperType = 2 AND Note = N'Registration'", asObject.Sql);
     }
 
     [Fact]
