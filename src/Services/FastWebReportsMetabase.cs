@@ -14,7 +14,9 @@ public sealed class FastWebReportsMetabase
     private const string JarUrl = "https://downloads.metabase.com/v" + Version + "/metabase.jar";
     private const string JreUrl = "https://api.adoptium.net/v3/binary/latest/21/ga/windows/x64/jre/hotspot/normal/eclipse";
 
-    private readonly Dictionary<int, Process> _running = new();
+    // The one Metabase this manager started (they all share data/metabase.db), whatever its port.
+    private readonly object _sync = new();
+    private Process? _process;
 
     private static string JarPath => Path.Combine(FastWebReportsLayout.MetabaseRoot, "metabase.jar");
 
@@ -26,9 +28,9 @@ public sealed class FastWebReportsMetabase
         FastWebReportsLayout.Ensure();
         if (!IsInstalled())
             throw new InvalidOperationException("Metabase не е инсталирана.");
-        lock (_running)
+        lock (_sync)
         {
-            if (_running.TryGetValue(port, out var running) && !running.HasExited)
+            if (_process is { HasExited: false })
                 return;
 
             var root = FastWebReportsLayout.MetabaseRoot;
@@ -54,38 +56,37 @@ public sealed class FastWebReportsMetabase
                 throw new InvalidOperationException("Metabase не стартира: " + ex.Message, ex);
             }
 
-            _running[port] = process ?? throw new InvalidOperationException("Metabase не стартира.");
+            _process = process ?? throw new InvalidOperationException("Metabase не стартира.");
         }
     }
 
     /// <summary>
-    /// Stops every Metabase this manager started, whatever port it was started on: the port the
+    /// Stops the Metabase this manager started, whatever port it was started on: the port the
     /// caller passes is the saved one, which may have changed since the start.
     /// </summary>
     public void Stop(int port)
     {
-        List<Process> processes;
-        lock (_running)
+        Process? process;
+        lock (_sync)
         {
-            processes = _running.Values.ToList();
-            _running.Clear();
+            process = _process;
+            _process = null;
         }
 
-        foreach (var process in processes)
+        if (process == null)
+            return;
+        try
         {
-            try
-            {
-                if (!process.HasExited)
-                    process.Kill(entireProcessTree: true);
-            }
-            catch (Exception ex)
-            {
-                ManagerLog.Warn("Metabase не спря: " + ex.Message);
-            }
-            finally
-            {
-                process.Dispose();
-            }
+            if (!process.HasExited)
+                process.Kill(entireProcessTree: true);
+        }
+        catch (Exception ex)
+        {
+            ManagerLog.Warn("Metabase не спря: " + ex.Message);
+        }
+        finally
+        {
+            process.Dispose();
         }
     }
 
