@@ -681,36 +681,9 @@ public partial class SettingsWindow : Window
         // The current text is captured before ItemsSource is replaced, so a typed name survives
         // the reload.
         var previous = CmbSqlDatabase.Text?.Trim() ?? string.Empty;
-        var loaded = new List<string>();
-
-        try
-        {
-            await using var conn = new SqlConnection(BuildServerOnlyConnectionString());
-            await conn.OpenAsync();
-
-            await using var cmd = conn.CreateCommand();
-            cmd.CommandText = @"
-SELECT [name]
-FROM sys.databases
-WHERE [database_id] > 4
-  AND [state] = 0
-  AND [name] NOT LIKE 'ReportServer%'
-ORDER BY [name];";
-
-            await using var reader = await cmd.ExecuteReaderAsync();
-            while (await reader.ReadAsync())
-            {
-                var name = reader.GetString(0);
-                if (!string.IsNullOrWhiteSpace(name))
-                {
-                    loaded.Add(name);
-                }
-            }
-        }
-        catch
-        {
-            // Ignore discovery errors; database can still be typed manually.
-        }
+        // Discovery errors give an empty list; the database can still be typed manually.
+        var connectionString = BuildServerOnlyConnectionString();
+        var loaded = await Task.Run(() => TelbebexSqlIntegration.ReadDatabaseNames(connectionString));
 
         var distinct = loaded
             .Distinct(StringComparer.OrdinalIgnoreCase)

@@ -26,11 +26,16 @@ public static class TelbebexSqlIntegration
             InitialCatalog = "master",
             ConnectTimeout = 8,
         };
+        return ReadDatabaseNames(builder.ConnectionString);
+    }
 
+    /// <summary>The user databases the connection's login sees (the settings window's list too); empty when the server cannot be read.</summary>
+    public static List<string> ReadDatabaseNames(string connectionString)
+    {
         var names = new List<string>();
         try
         {
-            using var conn = new SqlConnection(builder.ConnectionString);
+            using var conn = new SqlConnection(connectionString);
             conn.Open();
             using var cmd = conn.CreateCommand();
             cmd.CommandText = @"
@@ -47,7 +52,7 @@ ORDER BY [name];";
         }
         catch
         {
-            // No server or no rights: the list stays empty, as in the settings window.
+            // No server or no rights: the list stays empty.
         }
 
         return names;
