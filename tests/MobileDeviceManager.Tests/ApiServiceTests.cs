@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Text;
 using MobileDeviceManager.Data;
 using MobileDeviceManager.Models;
@@ -26,7 +25,7 @@ public class ApiServiceTests
             var settings = AppSettings.Load();
             settings.ManagerWorkMode = mode;
             settings.Save();
-            var r = new RunningApi { Db = new DatabaseService(), Port = FreePort() };
+            var r = new RunningApi { Db = new DatabaseService(), Port = AppDataCollection.FreePort() };
             await r.Db.InitializeAsync();
             r.Api = new ApiService(r.Db, new TelbebexDbService());
             r.Api.SetPort(r.Port);
@@ -51,15 +50,6 @@ public class ApiServiceTests
             Http.Dispose();
             await Api.StopAsync();
         }
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 
     private static string ManagerToken => AppSettings.Load().ManagerApiToken;
@@ -241,7 +231,7 @@ public class ApiServiceTests
     [Fact]
     public async Task ElmStatuses_RefreshedFromSite()
     {
-        await using var site = await ElmWordPressStub.StartAsync(FreePort(), "cb-2", ("processing", "Обработва се"), ("completed", "Завършена"));
+        await using var site = await ElmWordPressStub.StartAsync(AppDataCollection.FreePort(), "cb-2", ("processing", "Обработва се"), ("completed", "Завършена"));
         await using var api = await RunningApi.StartAsync();
         var deviceId = await RegisterElmAsync(api, site.SiteUrl, "cb-2");
 

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+
 namespace MobileDeviceManager.Tests;
 
 /// <summary>
@@ -8,4 +11,14 @@ namespace MobileDeviceManager.Tests;
 public sealed class AppDataCollection
 {
     public const string Name = "AppDataDir";
+
+    /// <summary>A loopback port that is free now, for the servers the tests start.</summary>
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 }

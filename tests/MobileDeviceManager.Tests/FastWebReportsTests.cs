@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using MobileDeviceManager.Services;
 
@@ -20,15 +19,6 @@ public class FastWebReportsTests
         ManagerPort = 1,
     };
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     private static async Task AssertRefused(AppSettings settings, string message)
     {
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new FastWebReportsHost().StartAsync(settings));
@@ -38,7 +28,7 @@ public class FastWebReportsTests
     [Fact]
     public async Task FastWebReports_StartAsyncRefusesIncompleteSettingsAndMissingPage()
     {
-        var port = FreePort();
+        var port = AppDataCollection.FreePort();
         var noServer = Settings(port);
         noServer.SqlServer = "";
         await AssertRefused(noServer, "Изберете сървър и база в настройките.");
@@ -66,7 +56,7 @@ public class FastWebReportsTests
     [Fact]
     public async Task FastWebReports_StartsServesPageRefusesShortPinAndStartsAgainAfterStop()
     {
-        var port = FreePort();
+        var port = AppDataCollection.FreePort();
         var host = new FastWebReportsHost();
         await host.StartAsync(Settings(port));
         Assert.Equal(port, host.Port);
