@@ -98,7 +98,7 @@ ORDER BY CASE
         cmd.CommandTimeout = 30;
         var code = hasCode ? "ISNULL([Code], N'')" : "N''";
         // The list-all branch has no parameters and caps at 2000 rows. Only Users filters out
-        // deleted rows here; the other tables are listed in full.
+        // deleted rows, here and in the search below; the other tables keep them.
         if (listAll && tokens.Count == 0)
         {
             var deleted = table == "Users" ? "WHERE ISNULL([Deleted], 0) = 0" : "";
@@ -121,7 +121,7 @@ ORDER BY {(hasCode ? "[Code], " : "")}[Name]";
             cmd.Parameters.Add("@prefix", SqlDbType.NVarChar, 120).Value = LikeContains(tokens[0]) + "%";
             cmd.CommandText = $@"SELECT TOP (40) [ID], [Name], {code}
 FROM [{table}]
-WHERE {string.Join(" AND ", clauses)}
+WHERE {string.Join(" AND ", clauses)}{(table == "Users" ? " AND ISNULL([Deleted], 0) = 0" : "")}
 ORDER BY CASE WHEN [Name] LIKE @prefix {(hasCode ? "OR ISNULL([Code], N'') LIKE @prefix" : "")} THEN 0 ELSE 1 END, [Name]";
         }
 
