@@ -71,6 +71,12 @@ public class FastWebReportsTests
         var error = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString();
         Assert.Equal("Паролата трябва да са поне 4 цифри.", error);
 
+        // Without a login session, deleting a saved report and printing are refused.
+        var delete = await http.DeleteAsync("/api/my-reports/" + Guid.NewGuid().ToString("N"));
+        Assert.Equal(HttpStatusCode.Unauthorized, delete.StatusCode);
+        var print = await http.PostAsJsonAsync("/api/export/pdf", new { pdfBase64 = Convert.ToBase64String("%PDF-1.4"u8.ToArray()), printer = "P", copies = 2 });
+        Assert.Equal(HttpStatusCode.Unauthorized, print.StatusCode);
+
         await host.StopAsync();
         Assert.Equal(0, host.Port);
         await host.StartAsync(Settings(port));
