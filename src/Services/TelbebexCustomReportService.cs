@@ -200,10 +200,9 @@ public static class TelbebexCustomReportService
         // Any $name with no matching Component is removed, so its clause simply vanishes from the
         // query instead of reaching the server as an unknown identifier.
         sql = LeftoverParam.Replace(sql, "");
-        // Strips SQL line comments only after all tokens are replaced, so a filled-in value
-        // containing "--" is also cut to the end of its line; the pattern does not know about
-        // string literals.
-        sql = Regex.Replace(sql, "--.*?$", "", RegexOptions.Multiline);
+        // Strips SQL line comments after all tokens are replaced; a quoted literal is matched as
+        // one piece and kept, so a filled-in value containing "--" stays inside its string.
+        sql = Regex.Replace(sql, "('(?:[^']|'')*')|--.*?$", m => m.Groups[1].Success ? m.Value : "", RegexOptions.Multiline);
         sql = Regex.Replace(sql, "\\s+", " ").Trim();
         return (true, null, sql, info);
     }

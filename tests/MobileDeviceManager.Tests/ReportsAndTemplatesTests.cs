@@ -9,13 +9,14 @@ public class ReportsAndTemplatesTests
     private const string ReportXml = """
         <Report>
           <Caption>Продажби ^strRegistration^</Caption>
-          <SQL>DIRECT SELECT * FROM Operations WHERE 1=1 $Period $Kind -- бележка
+          <SQL>DIRECT SELECT * FROM Operations WHERE 1=1 $Period $Kind $Name -- бележка
           AND Note = ^strRegistration^ $Missing</SQL>
           <Component><Name>Period</Name><Caption>Период</Caption><Type>4</Type>
             <Expression1>AND Date &gt;= '@'</Expression1><Expression2>AND Date &lt;= '@'</Expression2></Component>
           <Component><Name>Kind</Name><Caption>Вид</Caption><Type>1</Type>
             <Item><Text>Продажби</Text><Expression>AND OperType = 2</Expression></Item>
             <Item><Text>Доставки</Text><Expression>AND OperType = 1</Expression></Item></Component>
+          <Component><Name>Name</Name><Caption>Име</Caption><Type>0</Type><Expression1>AND Name = N'@'</Expression1></Component>
         </Report>
         """;
 
@@ -29,7 +30,7 @@ public class ReportsAndTemplatesTests
 
         var report = Assert.Single(TelbebexCustomReportService.ListReports(settings));
         Assert.Equal("Продажби Registration", report.Caption);
-        Assert.Equal(new[] { "Period", "Kind" }, report.Params.Select(p => p.Name));
+        Assert.Equal(new[] { "Period", "Kind", "Name" }, report.Params.Select(p => p.Name));
         Assert.True(report.Params[0].IsRange);
         Assert.Equal(new[] { "Продажби", "Доставки" }, report.Params[1].Choices);
 
@@ -37,6 +38,10 @@ public class ReportsAndTemplatesTests
             JObject.Parse("{\"Period\":\"05.03.2026|2026-03-31\",\"Kind\":\"Доставки\"}"));
         Assert.True(ok, error);
         Assert.Equal("SELECT * FROM Operations WHERE 1=1 AND Date >= '2026-03-05' AND Date <= '2026-03-31' AND OperType = 1 AND Note = N'Registration'", sql);
+
+        // A value with "--" stays inside its literal; only the template's own comment is stripped.
+        var dashed = TelbebexCustomReportService.Bind(settings, "sales", JObject.Parse("{\"Name\":\"Склад -- юг\"}"));
+        Assert.Equal("SELECT * FROM Operations WHERE 1=1 AND OperType = 2 AND Name = N'Склад -- юг' AND Note = N'Registration'", dashed.Sql);
 
         var missing = TelbebexCustomReportService.Bind(settings, "Nope", new JObject());
         Assert.False(missing.Ok);
