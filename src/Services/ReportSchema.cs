@@ -90,6 +90,7 @@ namespace MobileDeviceManager.Services
             return key.EndsWith(".PriceIn", StringComparison.OrdinalIgnoreCase)
                 || key.EndsWith(".VATIn", StringComparison.OrdinalIgnoreCase)
                 || key.Equals("src.s.Price", StringComparison.OrdinalIgnoreCase)
+                || key.Equals("src.st.Price", StringComparison.OrdinalIgnoreCase)
                 || key.Equals("src.lineCost", StringComparison.OrdinalIgnoreCase)
                 || key.Equals("src.goodCost", StringComparison.OrdinalIgnoreCase)
                 || key.Equals("src.store.price", StringComparison.OrdinalIgnoreCase);

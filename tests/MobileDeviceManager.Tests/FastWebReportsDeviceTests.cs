@@ -101,5 +101,8 @@ public class FastWebReportsDeviceTests
 
         Assert.Equal(new[] { "Note", "Quantity" }, TelbebexDbService.MissingOperationsColumns(ops, table));
         Assert.Empty(TelbebexDbService.MissingOperationsColumns(ops, table.Append("Note").Append("Quantity")));
+
+        // The lines report joins the store as "st": its purchase price is cost as under "s".
+        Assert.True(ReportSchema.IsCostKey("src.st.Price"));
     }
 }
