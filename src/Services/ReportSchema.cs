@@ -330,7 +330,12 @@ namespace MobileDeviceManager.Services
             };
 
             // Aggregated families group elsewhere, so every non-key column is wrapped in MAX and
-            // each group yields one value per column.
+            // each group yields one value per column. MAX takes no bit, text, ntext or xml, so a bit
+            // goes through tinyint and back, and the text types through nvarchar(max).
+            if (aggregate && column.Type == "bit")
+                return "CAST(MAX(CAST(" + text + " AS tinyint)) AS bit)";
+            if (aggregate && column.Type is "text" or "ntext" or "xml")
+                return "MAX(CAST(" + text + " AS nvarchar(max)))";
             return aggregate ? "MAX(" + text + ")" : text;
         }
 
