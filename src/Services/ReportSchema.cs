@@ -568,7 +568,12 @@ namespace MobileDeviceManager.Services
                 OUTER APPLY (
                     SELECT TOP 1 dx.*
                     FROM [Documents] dx
-                    WHERE dx.[Acct] = p.[Acct] AND dx.[OperType] = p.[OperType]
+                    WHERE dx.[Acct] = p.[Acct]
+                      AND (CASE
+                            WHEN dx.[OperType] >= 1000 THEN dx.[OperType] - 1000
+                            WHEN dx.[OperType] >= 100 THEN dx.[OperType] - 100
+                            ELSE dx.[OperType]
+                          END) = p.[OperType]
                     ORDER BY dx.[InvoiceDate] DESC, dx.[ID] DESC
                 ) doc
                 """);
