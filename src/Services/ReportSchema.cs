@@ -90,6 +90,7 @@ namespace MobileDeviceManager.Services
             return key.EndsWith(".PriceIn", StringComparison.OrdinalIgnoreCase)
                 || key.EndsWith(".VATIn", StringComparison.OrdinalIgnoreCase)
                 || key.Equals("src.s.Price", StringComparison.OrdinalIgnoreCase)
+                || key.Equals("src.st.Price", StringComparison.OrdinalIgnoreCase)
                 || key.Equals("src.lineCost", StringComparison.OrdinalIgnoreCase)
                 || key.Equals("src.goodCost", StringComparison.OrdinalIgnoreCase)
                 || key.Equals("src.store.price", StringComparison.OrdinalIgnoreCase);
@@ -329,7 +330,12 @@ namespace MobileDeviceManager.Services
             };
 
             // Aggregated families group elsewhere, so every non-key column is wrapped in MAX and
-            // each group yields one value per column.
+            // each group yields one value per column. MAX takes no bit, text, ntext or xml, so a bit
+            // goes through tinyint and back, and the text types through nvarchar(max).
+            if (aggregate && column.Type == "bit")
+                return "CAST(MAX(CAST(" + text + " AS tinyint)) AS bit)";
+            if (aggregate && column.Type is "text" or "ntext" or "xml")
+                return "MAX(CAST(" + text + " AS nvarchar(max)))";
             return aggregate ? "MAX(" + text + ")" : text;
         }
 
@@ -562,7 +568,12 @@ namespace MobileDeviceManager.Services
                 OUTER APPLY (
                     SELECT TOP 1 dx.*
                     FROM [Documents] dx
-                    WHERE dx.[Acct] = p.[Acct] AND dx.[OperType] = p.[OperType]
+                    WHERE dx.[Acct] = p.[Acct]
+                      AND (CASE
+                            WHEN dx.[OperType] >= 1000 THEN dx.[OperType] - 1000
+                            WHEN dx.[OperType] >= 100 THEN dx.[OperType] - 100
+                            ELSE dx.[OperType]
+                          END) = p.[OperType]
                     ORDER BY dx.[InvoiceDate] DESC, dx.[ID] DESC
                 ) doc
                 """);
