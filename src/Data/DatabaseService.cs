@@ -887,6 +887,10 @@ public class DatabaseService
             return existing;
         }
 
+        // With no usable preferred id and issueLocalDeviceIdWhenMissing false, nothing is saved.
+        if (string.IsNullOrWhiteSpace(preferredId) && !issueLocalDeviceIdWhenMissing)
+            throw new InvalidOperationException("Липсва DeviceID от платформата.");
+
         // Create new device with temp id, then replace with {id}{check}
         var isDemo = AppSettings.IsDemoMode(AppSettings.Load());
         var dev = new Device
@@ -909,14 +913,8 @@ public class DatabaseService
         db.Devices.Add(dev);
         await db.SaveChangesAsync();
 
-        // With no usable preferred id and issueLocalDeviceIdWhenMissing false, this throws after
-        // the insert above has already been saved.
         if (string.IsNullOrWhiteSpace(preferredId))
-        {
-            if (!issueLocalDeviceIdWhenMissing)
-                throw new InvalidOperationException("Липсва DeviceID от платформата.");
             dev.DeviceId = GenerateManagerIssuedDeviceId(dev.Id);
-        }
         await db.SaveChangesAsync();
 
         return dev;

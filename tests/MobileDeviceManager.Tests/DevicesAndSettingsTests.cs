@@ -27,6 +27,12 @@ public class DevicesAndSettingsTests
 
         await db.DeleteDeviceAsync(added.Id);
         Assert.Null(await db.GetDeviceByIdAsync(deviceId));
+
+        // A new device that the platform gave no id is refused, and so is its retry.
+        var androidId = "elm-" + Guid.NewGuid().ToString("N");
+        for (var i = 0; i < 2; i++)
+            await Assert.ThrowsAsync<InvalidOperationException>(() =>
+                db.ResolveOrCreateByAndroidIdAsync(androidId, "ELM", "", issueLocalDeviceIdWhenMissing: false));
     }
 
     [Fact]
