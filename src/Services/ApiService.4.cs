@@ -447,7 +447,7 @@ namespace MobileDeviceManager.Services
                     continue;
                 if (token.Type == JTokenType.Float || token.Type == JTokenType.Integer)
                     return token.Value<double>();
-                if (double.TryParse(token.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed))
+                if (double.TryParse(token.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed))
                     return parsed;
             }
             return 0d;
