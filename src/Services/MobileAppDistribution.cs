@@ -25,7 +25,7 @@ internal sealed class MobileAppManifestFile
     public string VersionName { get; set; } = "";
 
     [JsonProperty("apkFileName")]
-    public string ApkFileName { get; set; } = "FastOrder.apk";
+    public string ApkFileName { get; set; } = "";
 }
 
 /// <summary>
@@ -101,8 +101,6 @@ public sealed class MobileAppDistribution
 
             var text = File.ReadAllText(jsonPath);
 
-            // Absent JSON fields keep the property defaults, so a manifest without apkFileName
-            // points to FastOrder.apk, not the bundle's own package.
             var m = JsonConvert.DeserializeObject<MobileAppManifestFile>(text);
 
             // A version code of zero or below means the manifest is unusable, and the result is
@@ -110,8 +108,8 @@ public sealed class MobileAppDistribution
             if (m == null || m.VersionCode <= 0)
                 return null;
 
-            // The default package name applies only when the manifest sets apkFileName to empty or
-            // whitespace.
+            // The bundle's own package name applies when the manifest omits apkFileName or sets it
+            // to empty or whitespace.
             var file = string.IsNullOrWhiteSpace(m.ApkFileName)
                 ? defaultApkFile
                 : m.ApkFileName.Trim();

@@ -106,10 +106,15 @@ public class ApiServiceTests
         var apk = Path.Combine(dir, "FastBoss.apk");
         File.WriteAllText(manifest, "{\"versionCode\": 7, \"versionName\": \"1.7\", \"apkFileName\": \"FastBoss.apk\"}");
         File.WriteAllBytes(apk, [1, 2, 3, 4]);
+        // A manifest without apkFileName serves the bundle's own package.
+        var saleManifest = Path.Combine(dir, "FastSale.update.json");
+        var saleApk = Path.Combine(dir, "FastSale.apk");
+        File.WriteAllText(saleManifest, "{\"versionCode\": 3}");
+        File.WriteAllBytes(saleApk, [1, 2, 3, 4]);
         try
         {
             await using var api = await RunningApi.StartAsync();
-            foreach (var app in new[] { "FastBoss", "FastAI" })
+            foreach (var app in new[] { "FastBoss", "FastAI", "FastSale" })
             {
                 var resp = await api.Http.GetAsync($"/api/mobile-app/apk?app={app}");
                 Assert.Equal(HttpStatusCode.OK, resp.StatusCode);
@@ -125,8 +130,8 @@ public class ApiServiceTests
         }
         finally
         {
-            File.Delete(manifest);
-            File.Delete(apk);
+            foreach (var f in new[] { manifest, apk, saleManifest, saleApk })
+                File.Delete(f);
         }
     }
 
