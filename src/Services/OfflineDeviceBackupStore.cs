@@ -352,9 +352,10 @@ public static class OfflineDeviceBackupStore
                                          && string.Equals(e.ClientOpId, opId, StringComparison.OrdinalIgnoreCase)))
             return true;
 
-        // The fallback applies only to plain create-operation posts. Transfer, revision and
-        // per-operation ("operations/") endpoints are excluded.
-        if (path.Contains("/api/proxy/operation", StringComparison.OrdinalIgnoreCase)
+        // The fallback applies only to plain create-operation posts that carry no op id. Transfer,
+        // revision and per-operation ("operations/") endpoints are excluded.
+        if (string.IsNullOrWhiteSpace(opId)
+            && path.Contains("/api/proxy/operation", StringComparison.OrdinalIgnoreCase)
             && !path.Contains("operation-transfer", StringComparison.OrdinalIgnoreCase)
             && !path.Contains("operation-revision", StringComparison.OrdinalIgnoreCase)
             && !path.Contains("operations/", StringComparison.OrdinalIgnoreCase))

@@ -40,6 +40,8 @@ public class StoresAndLogsTests
         var resentSale = "[{\"operation_type\":2,\"good_id\":5,\"qtty\":1,\"requested_acct\":77}]";
         Assert.True(OfflineDeviceBackupStore.MatchesRestoredWrite(device, "/api/proxy/operation", resentSale));
         Assert.False(OfflineDeviceBackupStore.MatchesRestoredWrite(device, "/api/proxy/operation-transfer", resentSale));
+        Assert.False(OfflineDeviceBackupStore.MatchesRestoredWrite(device, "/api/proxy/operation",
+            "[{\"operation_type\":2,\"good_id\":5,\"qtty\":1,\"requested_acct\":77,\"client_op_id\":\"op-new\"}]"));
         Assert.True(OfflineDeviceBackupStore.MatchesRestoredWrite(device, "/api/proxy/invoice", "{\"client_op_id\":\"OP-78\"}"));
         Assert.False(OfflineDeviceBackupStore.MatchesRestoredWrite(device, "/api/proxy/partner", "{\"request\":{\"client_op_id\":\"p-1\"}}"));
 
