@@ -98,7 +98,7 @@ public static class ElmChannelCache
 
         lock (Gate)
         {
-            var store = LoadUnlocked();
+            var store = LoadUnlocked(throwIfUnreadable: true);
             var key = !string.IsNullOrWhiteSpace(deviceId) ? deviceId.Trim() : instanceId!.Trim();
             if (!store.Channels.TryGetValue(key, out var entry))
             {
@@ -288,16 +288,17 @@ public static class ElmChannelCache
         return string.IsNullOrEmpty(hit.Key) ? null : hit.Key;
     }
 
-    private static Store LoadUnlocked()
+    private static Store LoadUnlocked(bool throwIfUnreadable = false)
     {
         try
         {
             // A missing or unreadable file is treated as an empty cache; the next save then
-            // overwrites a corrupt file.
+            // overwrites a corrupt file. Before a save a file that cannot be read throws instead,
+            // so the channels in it are not erased.
             if (!File.Exists(FilePath)) return new Store();
             return JsonConvert.DeserializeObject<Store>(File.ReadAllText(FilePath)) ?? new Store();
         }
-        catch
+        catch (Exception ex) when (!throwIfUnreadable || ex is JsonException)
         {
             return new Store();
         }
