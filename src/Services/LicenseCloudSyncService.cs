@@ -377,6 +377,7 @@ public sealed class LicenseCloudSyncService
             return ("", "", "", "Грешка при manager resolve: " + ex.Message);
         }
 
+        using var _ = resp;
         var body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
         if (!resp.IsSuccessStatusCode)
         {
@@ -420,7 +421,9 @@ public sealed class LicenseCloudSyncService
         req.Content = new StringContent(json, Encoding.UTF8, "application/json");
         try
         {
-            var resp = await Http.SendAsync(req).ConfigureAwait(false);
+            // The response is disposed on return; callers read only its status code, and the body
+            // is returned as text.
+            using var resp = await Http.SendAsync(req).ConfigureAwait(false);
             var body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
             return (resp, body, null);
         }
