@@ -101,9 +101,9 @@ public static class EikLicenseEmailNotifier
             // The marker is saved only after Send succeeds, so a failed send is retried on the
             // next call.
             sent.Add(markerKey);
-            // Only 48 markers are kept, chosen by sort order and not by age, so an older marker
-            // can be dropped and its mail sent again.
-            settings.EikLicenseEmailSentMarkers = string.Join(";", sent.OrderBy(x => x).Take(48));
+            // Only the 48 markers with the latest expiry dates are kept, so markers of licences that
+            // expired first are dropped before the one just sent.
+            settings.EikLicenseEmailSentMarkers = string.Join(";", sent.OrderByDescending(x => x[(x.IndexOf('|') + 1)..]).Take(48));
             settings.Save();
             return (true, true, "Изпратено.");
         }
