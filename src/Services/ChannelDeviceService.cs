@@ -246,13 +246,11 @@ namespace MobileDeviceManager.Services
             }
         }
 
-        public static object BuildStatusPayload(Device? device)
+        public static object BuildStatusPayload(Device device)
         {
             var admin = IsAdminConfigured(device);
             var active = DeviceLicenseRules.AllowsDeviceApiAccess(device);
             var allowed = GetAllowedObjectIds(device);
-            // device is dereferenced here without a null check, so the payload needs a non-null
-            // device even though the parameter allows null.
             var mode = IsAllObjects(device.ObjectId)
                 ? "all"
                 : allowed.Count > 1 ? "multi"
