@@ -377,9 +377,10 @@ public sealed class GlobalGoodsPlatformClient
         // Махни записите без ЕИК от опашката — платформата ги отхвърля с 400 и retry не помага.
         var withBulstat = new List<JObject>();
         var droppedNoEik = 0;
-        // This holds every document number handled in this pass, whether sent, dropped or kept.
-        // The final merge uses it so records re-read from the file are not counted twice.
-        var processedDocNos = new HashSet<int>();
+        // This holds every record handled in this pass by document number, whether sent, dropped or
+        // kept. The final merge uses it so records re-read from the file are not counted twice,
+        // while a newer payload queued meanwhile for the same document is kept.
+        var processedDocNos = new Dictionary<int, JObject>();
         foreach (var item in pending)
         {
             var docNo = item.Value<int?>("documentNumber") ?? 0;
@@ -389,7 +390,7 @@ public sealed class GlobalGoodsPlatformClient
                 // A zero document number isn't recorded here, so such a record can come back in
                 // the merge below.
                 if (docNo > 0)
-                    processedDocNos.Add(docNo);
+                    processedDocNos[docNo] = item;
                 droppedNoEik++;
                 GlobalGoodsLog.SendFailed(docNo, bulstat,
                     "Липсва ЕИК на партньора — премахната от опашката.");
@@ -427,7 +428,7 @@ public sealed class GlobalGoodsPlatformClient
             var docNo = item.Value<int?>("documentNumber") ?? 0;
             var bulstat = item.Value<string>("partnerBulstat");
             if (docNo > 0)
-                processedDocNos.Add(docNo);
+                processedDocNos[docNo] = item;
 
             var (ok, respBody, err) = await PostJsonAsync(settings, "/api/documents/sale", item.ToString(Formatting.None), ct).ConfigureAwait(false);
             if (ok)
@@ -458,7 +459,7 @@ public sealed class GlobalGoodsPlatformClient
             foreach (var item in LoadQueue())
             {
                 var docNo = item.Value<int?>("documentNumber") ?? 0;
-                if (docNo > 0 && processedDocNos.Contains(docNo))
+                if (docNo > 0 && processedDocNos.TryGetValue(docNo, out var handled) && JToken.DeepEquals(handled, item))
                     continue;
                 if (IsMissingPartnerBulstat(item.Value<string>("partnerBulstat")))
                     continue;
@@ -580,10 +581,10 @@ public sealed class GlobalGoodsPlatformClient
             return "Неизвестна грешка от платформата.";
         if (e.Contains("Купувачът не е намерен по ЕИК", StringComparison.OrdinalIgnoreCase))
             return "Купувачът не е намерен по ЕИК в платформата (разминаване на ЕИК).";
-        // Any "401" anywhere in the error counts, including digits inside a response body. Because
-        // of this, the permanent-failure check can also classify such errors as final.
+        // "HTTP 401" is the start of the "HTTP {code}: {body}" error built in PostJsonAsync and
+        // GetAsync, so digits 401 inside the body of another status do not count.
         if (e.Contains("Unauthorized", StringComparison.OrdinalIgnoreCase) ||
-            e.Contains("401", StringComparison.Ordinal))
+            e.StartsWith("HTTP 401", StringComparison.Ordinal))
             return "Отказан достъп (401) — провери API ключа / регистрацията.";
         // Long errors are cut to 240 characters plus an ellipsis so the log entry stays readable.
         if (e.Length > 240)
@@ -644,7 +645,7 @@ public sealed class GlobalGoodsPlatformClient
         var host = uri.Host ?? "";
         // Only these three literal hosts count as local. Other loopback addresses or local host
         // names are treated as remote.
-        return host == "localhost" || host == "127.0.0.1" || host == "::1";
+        return host == "localhost" || host == "127.0.0.1" || host == "[::1]";
     }
 
     /// <summary>
@@ -886,9 +887,7 @@ public sealed class GlobalGoodsPlatformClient
         string? email = null;
         try
         {
-            // Only the first 5000 partners are searched. If the partner isn't among them, the
-            // bulstat stays null and the sale is refused as missing its bulstat.
-            var partners = (await db.GetPartnersAsync(null, 5000).ConfigureAwait(false)).ToList();
+            var partners = (await db.GetPartnersAsync(null, int.MaxValue).ConfigureAwait(false)).ToList();
             foreach (var row in partners)
             {
                 var jo = row as JObject ?? JObject.FromObject(row);
@@ -909,9 +908,8 @@ public sealed class GlobalGoodsPlatformClient
         var goodsById = new Dictionary<int, JObject>();
         try
         {
-            // Goods metadata is loaded once per sale, up to 20000 rows. A good outside that range
-            // is sent with a generated name and empty codes.
-            var goods = (await db.GetGoodsAsync(null, null, 20000, includeLocationDemand: false).ConfigureAwait(false)).ToList();
+            // Goods metadata is loaded once per sale.
+            var goods = (await db.GetGoodsAsync(null, null, int.MaxValue, includeLocationDemand: false).ConfigureAwait(false)).ToList();
             foreach (var g in goods)
             {
                 var jo = g as JObject ?? JObject.FromObject(g);
