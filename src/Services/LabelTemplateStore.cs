@@ -599,7 +599,7 @@ public static class LabelTemplateStore
              "A270,79,0,2,1,2,N,\"Нето: {quantity} {measure}\"" + NewLine +
              "A275,117,0,2,1,2,N,\"{price} {currency}/{measure}\"" + NewLine +
              "A275,155,0,4,1,2,N,\"{total} {currency}\"" + NewLine +
-             "P1" + NewLine,
+             "P{copies}" + NewLine,
         3 => "CODEPAGE 1251" + NewLine +
              "N" + NewLine +
              "q448" + NewLine +

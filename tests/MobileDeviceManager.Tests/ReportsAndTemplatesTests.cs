@@ -129,6 +129,7 @@ public class LabelTemplateStoreTests
         Assert.Equal("Label-1", tspl.Name);
         Assert.Equal("Label-1 — Стелаж (TSPL)", tspl.DisplayName);   // borrows the HTML sibling's title
         Assert.Equal(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(tspl.Content))).ToLowerInvariant(), tspl.Sha256);
+        Assert.EndsWith("P{copies}\n", all.Single(t => t.FileName == "Label-2.epl").Content);   // copies as its TSPL twin
     }
 
     [Fact]
