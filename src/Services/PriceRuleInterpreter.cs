@@ -22,7 +22,7 @@ internal static class PriceRuleInterpreter
 
     /// <summary>Старт действия THEN без регистра.</summary>
     private static readonly Regex ThenActionStartRegex = new(
-        @"(?i)(?=\b(?:Message|Note|Stop|Exit|AddGlobalGood|ChangeCheapestItemsDiscountFromGroup|ChangeCheapestItemsPriceFromGroup|Price\s*=|Discount\s*=|Qtty\s*=)\b)",
+        @"(?i)(?=\b(?:(?:Message|Note|Stop|Exit|AddGlobalGood|ChangeCheapestItemsDiscountFromGroup|ChangeCheapestItemsPriceFromGroup)\b|Price\s*=|Discount\s*=|Qtty\s*=))",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private static readonly Regex LeadingAndRegex = new(@"^(?i)AND\s+", RegexOptions.Compiled | RegexOptions.CultureInvariant);

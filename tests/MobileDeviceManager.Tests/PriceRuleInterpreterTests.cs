@@ -51,6 +51,7 @@ public class PriceRuleInterpreterTests
         {
             Rule(1, "IF operation=2 THEN Price=Price*0.5 AND Discount=5", 1),
             Rule(2, "IF operation=2 THEN Note Промо AND Message Благодарим", 2),
+            Rule(3, "IF operation=2 THEN Note Промо AND Qtty = 3", 3),      // spaced assignment
         };
 
         var result = PriceRuleInterpreter.RunSingle(rules, Sale(10), 0, 0);
@@ -59,6 +60,7 @@ public class PriceRuleInterpreterTests
         Assert.Equal(5, result.FinalDiscount);
         Assert.Equal("Промо", result.FinalNote);
         Assert.Equal(new[] { "Благодарим" }, result.Messages);
+        Assert.Equal(3, result.FinalQtty);
     }
 
     [Fact]
