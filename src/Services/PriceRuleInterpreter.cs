@@ -1013,11 +1013,10 @@ internal static class PriceRuleInterpreter
             && ctx.TryGetValue("_document_eval", out var demGood)
             && demGood == "1")
         {
-            // In document mode, Good=N holds when any line carries that good id. A non-integer N
-            // makes it false.
-            if (!int.TryParse(rhsRaw, NumberStyles.Integer, CultureInfo.InvariantCulture, out var gid))
-                return neg;
-            var inDoc = states.Any(s => s.GoodId == gid);
+            // In document mode, Good=N (or a list N,M) holds when any line carries one of those
+            // good ids. A non-integer item matches no line.
+            var inDoc = rhsRaw.Split(',', StringSplitOptions.TrimEntries)
+                .Any(item => int.TryParse(item, NumberStyles.Integer, CultureInfo.InvariantCulture, out var gid) && states.Any(s => s.GoodId == gid));
             return neg ? !inDoc : inDoc;
         }
 
@@ -1025,8 +1024,9 @@ internal static class PriceRuleInterpreter
         lv ??= string.Empty;
         var rv = rhsRaw;
         // The right side is evaluated as an expression only when the left side is numeric. Text
-        // keys such as partnergroup therefore compare literally.
-        if (TryEvalExpression(rhsRaw, 0, 0, 0, ctx, out var rnum)
+        // keys such as partnergroup therefore compare literally, and an "=" comma list is left
+        // for the membership check in CompareValues.
+        if (!(op == "=" && rhsRaw.Contains(',')) && TryEvalExpression(rhsRaw, 0, 0, 0, ctx, out var rnum)
             && double.TryParse(lv.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
         {
             rv = rnum.ToString(CultureInfo.InvariantCulture);

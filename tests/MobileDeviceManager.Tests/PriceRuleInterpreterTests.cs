@@ -25,6 +25,15 @@ public class PriceRuleInterpreterTests
         Assert.Equal(9, result.FinalPrice, 6);
         Assert.Equal(0, result.FinalDiscount);
         Assert.Equal(new[] { 1 }, result.AppliedRules.Select(r => r.Id));
+
+        var listed = PriceRuleInterpreter.RunSingle(new[]
+        {
+            Rule(4, "IF operation=1,2 AND good=4,5 THEN Discount = 10"),   // "=" with a list is membership
+            Rule(5, "IF operation=2 AND good=4,5 THEN Message Промо"),     // also for the whole document
+        }, Sale(10), 0, 0);
+
+        Assert.Equal(10, listed.FinalDiscount);
+        Assert.Equal(new[] { "Промо" }, listed.Messages);
     }
 
     [Fact]
