@@ -32,9 +32,9 @@ internal static class LivePriceRuleMarkers
     {
         if (string.IsNullOrWhiteSpace(formula)) return false;
         var f = NormalizeWs(formula);
-        // The last " THEN " splits condition from action, so a THEN inside the action part does
+        // The first " THEN " splits condition from action, so a THEN inside the action part does
         // not move the split.
-        var idx = f.LastIndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
+        var idx = f.IndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
         if (idx < 0) return false;
         var cond = f[..idx].Trim();
         if (cond.Length == 0) return false;
@@ -73,7 +73,7 @@ internal static class LivePriceRuleMarkers
         // Assumes a non-null formula; NormalizeWs calls Trim on it, so a null formula would throw
         // here.
         var f = NormalizeWs(formula!);
-        var idx = f.LastIndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
+        var idx = f.IndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
         if (idx < 0) return f;
         var head = f[..idx].Trim();
         var tail = f[idx..];
@@ -104,7 +104,7 @@ internal static class LivePriceRuleMarkers
     {
         var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var f = NormalizeWs(formula);
-        var idx = f.LastIndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
+        var idx = f.IndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
         var cond = idx >= 0 ? f[..idx] : f;
         foreach (Match m in MarkerRegex.Matches(cond))
         {

@@ -365,9 +365,9 @@ internal static class PriceRuleInterpreter
     private static string? ExtractThenClause(string formula)
     {
         var t = NormalizeWs(formula);
-        // The last " THEN " is used, so the word THEN may appear inside IF text. The match needs
-        // surrounding spaces, which NormalizeWs makes single.
-        var thenIdx = t.LastIndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
+        // The first " THEN " is used, so the word THEN may appear inside the action text. The
+        // match needs surrounding spaces, which NormalizeWs makes single.
+        var thenIdx = t.IndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
         if (thenIdx < 0)
             return null;
         return t[(thenIdx + " THEN ".Length)..].Trim();
@@ -473,7 +473,7 @@ internal static class PriceRuleInterpreter
     private static bool IfClauseReferencesOperation(string formula)
     {
         var t = NormalizeWs(formula);
-        var thenIdx = t.LastIndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
+        var thenIdx = t.IndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
         if (thenIdx < 0)
             return false;
         var ifPart = t[..thenIdx].Trim();
@@ -518,7 +518,7 @@ internal static class PriceRuleInterpreter
     private static bool RuleIfCompatibleWithOperation(string formula, int operationType)
     {
         var f = NormalizeWs(formula);
-        var thenIdx = f.LastIndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
+        var thenIdx = f.IndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
         if (thenIdx < 0)
             return true;
 
@@ -596,7 +596,7 @@ internal static class PriceRuleInterpreter
         IReadOnlyList<PriceRulePreviewRequest> requests)
     {
         var f = NormalizeWs(formula);
-        var thenIdx = f.LastIndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
+        var thenIdx = f.IndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
         if (thenIdx < 0)
             return false;
         var ifPart = f[..thenIdx].Trim();

@@ -97,12 +97,14 @@ public class PriceRuleInterpreterTests
             Rule(1, "#FastSale# operation=2 THEN Discount = 5"),
             Rule(2, "#FastPOS# operation=2 THEN Discount = 40"),
             Rule(3, "IF operation=2 THEN Discount = 70"),        // classic rule: not live
+            Rule(4, "#FastSale# operation=2 THEN Message IF в брой THEN с бон"),
         };
 
         var forSale = PriceRuleInterpreter.RunLiveForApp("FastSale", rules, new[] { Sale(10) }, 0, 0);
         var forGett = PriceRuleInterpreter.RunLiveForApp("FastGett", rules, new[] { Sale(10) }, 0, 0);
 
         Assert.Equal(5, forSale.Results[0].FinalDiscount);
+        Assert.Equal(new[] { "IF в брой THEN с бон" }, forSale.Messages);
         Assert.Equal(0, forGett.Results[0].FinalDiscount);
         Assert.Empty(forGett.Results[0].AppliedRules);
     }
