@@ -22,7 +22,7 @@ internal static class PriceRuleInterpreter
 
     /// <summary>Старт действия THEN без регистра.</summary>
     private static readonly Regex ThenActionStartRegex = new(
-        @"(?i)(?=\b(?:Message|Note|Stop|Exit|AddGlobalGood|ChangeCheapestItemsDiscountFromGroup|ChangeCheapestItemsPriceFromGroup|Price\s*=|Discount\s*=|Qtty\s*=)\b)",
+        @"(?i)(?=\b(?:(?:Message|Note|Stop|Exit|AddGlobalGood|ChangeCheapestItemsDiscountFromGroup|ChangeCheapestItemsPriceFromGroup)\b|Price\s*=|Discount\s*=|Qtty\s*=))",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private static readonly Regex LeadingAndRegex = new(@"^(?i)AND\s+", RegexOptions.Compiled | RegexOptions.CultureInvariant);
@@ -365,9 +365,9 @@ internal static class PriceRuleInterpreter
     private static string? ExtractThenClause(string formula)
     {
         var t = NormalizeWs(formula);
-        // The last " THEN " is used, so the word THEN may appear inside IF text. The match needs
-        // surrounding spaces, which NormalizeWs makes single.
-        var thenIdx = t.LastIndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
+        // The first " THEN " is used, so the word THEN may appear inside the action text. The
+        // match needs surrounding spaces, which NormalizeWs makes single.
+        var thenIdx = t.IndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
         if (thenIdx < 0)
             return null;
         return t[(thenIdx + " THEN ".Length)..].Trim();
@@ -473,7 +473,7 @@ internal static class PriceRuleInterpreter
     private static bool IfClauseReferencesOperation(string formula)
     {
         var t = NormalizeWs(formula);
-        var thenIdx = t.LastIndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
+        var thenIdx = t.IndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
         if (thenIdx < 0)
             return false;
         var ifPart = t[..thenIdx].Trim();
@@ -518,7 +518,7 @@ internal static class PriceRuleInterpreter
     private static bool RuleIfCompatibleWithOperation(string formula, int operationType)
     {
         var f = NormalizeWs(formula);
-        var thenIdx = f.LastIndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
+        var thenIdx = f.IndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
         if (thenIdx < 0)
             return true;
 
@@ -596,7 +596,7 @@ internal static class PriceRuleInterpreter
         IReadOnlyList<PriceRulePreviewRequest> requests)
     {
         var f = NormalizeWs(formula);
-        var thenIdx = f.LastIndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
+        var thenIdx = f.IndexOf(" THEN ", StringComparison.OrdinalIgnoreCase);
         if (thenIdx < 0)
             return false;
         var ifPart = f[..thenIdx].Trim();
@@ -1013,11 +1013,10 @@ internal static class PriceRuleInterpreter
             && ctx.TryGetValue("_document_eval", out var demGood)
             && demGood == "1")
         {
-            // In document mode, Good=N holds when any line carries that good id. A non-integer N
-            // makes it false.
-            if (!int.TryParse(rhsRaw, NumberStyles.Integer, CultureInfo.InvariantCulture, out var gid))
-                return neg;
-            var inDoc = states.Any(s => s.GoodId == gid);
+            // In document mode, Good=N (or a list N,M) holds when any line carries one of those
+            // good ids. A non-integer item matches no line.
+            var inDoc = rhsRaw.Split(',', StringSplitOptions.TrimEntries)
+                .Any(item => int.TryParse(item, NumberStyles.Integer, CultureInfo.InvariantCulture, out var gid) && states.Any(s => s.GoodId == gid));
             return neg ? !inDoc : inDoc;
         }
 
@@ -1025,8 +1024,9 @@ internal static class PriceRuleInterpreter
         lv ??= string.Empty;
         var rv = rhsRaw;
         // The right side is evaluated as an expression only when the left side is numeric. Text
-        // keys such as partnergroup therefore compare literally.
-        if (TryEvalExpression(rhsRaw, 0, 0, 0, ctx, out var rnum)
+        // keys such as partnergroup therefore compare literally, and an "=" comma list is left
+        // for the membership check in CompareValues.
+        if (!(op == "=" && rhsRaw.Contains(',')) && TryEvalExpression(rhsRaw, 0, 0, 0, ctx, out var rnum)
             && double.TryParse(lv.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
         {
             rv = rnum.ToString(CultureInfo.InvariantCulture);

@@ -25,6 +25,15 @@ public class PriceRuleInterpreterTests
         Assert.Equal(9, result.FinalPrice, 6);
         Assert.Equal(0, result.FinalDiscount);
         Assert.Equal(new[] { 1 }, result.AppliedRules.Select(r => r.Id));
+
+        var listed = PriceRuleInterpreter.RunSingle(new[]
+        {
+            Rule(4, "IF operation=1,2 AND good=4,5 THEN Discount = 10"),   // "=" with a list is membership
+            Rule(5, "IF operation=2 AND good=4,5 THEN Message Промо"),     // also for the whole document
+        }, Sale(10), 0, 0);
+
+        Assert.Equal(10, listed.FinalDiscount);
+        Assert.Equal(new[] { "Промо" }, listed.Messages);
     }
 
     [Fact]
@@ -51,6 +60,7 @@ public class PriceRuleInterpreterTests
         {
             Rule(1, "IF operation=2 THEN Price=Price*0.5 AND Discount=5", 1),
             Rule(2, "IF operation=2 THEN Note Промо AND Message Благодарим", 2),
+            Rule(3, "IF operation=2 THEN Note Промо AND Qtty = 3", 3),      // spaced assignment
         };
 
         var result = PriceRuleInterpreter.RunSingle(rules, Sale(10), 0, 0);
@@ -59,6 +69,7 @@ public class PriceRuleInterpreterTests
         Assert.Equal(5, result.FinalDiscount);
         Assert.Equal("Промо", result.FinalNote);
         Assert.Equal(new[] { "Благодарим" }, result.Messages);
+        Assert.Equal(3, result.FinalQtty);
     }
 
     [Fact]
@@ -86,12 +97,14 @@ public class PriceRuleInterpreterTests
             Rule(1, "#FastSale# operation=2 THEN Discount = 5"),
             Rule(2, "#FastPOS# operation=2 THEN Discount = 40"),
             Rule(3, "IF operation=2 THEN Discount = 70"),        // classic rule: not live
+            Rule(4, "#FastSale# operation=2 THEN Message IF в брой THEN с бон"),
         };
 
         var forSale = PriceRuleInterpreter.RunLiveForApp("FastSale", rules, new[] { Sale(10) }, 0, 0);
         var forGett = PriceRuleInterpreter.RunLiveForApp("FastGett", rules, new[] { Sale(10) }, 0, 0);
 
         Assert.Equal(5, forSale.Results[0].FinalDiscount);
+        Assert.Equal(new[] { "IF в брой THEN с бон" }, forSale.Messages);
         Assert.Equal(0, forGett.Results[0].FinalDiscount);
         Assert.Empty(forGett.Results[0].AppliedRules);
     }
