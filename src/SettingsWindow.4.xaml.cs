@@ -238,7 +238,18 @@ public partial class SettingsWindow : Window
         // failing, so the send can still be tested without a template file.
         if (!string.IsNullOrWhiteSpace(templatePath) && File.Exists(templatePath))
         {
-            var tpl = await File.ReadAllTextAsync(templatePath, Encoding.UTF8);
+            string tpl;
+            try
+            {
+                tpl = await File.ReadAllTextAsync(templatePath, Encoding.UTF8);
+            }
+            catch (Exception ex)
+            {
+                // A template that exists but cannot be read (locked, no rights) is reported like a
+                // failed send instead of escaping this handler.
+                MessageBox.Show("Грешка при тест клиентски шаблон:\n" + ex.Message, "Тест клиентски шаблон", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             // Placeholders are matched case-insensitively, so {{Total}} and {{TOTAL}} are filled
             // too; any placeholder not listed here stays in the mail as literal text.
             bodyHtml = tpl
