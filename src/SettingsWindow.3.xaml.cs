@@ -603,23 +603,10 @@ public partial class SettingsWindow : Window
     private string BuildConnectionString()
     {
         var selectedDatabase = GetSelectedDatabaseName();
-        if (ChkWindowsAuth.IsChecked == true)
+        return new SqlConnectionStringBuilder(BuildServerOnlyConnectionString())
         {
-            // Values are inserted into the string as raw text, so a value containing ';' changes
-            // the meaning of the connection string.
-            return $"Server={TxtSqlServer.Text.Trim()};" +
-                   $"Database={selectedDatabase};" +
-                   $"Integrated Security=True;" +
-                   $"TrustServerCertificate=True;";
-        }
-        else
-        {
-            return $"Server={TxtSqlServer.Text.Trim()};" +
-                   $"Database={selectedDatabase};" +
-                   $"User Id={TxtSqlUser.Text.Trim()};" +
-                   $"Password={TxtSqlPassword.Password};" +
-                   $"TrustServerCertificate=True;";
-        }
+            InitialCatalog = selectedDatabase
+        }.ConnectionString;
     }
 
     private string GetSelectedDatabaseName()
@@ -655,19 +642,16 @@ public partial class SettingsWindow : Window
 
     private string BuildServerOnlyConnectionString()
     {
-        if (ChkWindowsAuth.IsChecked == true)
+        // Built as the saved connection is, so a ';' or '=' in a value stays part of it. An empty
+        // password box keeps the saved password, as Save and the other tests do.
+        return SqlConnectionRouter.BuildLegacyConnectionString(new AppSettings
         {
-            return $"Server={TxtSqlServer.Text.Trim()};" +
-                   $"Database=master;" +
-                   $"Integrated Security=True;" +
-                   $"TrustServerCertificate=True;";
-        }
-
-        return $"Server={TxtSqlServer.Text.Trim()};" +
-               $"Database=master;" +
-               $"User Id={TxtSqlUser.Text.Trim()};" +
-               $"Password={TxtSqlPassword.Password};" +
-               $"TrustServerCertificate=True;";
+            SqlServer = TxtSqlServer.Text,
+            SqlDatabase = "master",
+            SqlWindowsAuth = ChkWindowsAuth.IsChecked == true,
+            SqlUser = TxtSqlUser.Text,
+            SqlPassword = string.IsNullOrWhiteSpace(TxtSqlPassword.Password) ? _settings.SqlPassword : TxtSqlPassword.Password
+        });
     }
 
     private async Task LoadDatabasesAsync()
