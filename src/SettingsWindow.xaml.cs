@@ -439,6 +439,9 @@ public partial class SettingsWindow : Window
         finally
         {
             _repUiLoading = false;
+            // A node picked in the list while this one was loading was skipped; it is loaded now.
+            if ((LstReplicationNodes.SelectedItem as ReplicationNodeListItem)?.Node != _selectedRepNode)
+                LstReplicationNodes_SelectionChanged(LstReplicationNodes, null!);
         }
     }
 
