@@ -271,6 +271,9 @@ public partial class SettingsWindow : Window
             // The change is persisted only when no primary existed yet, which is the first switch
             // to replication. Later toggles update the node in memory only.
             _settings.SyncPrimaryReplicationNodeFromLegacySql(autoPersist: !alreadyHasPrimary);
+            // The hidden detail panel still holds the node as it was loaded before; without this
+            // the list's clear below would flush it over the primary just synced.
+            _selectedRepNode = null;
             RebuildRepNodeList(true);
         }
         else
