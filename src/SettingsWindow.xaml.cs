@@ -323,9 +323,10 @@ public partial class SettingsWindow : Window
                         n.SqlDatabase = primary.SqlDatabase;
                     // In fictitious mode every non-primary schema counts as verified. The
                     // "fictitious" marker lets the else branch undo only these flags and leave
-                    // real verifications alone.
+                    // real verifications alone, so a real fingerprint is kept.
                     n.ReplicationVerified = true;
-                    n.ReplicationFingerprint = "fictitious";
+                    if (string.IsNullOrWhiteSpace(n.ReplicationFingerprint))
+                        n.ReplicationFingerprint = "fictitious";
                 }
             }
 
