@@ -137,7 +137,8 @@ public partial class SettingsWindow : Window
             return false;
 
         var before = scroll.VerticalOffset;
-        scroll.ScrollToVerticalOffset(before - delta);
+        // A viewer that scrolls by items (a list's default) moves one item per notch, not 120.
+        scroll.ScrollToVerticalOffset(before - (scroll.CanContentScroll ? delta / (double)Mouse.MouseWheelDeltaForOneLine : delta));
         // Success means the offset actually moved. At the top or bottom edge the method returns
         // false and the outer tab scrolls instead.
         return Math.Abs(scroll.VerticalOffset - before) > 0.01;
