@@ -137,7 +137,8 @@ public partial class SettingsWindow : Window
             return false;
 
         var before = scroll.VerticalOffset;
-        scroll.ScrollToVerticalOffset(before - delta);
+        // A viewer that scrolls by items (a list's default) moves one item per notch, not 120.
+        scroll.ScrollToVerticalOffset(before - (scroll.CanContentScroll ? delta / (double)Mouse.MouseWheelDeltaForOneLine : delta));
         // Success means the offset actually moved. At the top or bottom edge the method returns
         // false and the outer tab scrolls instead.
         return Math.Abs(scroll.VerticalOffset - before) > 0.01;
@@ -271,6 +272,9 @@ public partial class SettingsWindow : Window
             // The change is persisted only when no primary existed yet, which is the first switch
             // to replication. Later toggles update the node in memory only.
             _settings.SyncPrimaryReplicationNodeFromLegacySql(autoPersist: !alreadyHasPrimary);
+            // The hidden detail panel still holds the node as it was loaded before; without this
+            // the list's clear below would flush it over the primary just synced.
+            _selectedRepNode = null;
             RebuildRepNodeList(true);
         }
         else
@@ -320,9 +324,10 @@ public partial class SettingsWindow : Window
                         n.SqlDatabase = primary.SqlDatabase;
                     // In fictitious mode every non-primary schema counts as verified. The
                     // "fictitious" marker lets the else branch undo only these flags and leave
-                    // real verifications alone.
+                    // real verifications alone, so a real fingerprint is kept.
                     n.ReplicationVerified = true;
-                    n.ReplicationFingerprint = "fictitious";
+                    if (string.IsNullOrWhiteSpace(n.ReplicationFingerprint))
+                        n.ReplicationFingerprint = "fictitious";
                 }
             }
 
@@ -439,6 +444,9 @@ public partial class SettingsWindow : Window
         finally
         {
             _repUiLoading = false;
+            // A node picked in the list while this one was loading was skipped; it is loaded now.
+            if ((LstReplicationNodes.SelectedItem as ReplicationNodeListItem)?.Node != _selectedRepNode)
+                LstReplicationNodes_SelectionChanged(LstReplicationNodes, null!);
         }
     }
 
