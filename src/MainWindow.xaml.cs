@@ -1276,8 +1276,8 @@ namespace MobileDeviceManager
 
         /// <summary>
         /// The icon is drawn at 32×32 pixels. GetHicon gives an unmanaged handle that
-        /// Icon.FromHandle does not own, so it is cloned and the temporary disposed. The raw HICON
-        /// itself is never destroyed here.
+        /// Icon.FromHandle does not own, so it is cloned, the temporary disposed and the raw HICON
+        /// destroyed.
         /// </summary>
         private static System.Drawing.Icon CreateApiStatusTrayIcon(bool apiRunning)
         {
@@ -1299,9 +1299,20 @@ namespace MobileDeviceManager
                 g.DrawEllipse(pen, 5, 5, 21, 21);
             }
 
-            using var temp = System.Drawing.Icon.FromHandle(bmp.GetHicon());
-            return (System.Drawing.Icon)temp.Clone();
+            var hIcon = bmp.GetHicon();
+            try
+            {
+                using var temp = System.Drawing.Icon.FromHandle(hIcon);
+                return (System.Drawing.Icon)temp.Clone();
+            }
+            finally
+            {
+                DestroyIcon(hIcon);
+            }
         }
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
 
         private void RefreshTrayIconIfPresent()
         {
