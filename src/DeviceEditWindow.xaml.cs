@@ -16,6 +16,11 @@ namespace MobileDeviceManager
     {
         private readonly Models.Device _device;
         private readonly DatabaseService _db;
+        /// <summary>
+        /// The stored user and object assignment, the baseline of the data-generation bump. A save
+        /// refused by validation has already changed _device, so the baseline is kept apart.
+        /// </summary>
+        private (int ObjectId, string ObjectIdsJson, int UserId) _stored;
         private bool _onlineMode;
         /// <summary>
         /// Set while the code itself changes web-user checkboxes, so WebUserCheckChanged ignores
@@ -34,6 +39,7 @@ namespace MobileDeviceManager
             InitializeComponent();
             _device = device;
             _db = db;
+            _stored = (device.ObjectId, device.ObjectIdsJson ?? "", device.UserId);
             LoadDataAsync();
         }
 
@@ -424,11 +430,9 @@ namespace MobileDeviceManager
                 MessageBox.Show("Device ID е задължително!", "Грешка", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            // Previous values, used after the save to decide whether the data generation must be
+            // Stored values, used after the save to decide whether the data generation must be
             // bumped.
-            var prevObjectId = _device.ObjectId;
-            var prevObjectIdsJson = _device.ObjectIdsJson ?? "";
-            var prevUserId = _device.UserId;
+            var (prevObjectId, prevObjectIdsJson, prevUserId) = _stored;
 
             _device.DeviceId = TxtDeviceId.Text.Trim();
             _device.DeviceName = TxtDeviceName.Text.Trim();
@@ -633,6 +637,7 @@ namespace MobileDeviceManager
                 _device.PackageId = refreshed.PackageId;
                 _device.PackageCode = refreshed.PackageCode;
                 _device.LicenseSource = refreshed.LicenseSource;
+                _stored = (_device.ObjectId, _device.ObjectIdsJson, _device.UserId);
 
                 TxtDeviceName.Text = _device.DeviceName;
                 TxtNickname.Text = _device.Nickname;

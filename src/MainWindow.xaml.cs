@@ -307,7 +307,10 @@ namespace MobileDeviceManager
             }
 
             var win = new DeviceEditWindow(device, _db) { Owner = this };
-            if (win.ShowDialog() == true) _ = LoadDevicesAsync(reportStatus: true);
+            // Reloaded also after a cancel: a save refused by validation has already changed the
+            // grid's device, and the reload puts back the stored one.
+            win.ShowDialog();
+            _ = LoadDevicesAsync(reportStatus: true);
         }
 
         private async void BtnDelete_Click(object sender, RoutedEventArgs e)
