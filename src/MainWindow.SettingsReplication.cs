@@ -400,6 +400,7 @@ public partial class SettingsWindow
     private async Task LoadRepObjectAndGroupChecksAsync(ReplicationSqlNode node)
     {
         _repMapsLoading = true;
+        var loaded = false;
         try
         {
             var ownedObjects = new Dictionary<int, string>();
@@ -436,17 +437,18 @@ public partial class SettingsWindow
 
                 var allPartnerGroups = await ReadCodedGroupsAsync(conn, PartnerGroupsSql);
                 _repGroupTreeRoots = BuildPartnerGroupTreeByName(allPartnerGroups, selectedGroups, ownedGroups);
+                loaded = true;
             }
             catch (Exception ex)
             {
                 TxtRepStatus.Text = "Неуспешно зареждане на обекти/партньори: " + ex.Message;
             }
 
-            // This runs even when the load above failed. With empty trees no leaf is collected, so
-            // the node's ObjectIds becomes an empty list.
+            // The node's ObjectIds are taken from the trees only when they loaded and the node is
+            // still the selected one; a failed load or another node selected meanwhile leaves them.
             EnforceSingleCheckedObjectLeaf(null);
-            if (_selectedRepNode != null)
-                _selectedRepNode.ObjectIds = CollectCheckedObjectIds(_repObjectTreeRoots!)
+            if (loaded && _selectedRepNode == node)
+                node.ObjectIds = CollectCheckedObjectIds(_repObjectTreeRoots!)
                     .Distinct()
                     .OrderBy(x => x)
                     .ToList();
@@ -456,7 +458,9 @@ public partial class SettingsWindow
         }
         finally
         {
-            _repMapsLoading = false;
+            // After a failed load of the selected node the flag stays set, so the empty trees are
+            // not collected over its stored maps (CollectRepMapsFromUi) until a load succeeds.
+            _repMapsLoading = !loaded && _selectedRepNode == node;
         }
     }
 
