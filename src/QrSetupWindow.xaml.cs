@@ -89,7 +89,9 @@ namespace MobileDeviceManager
             // code.
             if (_suppressHostChange)
                 return;
-            if (!string.IsNullOrWhiteSpace(GetHostText()))
+            // A port box cleared while typing another port waits for the digits instead of
+            // warning about an invalid port.
+            if (!string.IsNullOrWhiteSpace(GetHostText()) && !string.IsNullOrWhiteSpace(TxtQrPort.Text))
                 RegenerateQr();
         }
 
