@@ -460,6 +460,15 @@ namespace MobileDeviceManager
                     ManagerLog.Warn("Грешка при спиране на API за автоматичен рестарт: " + exStop.Message);
                 }
 
+                // A Stop pressed while the old host was stopping found no API to stop; it stands,
+                // so no new host is started.
+                if (_userStoppedApi)
+                {
+                    ApplyStoppedApiUiState();
+                    TxtStatus.Text = "Готов";
+                    return;
+                }
+
                 // Винаги показваме „чакане“, дори ако настройката „Стартирай API автоматично“ е изключена —
                 // при автоматичен рестарт от health таймера искаме ясен индикатор, че стартираме нов инстанс.
                 ApplyStoppedApiUiState(waiting: true);
