@@ -63,7 +63,7 @@ public partial class App : Application
                 MessageBoxImage.Warning);
         }
 
-        ManagerLog.Info($"Старт на Мениджъра v{ProductBranding.FormatVersionLabel("1.30", 1)} " +
+        ManagerLog.Info($"Старт на Мениджъра v{ProductBranding.FormatVersionLabel(ProductBranding.AppVersionLabel, ProductBranding.AppHotfixBuild)} " +
                         $"(PID {Environment.ProcessId}{(startHidden ? ", --start-in-tray" : "")}).");
         base.OnStartup(e);
     }

@@ -24,8 +24,8 @@ public static class ProductBranding
 
     public static string AboutVersionLine =>
         IsBulgarianUi
-            ? $"Версия {FormatVersionLabel(AppVersionLabel, 1)}  ({AppReleaseDateDisplay})"
-            : $"Version {FormatVersionLabel(AppVersionLabel, 1)}  ({AppReleaseDateDisplay})";
+            ? $"Версия {FormatVersionLabel(AppVersionLabel, AppHotfixBuild)}  ({AppReleaseDateDisplay})"
+            : $"Version {FormatVersionLabel(AppVersionLabel, AppHotfixBuild)}  ({AppReleaseDateDisplay})";
 
     /// <summary>
     /// Major and minor must stay below 100 and the hotfix below 100, or codes from different
