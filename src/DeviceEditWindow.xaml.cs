@@ -73,10 +73,10 @@ namespace MobileDeviceManager
                         DisplayName = userName + " (Код:" + (string.IsNullOrEmpty(userCode) ? "-" : userCode) + ")"
                     });
                 }
-                // Users without a code sort with "~~~~" after those that have one, because '~'
-                // sorts after letters and digits. Example: two users named "Иван", one with code
-                // "7" and one without, list as the coded one first.
-                userItems = userItems.OrderBy(u => u.Name).ThenBy(u => string.IsNullOrWhiteSpace(u.Code) ? "~~~~" : u.Code).ToList();
+                // Users without a code sort after those that have one (false before true). Example:
+                // two users named "Иван", one with code "7" and one without, list as the coded one
+                // first.
+                userItems = userItems.OrderBy(u => u.Name).ThenBy(u => string.IsNullOrWhiteSpace(u.Code)).ThenBy(u => u.Code).ToList();
                 CmbUser.ItemsSource = userItems;
 
                 // Must run after CmbUser.ItemsSource is set, because it builds its checkbox list
@@ -138,7 +138,8 @@ namespace MobileDeviceManager
                 locItems = locItems
                     .OrderBy(o => o.Id == -1 ? 0 : 1)
                     .ThenBy(o => o.Name)
-                    .ThenBy(o => string.IsNullOrWhiteSpace(o.Code) ? "~~~~" : o.Code)
+                    .ThenBy(o => string.IsNullOrWhiteSpace(o.Code))
+                    .ThenBy(o => o.Code)
                     .ToList();
                 CmbObject.ItemsSource = locItems;
 
