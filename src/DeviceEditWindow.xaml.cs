@@ -16,6 +16,11 @@ namespace MobileDeviceManager
     {
         private readonly Models.Device _device;
         private readonly DatabaseService _db;
+        /// <summary>
+        /// The stored user and object assignment, the baseline of the data-generation bump. A save
+        /// refused by validation has already changed _device, so the baseline is kept apart.
+        /// </summary>
+        private (int ObjectId, string ObjectIdsJson, int UserId) _stored;
         private bool _onlineMode;
         /// <summary>
         /// Set while the code itself changes web-user checkboxes, so WebUserCheckChanged ignores
@@ -34,6 +39,7 @@ namespace MobileDeviceManager
             InitializeComponent();
             _device = device;
             _db = db;
+            _stored = (device.ObjectId, device.ObjectIdsJson ?? "", device.UserId);
             LoadDataAsync();
         }
 
@@ -67,10 +73,10 @@ namespace MobileDeviceManager
                         DisplayName = userName + " (Код:" + (string.IsNullOrEmpty(userCode) ? "-" : userCode) + ")"
                     });
                 }
-                // Users without a code sort with "~~~~" after those that have one, because '~'
-                // sorts after letters and digits. Example: two users named "Иван", one with code
-                // "7" and one without, list as the coded one first.
-                userItems = userItems.OrderBy(u => u.Name).ThenBy(u => string.IsNullOrWhiteSpace(u.Code) ? "~~~~" : u.Code).ToList();
+                // Users without a code sort after those that have one (false before true). Example:
+                // two users named "Иван", one with code "7" and one without, list as the coded one
+                // first.
+                userItems = userItems.OrderBy(u => u.Name).ThenBy(u => string.IsNullOrWhiteSpace(u.Code)).ThenBy(u => u.Code).ToList();
                 CmbUser.ItemsSource = userItems;
 
                 // Must run after CmbUser.ItemsSource is set, because it builds its checkbox list
@@ -132,7 +138,8 @@ namespace MobileDeviceManager
                 locItems = locItems
                     .OrderBy(o => o.Id == -1 ? 0 : 1)
                     .ThenBy(o => o.Name)
-                    .ThenBy(o => string.IsNullOrWhiteSpace(o.Code) ? "~~~~" : o.Code)
+                    .ThenBy(o => string.IsNullOrWhiteSpace(o.Code))
+                    .ThenBy(o => o.Code)
                     .ToList();
                 CmbObject.ItemsSource = locItems;
 
@@ -424,11 +431,9 @@ namespace MobileDeviceManager
                 MessageBox.Show("Device ID е задължително!", "Грешка", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            // Previous values, used after the save to decide whether the data generation must be
+            // Stored values, used after the save to decide whether the data generation must be
             // bumped.
-            var prevObjectId = _device.ObjectId;
-            var prevObjectIdsJson = _device.ObjectIdsJson ?? "";
-            var prevUserId = _device.UserId;
+            var (prevObjectId, prevObjectIdsJson, prevUserId) = _stored;
 
             _device.DeviceId = TxtDeviceId.Text.Trim();
             _device.DeviceName = TxtDeviceName.Text.Trim();
@@ -633,6 +638,7 @@ namespace MobileDeviceManager
                 _device.PackageId = refreshed.PackageId;
                 _device.PackageCode = refreshed.PackageCode;
                 _device.LicenseSource = refreshed.LicenseSource;
+                _stored = (_device.ObjectId, _device.ObjectIdsJson, _device.UserId);
 
                 TxtDeviceName.Text = _device.DeviceName;
                 TxtNickname.Text = _device.Nickname;

@@ -307,7 +307,10 @@ namespace MobileDeviceManager
             }
 
             var win = new DeviceEditWindow(device, _db) { Owner = this };
-            if (win.ShowDialog() == true) _ = LoadDevicesAsync(reportStatus: true);
+            // Reloaded also after a cancel: a save refused by validation has already changed the
+            // grid's device, and the reload puts back the stored one.
+            win.ShowDialog();
+            _ = LoadDevicesAsync(reportStatus: true);
         }
 
         private async void BtnDelete_Click(object sender, RoutedEventArgs e)
@@ -455,6 +458,15 @@ namespace MobileDeviceManager
                 catch (Exception exStop)
                 {
                     ManagerLog.Warn("Грешка при спиране на API за автоматичен рестарт: " + exStop.Message);
+                }
+
+                // A Stop pressed while the old host was stopping found no API to stop; it stands,
+                // so no new host is started.
+                if (_userStoppedApi)
+                {
+                    ApplyStoppedApiUiState();
+                    TxtStatus.Text = "Готов";
+                    return;
                 }
 
                 // Винаги показваме „чакане“, дори ако настройката „Стартирай API автоматично“ е изключена —
@@ -1276,8 +1288,8 @@ namespace MobileDeviceManager
 
         /// <summary>
         /// The icon is drawn at 32×32 pixels. GetHicon gives an unmanaged handle that
-        /// Icon.FromHandle does not own, so it is cloned and the temporary disposed. The raw HICON
-        /// itself is never destroyed here.
+        /// Icon.FromHandle does not own, so it is cloned, the temporary disposed and the raw HICON
+        /// destroyed.
         /// </summary>
         private static System.Drawing.Icon CreateApiStatusTrayIcon(bool apiRunning)
         {
@@ -1299,9 +1311,20 @@ namespace MobileDeviceManager
                 g.DrawEllipse(pen, 5, 5, 21, 21);
             }
 
-            using var temp = System.Drawing.Icon.FromHandle(bmp.GetHicon());
-            return (System.Drawing.Icon)temp.Clone();
+            var hIcon = bmp.GetHicon();
+            try
+            {
+                using var temp = System.Drawing.Icon.FromHandle(hIcon);
+                return (System.Drawing.Icon)temp.Clone();
+            }
+            finally
+            {
+                DestroyIcon(hIcon);
+            }
         }
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
 
         private void RefreshTrayIconIfPresent()
         {
