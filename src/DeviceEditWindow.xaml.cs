@@ -638,7 +638,7 @@ namespace MobileDeviceManager
                 _device.PackageId = refreshed.PackageId;
                 _device.PackageCode = refreshed.PackageCode;
                 _device.LicenseSource = refreshed.LicenseSource;
-                _stored = (_device.ObjectId, _device.ObjectIdsJson, _device.UserId);
+                _stored = (_device.ObjectId, _device.ObjectIdsJson ?? "", _device.UserId);
 
                 TxtDeviceName.Text = _device.DeviceName;
                 TxtNickname.Text = _device.Nickname;
