@@ -908,13 +908,11 @@ public sealed class GlobalGoodsPlatformClient
         var goodsById = new Dictionary<int, JObject>();
         try
         {
-            // Goods metadata is loaded once per sale.
-            var goods = (await db.GetGoodsAsync(null, null, int.MaxValue, includeLocationDemand: false).ConfigureAwait(false)).ToList();
-            foreach (var g in goods)
+            // Goods metadata is read for the sale's own goods; a deleted good keeps no metadata.
+            foreach (var gid in lines.Select(l => l.GoodId).Where(id => id > 0).Distinct())
             {
-                var jo = g as JObject ?? JObject.FromObject(g);
-                var gid = jo.Value<int?>("id") ?? 0;
-                if (gid > 0)
+                var jo = await db.GetGoodByIdAsync(gid).ConfigureAwait(false);
+                if (jo != null && jo.Value<bool?>("deleted") != true)
                     goodsById[gid] = jo;
             }
         }
