@@ -21,7 +21,7 @@ public sealed partial class FastWebReportsHost
         ConnectTimeout = 8,
     }.ConnectionString;
 
-    private static void WriteSession(HttpContext context, string cmd, string operatorName)
+    private static void WriteSession(HttpContext context, string sessionId, string operatorName)
     {
         // MaxAge limits only the browser cookie to 12 hours. The session stays in Sessions no
         // matter what this setting says.
@@ -32,7 +32,7 @@ public sealed partial class FastWebReportsHost
             MaxAge = TimeSpan.FromHours(12),
             IsEssential = true,
         };
-        context.Response.Cookies.Append(SessionCookie, cmd, options);
+        context.Response.Cookies.Append(SessionCookie, sessionId, options);
         context.Response.Cookies.Append("user", operatorName, options);
     }
 
@@ -53,7 +53,7 @@ public sealed partial class FastWebReportsHost
     /// <summary>Вход с потребител и ПИН от ERP; сесията носи правата, прочетени при входа.</summary>
     private static class FastWebReportsSession
     {
-        public static async Task<(string Cmd, string OperatorName)> LoginAsync(AppSettings settings, string user, string pinDigits)
+        public static async Task<(string SessionId, string OperatorName)> LoginAsync(AppSettings settings, string user, string pinDigits)
         {
             var (sessionId, session, error, _) = await ReportRoutes.SignInAsync(settings, user, pinDigits);
             if (session is null)
@@ -71,8 +71,8 @@ public sealed partial class FastWebReportsHost
             return (sessionId!, session.Name);
         }
 
-        public static Task<WebSession?> FetchWhoamiAsync(AppSettings settings, string cmd) =>
-            Task.FromResult(Sessions.TryGetValue(cmd, out var session) ? session : null);
+        public static Task<WebSession?> FetchWhoamiAsync(AppSettings settings, string sessionId) =>
+            Task.FromResult(Sessions.TryGetValue(sessionId, out var session) ? session : null);
 
         /// <summary>
         /// The objects a query may read: those asked for, within the session's allowed objects.

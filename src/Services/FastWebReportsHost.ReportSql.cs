@@ -9,8 +9,8 @@ public sealed partial class FastWebReportsHost
 {
     private static (string CountSql, string RowsSql, bool Movement) SqlFor(string kind, int[]? allTypes, ReportSchema schema, bool hideCost)
     {
-        string fns(string name) => schema.Select(name, hideCost);
-        string fnu(string sum) => $"CAST({sum} AS decimal(18, 2))";
+        string SchemaSelect(string family) => schema.Select(family, hideCost);
+        string AsAmount(string sum) => $"CAST({sum} AS decimal(18, 2))";
 
         // The upper bound is "before the next day", so a "to" date of the 5th still matches times
         // up to 23:59:59 on the 5th. Both @from1/@from2 and @to1/@to2 appear, so every name must
@@ -61,7 +61,7 @@ public sealed partial class FastWebReportsHost
                     g.[Name] AS [Стока],
                     CAST(o.[Qtty] AS decimal(18, 3)) AS [Количество],
                     CAST(o.[PriceOut] AS decimal(18, 2)) AS [Цена],
-                    CAST(o.[Qtty] * o.[PriceOut] AS decimal(18, 2)) AS [Сума]{(hideCost ? "" : ",\n                        CAST(o.[PriceIn] AS decimal(18, 2)) AS [src.lineCost],\n                        CAST(g.[PriceIn] AS decimal(18, 2)) AS [src.goodCost]")}{fns("lines")}
+                    CAST(o.[Qtty] * o.[PriceOut] AS decimal(18, 2)) AS [Сума]{(hideCost ? "" : ",\n                        CAST(o.[PriceIn] AS decimal(18, 2)) AS [src.lineCost],\n                        CAST(g.[PriceIn] AS decimal(18, 2)) AS [src.goodCost]")}{SchemaSelect("lines")}
                 FROM [Operations] o
                 LEFT JOIN [Goods] g ON g.[ID] = o.[GoodID]
                 LEFT JOIN [Objects] obj ON obj.[ID] = o.[ObjectID]
@@ -133,7 +133,7 @@ public sealed partial class FastWebReportsHost
             // This variant also adds the schema joins for extra columns. The count query uses
             // FromDocuments without them, so extra joins that add rows would make the count
             // disagree with the rows.
-            string FromDocumentsS(string c) => $"""
+            string FromDocumentsWithJoins(string family) => $"""
                 FROM [Operations] o
                 LEFT JOIN [documents] d
                     ON d.[Acct] = o.[Acct]
@@ -145,7 +145,7 @@ public sealed partial class FastWebReportsHost
                     FROM [Configuration]
                     WHERE [Key] = N'configkey20'
                 ) cfg ON 1 = 1
-                {schema.Joins(c)}
+                {schema.Joins(family)}
                 """;
             // The grouped query is wrapped, so cnt is the number of documents and total is the sum
             // of their gross amounts.
@@ -154,7 +154,7 @@ public sealed partial class FastWebReportsHost
                 SELECT COUNT(*) AS cnt,
                        CAST(SUM(gross) AS decimal(18, 2)) AS total
                 FROM (
-                    SELECT {fnu(totalWithVat)} AS gross
+                    SELECT {AsAmount(totalWithVat)} AS gross
                     {FromDocuments()}
                     {where}
                     {group}
@@ -171,17 +171,17 @@ public sealed partial class FastWebReportsHost
                     p.[TaxNo] AS [ДДС номер],
                     obj.[Name] AS [Обект],
                     payt.[Name] AS [Тип на пл.],
-                    {fnu(totalNoVat)} AS [Сума без ДДС],
-                    {fnu(totalVat)} AS [ДДС сума],
-                    {fnu(totalWithVat)} AS [Сума с ДДС],
+                    {AsAmount(totalNoVat)} AS [Сума без ДДС],
+                    {AsAmount(totalVat)} AS [ДДС сума],
+                    {AsAmount(totalWithVat)} AS [Сума с ДДС],
                     CASE d.[DocumentType]
                         WHEN 0 THEN N'Фактура'
                         WHEN 109 THEN N'Фактура'
                         WHEN 1 THEN N'Дебитно известие'
                         WHEN 2 THEN N'Кредитно известие'
                         ELSE N'Документ'
-                    END AS [Вид]{fns("documents")}
-                {FromDocumentsS("documents")}
+                    END AS [Вид]{SchemaSelect("documents")}
+                {FromDocumentsWithJoins("documents")}
                 {where}
                 {group}
                 ORDER BY d.[InvoiceDate], CAST(d.[InvoiceNumber] AS float)
@@ -216,7 +216,7 @@ public sealed partial class FastWebReportsHost
                     g.[Code] AS [Код],
                     g.[Name] AS [Стока],
                     g.[Measure1] AS [Мярка],
-                    CAST(SUM(s.[Qtty]) AS decimal(18, 3)) AS [Наличност]{(hideCost ? "" : ",\n                        CAST(MAX(g.[PriceIn]) AS decimal(18, 2)) AS [src.goodCost]")}{fns("stock")}
+                    CAST(SUM(s.[Qtty]) AS decimal(18, 3)) AS [Наличност]{(hideCost ? "" : ",\n                        CAST(MAX(g.[PriceIn]) AS decimal(18, 2)) AS [src.goodCost]")}{SchemaSelect("stock")}
                 FROM [Store] s
                 INNER JOIN [Goods] g ON g.[ID] = s.[GoodID]
                 INNER JOIN [Objects] obj ON obj.[ID] = s.[ObjectID]
@@ -246,7 +246,7 @@ public sealed partial class FastWebReportsHost
                     p.[Code] AS [Код],
                     p.[Company] AS [Име],
                     p.[City] AS [Град],
-                    p.[Phone] AS [Телефон]{fns("partners")}
+                    p.[Phone] AS [Телефон]{SchemaSelect("partners")}
                 FROM [Partners] p
                 {schema.Joins("partners")}
                 WHERE ISNULL(p.[Deleted], 0) = 0
@@ -275,7 +275,7 @@ public sealed partial class FastWebReportsHost
                     t.[FromAcct] AS [От номер],
                     {toCase} AS [Към вид],
                     t.[ToAcct] AS [Към номер],
-                    u.[Name] AS [Потребител]{fns("transformations")}
+                    u.[Name] AS [Потребител]{SchemaSelect("transformations")}
                 FROM [Transformations] t
                 LEFT JOIN [Users] u ON u.[ID] = t.[UserID]
                 {schema.Joins("transformations")}
@@ -326,7 +326,7 @@ public sealed partial class FastWebReportsHost
                     usr.[Name] AS [Потребител],
                     obj.[Name] AS [Обект],
                     CONVERT(varchar(10), p.[Date], 104) AS [Дата на плащане],
-                    {WhenText("p.[UserRealTime]")} AS [Последна редакция]{fns("payments")}
+                    {WhenText("p.[UserRealTime]")} AS [Последна редакция]{SchemaSelect("payments")}
                 FROM [Payments] p
                 LEFT JOIN [Partners] par ON par.[ID] = p.[PartnerID]
                 LEFT JOIN [Objects] obj ON obj.[ID] = p.[ObjectID]
@@ -339,14 +339,14 @@ public sealed partial class FastWebReportsHost
         if (kind == "goods")
         {
             // With hideCost the cost column is left out entirely rather than sent empty.
-            string CostSelect(string c) => $"""
+            string GoodsRows(string family) => $"""
                 SELECT TOP ({RowLimit})
                     g.[Code] AS [Код],
                     g.[Name] AS [Стока],
                     g.[Measure1] AS [Мярка],
-                    CAST(g.[PriceOut1] AS decimal(18, 2)) AS [Цена]{(hideCost ? "" : ",\n                        CAST(g.[PriceIn] AS decimal(18, 2)) AS [Доставна]")}{fns(c)}
+                    CAST(g.[PriceOut1] AS decimal(18, 2)) AS [Цена]{(hideCost ? "" : ",\n                        CAST(g.[PriceIn] AS decimal(18, 2)) AS [Доставна]")}{SchemaSelect(family)}
                 FROM [Goods] g
-                {schema.Joins(c)}
+                {schema.Joins(family)}
                 WHERE ISNULL(g.[Deleted], 0) = 0
                 ORDER BY g.[Name], g.[Code]
                 """;
@@ -356,7 +356,7 @@ public sealed partial class FastWebReportsHost
                 FROM [Goods] g
                 WHERE ISNULL(g.[Deleted], 0) = 0
                 """,
-                CostSelect("goods"), false);
+                GoodsRows("goods"), false);
         }
         if (kind == "operators")
         {
@@ -369,7 +369,7 @@ public sealed partial class FastWebReportsHost
                 $"""
                 SELECT TOP ({RowLimit})
                     u.[Code] AS [Код],
-                    u.[Name] AS [Име]{fns("operators")}
+                    u.[Name] AS [Име]{SchemaSelect("operators")}
                 FROM [Users] u
                 {schema.Joins("operators")}
                 WHERE ISNULL(u.[Deleted], 0) = 0
@@ -387,7 +387,7 @@ public sealed partial class FastWebReportsHost
                 $"""
                 SELECT TOP ({RowLimit})
                     obj.[Code] AS [Код],
-                    obj.[Name] AS [Име]{fns("objects")}
+                    obj.[Name] AS [Име]{SchemaSelect("objects")}
                 FROM [Objects] obj
                 {schema.Joins("objects")}
                 WHERE ISNULL(obj.[Deleted], 0) <> -1
@@ -404,7 +404,7 @@ public sealed partial class FastWebReportsHost
                 """,
                 $"""
                 SELECT TOP ({RowLimit})
-                    c.[Currency] AS [Име]{fns("currencies")}
+                    c.[Currency] AS [Име]{SchemaSelect("currencies")}
                 FROM [Currencies] c
                 {schema.Joins("currencies")}
                 WHERE ISNULL(c.[Deleted], 0) = 0

@@ -180,8 +180,8 @@ public sealed partial class FastWebReportsHost
             if (!TrySession(context, out _))
                 return Results.BadRequest(new { error = "Няма SQL сесия." });
 
-            var cmd = context.Request.Cookies[SessionCookie];
-            if (string.IsNullOrWhiteSpace(cmd) || await FastWebReportsSession.FetchWhoamiAsync(settings, cmd) is null)
+            var sessionId = context.Request.Cookies[SessionCookie];
+            if (string.IsNullOrWhiteSpace(sessionId) || await FastWebReportsSession.FetchWhoamiAsync(settings, sessionId) is null)
                 return Results.Json(new { ok = false }, statusCode: StatusCodes.Status401Unauthorized);
 
             return Results.Json(new
@@ -204,10 +204,10 @@ public sealed partial class FastWebReportsHost
 
             try
             {
-                var (cmd, operatorName) =
+                var (sessionId, operatorName) =
                     await FastWebReportsSession.LoginAsync(settings, username, pinDigits);
 
-                WriteSession(context, cmd, operatorName);
+                WriteSession(context, sessionId, operatorName);
                 return Results.Json(new { ok = true, operatorName, user = username });
             }
             catch (Exception ex)
