@@ -97,8 +97,8 @@ public static class FastWebReportsDevice
             // A new channel is open to all users and objects; the empty id lists make the "all"
             // marks the only selection.
             created.UserIdsJson = "";
-            created.ObjectId = AllUsersId;
-            created.ObjectName = AllUsersName;
+            created.ObjectId = ChannelDeviceService.AllObjectsId;
+            created.ObjectName = ChannelDeviceService.AllObjectsName;
             created.ObjectIdsJson = "";
             await db.UpdateDeviceAsync(created);
             return created;

@@ -208,8 +208,8 @@ public sealed partial class FastWebReportsHost
             // write does not fail on a user with no saved reports yet.
             string dir = ReportsDir(session.UserId, true)!;
             // An empty file is enough; only its presence matters here.
-            System.IO.File.WriteAllText(Path.Combine(dir, "f0010000000000000000000000000001.off"), "");
-            string own = Path.Combine(dir, "f0010000000000000000000000000001.json");
+            System.IO.File.WriteAllText(Path.Combine(dir, SalesReportId + ".off"), "");
+            string own = Path.Combine(dir, SalesReportId + ".json");
             // Deleting is skipped when there is no own copy, so a repeated delete still answers
             // ok.
             if (System.IO.File.Exists(own)) System.IO.File.Delete(own);

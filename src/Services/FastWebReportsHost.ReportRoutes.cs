@@ -46,7 +46,7 @@ public sealed partial class FastWebReportsHost
             // Login is refused only when the device is not set to -1, has no selected users and
             // has no single positive user id. Any one of those lets the check pass, and each user
             // is then filtered by AllowsUser.
-            if (device.UserId != -1 && FastWebReportsDevice.SelectedUserIds(device).Count == 0 && device.UserId <= 0)
+            if (device.UserId != FastWebReportsDevice.AllUsersId && FastWebReportsDevice.SelectedUserIds(device).Count == 0 && device.UserId <= 0)
                 return (null, null, "Няма избрани потребители за справките.", 403);
             TelbebexDbService sql = new TelbebexDbService();
             // The user list comes from the accounting database named in the settings. Missing

@@ -75,7 +75,7 @@ ORDER BY CASE
     {
         // An unknown kind maps to an empty table name and returns no rows, so only these fixed
         // table names are ever spliced into the SQL text.
-        var lookup = kind switch
+        var (table, hasCode) = kind switch
         {
             "goodGroups" => ("GoodsGroups", true),
             "partnerGroups" => ("PartnersGroups", true),
@@ -86,7 +86,6 @@ ORDER BY CASE
             "vat" => ("VATGroups", true),
             _ => ("", false)
         };
-        var (table, hasCode) = lookup;
         if (table.Length == 0) return new();
         var tokens = SearchTokens(query, out _);
         // Without listAll an empty query returns nothing rather than the whole table.

@@ -110,7 +110,7 @@ internal static class ReportPdf
         // - 76) / 15) = 31 rows.
         var rowsFirstPage = Math.Max(1, (int)Math.Floor((frameBottom - tableTopFirstPage) / rowHeight));
         // One row slot is reserved on every page, so the totals row always fits below the last
-        // page's rows. The check at 146 therefore never drops it.
+        // page's rows. The frameBottom check before the totals row therefore never drops it.
         if (totals != null) rowsFirstPage = Math.Max(1, rowsFirstPage - 1);
         var pages = Math.Max(1, (int)Math.Ceiling(rows.Count / (double)rowsFirstPage));
         // With no rows, one page is still produced with the header and totals.
