@@ -36,10 +36,10 @@ namespace MobileDeviceManager.Services
                     statusCode: StatusCodes.Status403Forbidden);
             }
 
-            var channel = context.Request.Query["device_id"].ToString();
+            var deviceId = context.Request.Query["device_id"].ToString();
 
             // Без device_id в заявката: търси се в JSON тялото.
-            if (string.IsNullOrWhiteSpace(channel))
+            if (string.IsNullOrWhiteSpace(deviceId))
             {
                 // A body that is not JSON, or that lacks device_id, is ignored here and leaves the
                 // id empty; the channel-count rules below then decide.
@@ -48,7 +48,7 @@ namespace MobileDeviceManager.Services
                     var reader = new StreamReader(context.Request.Body);
                     var body = await reader.ReadToEndAsync();
                     if (!string.IsNullOrWhiteSpace(body))
-                        channel = JObject.Parse(body).Value<string>("device_id");
+                        deviceId = JObject.Parse(body).Value<string>("device_id");
                 }
                 catch { }
             }
@@ -57,11 +57,11 @@ namespace MobileDeviceManager.Services
             var channels = ElmChannelCache.List();
             // Without device_id the single cached channel is taken; zero channels gives 404, and
             // several give 400, because the choice would be ambiguous.
-            if (string.IsNullOrWhiteSpace(channel))
+            if (string.IsNullOrWhiteSpace(deviceId))
             {
                 if (channels.Count == 1)
                 {
-                    channel = channels[0].DeviceId;
+                    deviceId = channels[0].DeviceId;
                 }
                 else if (channels.Count == 0)
                 {
@@ -77,7 +77,7 @@ namespace MobileDeviceManager.Services
 
             // A failed refresh is returned as 502, and may still carry earlier cached data, since
             // cached can be non-null.
-            var (refreshOk, message, cached) = await ElmChannelCache.RefreshStatusesAsync(channel);
+            var (refreshOk, message, cached) = await ElmChannelCache.RefreshStatusesAsync(deviceId);
             return Results.Json(new
             {
                 ok = refreshOk,
@@ -92,10 +92,10 @@ namespace MobileDeviceManager.Services
         private static IResult GetAdminElmSetup()
         {
             var cached = ElmChannelCache.List();
-            using var containsDevice = new AppDbContext();
+            using var db = new AppDbContext();
             // The devices are materialised first, so the matching against the in-memory cache runs
             // on the client and not as a database query.
-            var rows = containsDevice.Devices
+            var rows = db.Devices
                 .ToList()
                 .Select(d =>
                 {

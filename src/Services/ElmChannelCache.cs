@@ -143,7 +143,7 @@ public static class ElmChannelCache
             {
                 // On failure the error text is stored, truncated to 160 characters, and the
                 // previous status list is kept.
-                SetError(entry.DeviceId, entry.InstanceId, $"HTTP {(int)resp.StatusCode}: {Trim(body)}");
+                SetError(entry.DeviceId, entry.InstanceId, $"HTTP {(int)resp.StatusCode}: {Truncate(body)}");
                 return (false, $"Сайтът върна HTTP {(int)resp.StatusCode}.", entry);
             }
 
@@ -252,7 +252,7 @@ public static class ElmChannelCache
                     errors.Add($"{ch.DeviceName}: няма такава поръчка");
                     continue;
                 }
-                errors.Add($"{ch.DeviceName}: HTTP {(int)resp.StatusCode} {Trim(body)}");
+                errors.Add($"{ch.DeviceName}: HTTP {(int)resp.StatusCode} {Truncate(body)}");
             }
             catch (Exception ex)
             {
@@ -326,6 +326,6 @@ public static class ElmChannelCache
     /// <summary>
     /// Shortens response bodies to 160 characters plus an ellipsis for error messages.
     /// </summary>
-    private static string? Trim(string? s) =>
+    private static string? Truncate(string? s) =>
         string.IsNullOrEmpty(s) ? "" : s.Length <= 160 ? s : s[..160] + "…";
 }
