@@ -1249,7 +1249,7 @@ public class DatabaseService
                   WHERE DeviceId = @id;",
             new
             {
-                v = appVersionCode.HasValue && appVersionCode.Value > 0 ? appVersionCode : (int?)null,
+                v = appVersionCode.HasValue && appVersionCode.Value > 0 ? appVersionCode : null,
                 n = cleanName,
                 vn = cleanVerName,
                 mode = cleanMode,

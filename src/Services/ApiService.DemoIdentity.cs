@@ -27,7 +27,7 @@ namespace MobileDeviceManager.Services
                 var users = await _telbebexDb.GetUsersAsync();
                 // Only the user with id 1 is used; rows whose id is missing or not an integer read
                 // as 0, so they never match.
-                var u1 = users.FirstOrDefault(x => ToIntDynamic(x, "id") == 1);
+                var u1 = users.FirstOrDefault(x => ToIntDynamic(x, "id") == DemoUserId);
                 var candidate = ToStringDynamic(u1, "name");
                 if (!string.IsNullOrWhiteSpace(candidate)) userName = candidate.Trim();
             }
@@ -38,7 +38,7 @@ namespace MobileDeviceManager.Services
                 var objects = await _telbebexDb.GetObjectsAsync();
                 // Site names come from the object with id 2; a missing row leaves the fallback in
                 // place.
-                var o2 = objects.FirstOrDefault(x => ToIntDynamic(x, "id") == 2);
+                var o2 = objects.FirstOrDefault(x => ToIntDynamic(x, "id") == DemoObjectId);
                 var candidate = ToStringDynamic(o2, "name");
                 if (!string.IsNullOrWhiteSpace(candidate)) objectName = candidate.Trim();
             }

@@ -243,7 +243,7 @@ public partial class ApiService
             var cascadedArr = new JArray();
             // Each cascaded settlement gets the same parse-or-keep-raw treatment as the main
             // payload.
-            foreach (var c in request.CascadedSettlements!)
+            foreach (var c in cascaded)
             {
                 var row = JObject.FromObject(c);
                 if (!string.IsNullOrWhiteSpace(c.PayloadJson))

@@ -39,10 +39,9 @@ namespace MobileDeviceManager.Services
             }
 
             string sqlServer = cfg.SqlServer ?? "";
-            (_, string detectedProviderKey, _) =
+            (_, string providerKey, _) =
                 await _telbebexDb.SyncGlobalGoodsIdentityAsync(cfg, sqlServer, dbName);
 
-            string providerKey = detectedProviderKey;
             if (string.IsNullOrWhiteSpace(providerKey))
             {
                 string legacyInstallId = cfg.GetOrCreateGlobalGoodsInstallId(sqlServer, dbName);

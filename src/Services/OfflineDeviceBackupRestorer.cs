@@ -405,8 +405,7 @@ public sealed class OfflineDeviceBackupRestorer
             int acct;
             try
             {
-                var created = await CreateOperationLinesAsync(lines);
-                acct = created;
+                acct = await CreateOperationLinesAsync(lines);
             }
             catch (InvalidOperationException ex) when (IsRequestedAcctAlreadyExists(ex.Message) && requested > 0)
             {
