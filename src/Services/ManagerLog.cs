@@ -83,7 +83,7 @@ public static class ManagerLog
         try
         {
             files = Directory
-                .GetFiles(dir, $"manager-*.log")
+                .GetFiles(dir, "manager-*.log")
                 .OrderByDescending(f => f, StringComparer.OrdinalIgnoreCase)
                 .ToList();
         }
@@ -189,12 +189,12 @@ public static class ManagerLog
         lock (Sync)
         {
             if (_logDir != null) return _logDir;
-            var creates = new[]
+            var candidates = new[]
             {
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs"),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MobileDeviceManager", "logs"),
             };
-            foreach (var d in creates)
+            foreach (var d in candidates)
             {
                 try
                 {

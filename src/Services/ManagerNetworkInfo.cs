@@ -17,7 +17,7 @@ public static class ManagerNetworkInfo
     {
         try
         {
-            var iface = NetworkInterface.GetAllNetworkInterfaces()
+            var interfaces = NetworkInterface.GetAllNetworkInterfaces()
                 .Where(n => n.OperationalStatus == OperationalStatus.Up
                             && n.NetworkInterfaceType != NetworkInterfaceType.Loopback
                             && n.NetworkInterfaceType != NetworkInterfaceType.Tunnel
@@ -28,7 +28,7 @@ public static class ManagerNetworkInfo
                 .ThenBy(n => n.NetworkInterfaceType == NetworkInterfaceType.Ethernet ? 0 : 1)
                 .ThenBy(n => n.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 ? 0 : 1);
 
-            foreach (var adapter in iface)
+            foreach (var adapter in interfaces)
             {
                 var ip = adapter.GetIPProperties().UnicastAddresses
                     .Select(a => a.Address)
