@@ -88,15 +88,15 @@ internal static class LivePriceRuleMarkers
 
     /// <summary>
     /// Keeps only the rules live for the app and rewrites each formula to classic IF form; Id, Name
-    /// and RuleType pass through unchanged.
+    /// and Priority pass through unchanged.
     /// </summary>
-    public static IReadOnlyList<(int Id, string Name, string Formula, int RuleType)> FilterAndNormalizeForApp(
-        IReadOnlyList<(int Id, string Name, string Formula, int RuleType)> rules,
+    public static IReadOnlyList<(int Id, string Name, string Formula, int Priority)> FilterAndNormalizeForApp(
+        IReadOnlyList<(int Id, string Name, string Formula, int Priority)> rules,
         string? appKey)
     {
         return rules
             .Where(r => MatchesApp(r.Formula, appKey))
-            .Select(r => (r.Id, r.Name, ToClassicIfFormula(r.Formula), r.RuleType))
+            .Select(r => (r.Id, r.Name, ToClassicIfFormula(r.Formula), r.Priority))
             .ToList();
     }
 

@@ -29,11 +29,11 @@ internal static class PriceRuleInterpreter
     private static readonly Regex TrailingAndRegex = new(@"(?i)\s+AND$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
-    /// Применяет правила {numCode, name, rule, priority} в порядке priority.
+    /// Применяет правила {numCode, name, formula, priority} в порядке priority.
     /// Правила принимаются активными (фильтр — в контроллере). Уже сматченные правила идут в <see cref="PriceRuleBatchPreviewResponse.AppliedRules"/>.
     /// </summary>
     public static PriceRuleBatchPreviewResponse RunBatch(
-        IReadOnlyList<(int numCode, string name, string rule, int priority)> rules,
+        IReadOnlyList<(int numCode, string name, string formula, int priority)> rules,
         IReadOnlyList<PriceRulePreviewRequest> requests,
         double unpaidDocumentsSum,
         double partnerTurnoverSum)
@@ -66,27 +66,27 @@ internal static class PriceRuleInterpreter
         var appliedRulesList = new List<PriceRuleMatch>();
         var addedGoods = new List<PriceRuleAddedGood>();
         var addedRuleIds = new HashSet<int>();
-        var cheapestAddRuleIds = new HashSet<int>();
+        var matchedAddGlobalGoodRuleIds = new HashSet<int>();
 
         // Rules run in ascending priority; OrderBy is stable, so equal priorities keep their input
         // order. Every rule sees the line state left by the rules before it.
         foreach (var rule in rules.OrderBy(r => r.priority).ToList())
         {
-            if (string.IsNullOrWhiteSpace(rule.rule) || LivePriceRuleMarkers.IsLiveFormula(rule.rule))
+            if (string.IsNullOrWhiteSpace(rule.formula) || LivePriceRuleMarkers.IsLiveFormula(rule.formula))
                 continue;
 
-            var thenClause = ExtractThenClause(rule.rule);
+            var thenClause = ExtractThenClause(rule.formula);
             if (thenClause == null)
                 continue;
 
             if (requests.Count > 0
                 && ShouldSkipRuleWithoutOperationInIf(requests[0].OperationType)
-                && !IfClauseReferencesOperation(rule.rule))
+                && !IfClauseReferencesOperation(rule.formula))
             {
                 continue;
             }
 
-            if (requests.Count > 0 && !RuleIfCompatibleWithOperation(rule.rule, requests[0].OperationType))
+            if (requests.Count > 0 && !RuleIfCompatibleWithOperation(rule.formula, requests[0].OperationType))
                 continue;
 
             var thenActions = SplitThenActions(thenClause);
@@ -105,8 +105,8 @@ internal static class PriceRuleInterpreter
             if (IsDocumentLevelThenAction(firstThen))
             {
                 var ctxDoc = BuildContext(states, requests, unpaidDocumentsSum, partnerTurnoverSum, -1, agg0);
-                var matched = EvaluateIfBody(rule.rule, ctxDoc, states, requests);
-                var glowIdx = -1;
+                var matched = EvaluateIfBody(rule.formula, ctxDoc, states, requests);
+                var globalGoodLineIdx = -1;
 
                 // A document-level IF cannot see line keys such as good or qtty. So when
                 // AddGlobalGood is present, the rule also matches if any single line satisfies IF,
@@ -116,10 +116,10 @@ internal static class PriceRuleInterpreter
                     for (var gi = 0; gi < n; gi++)
                     {
                         var ctxG = BuildContext(states, requests, unpaidDocumentsSum, partnerTurnoverSum, gi, agg0);
-                        if (!EvaluateIfBody(rule.rule, ctxG, states, requests))
+                        if (!EvaluateIfBody(rule.formula, ctxG, states, requests))
                             continue;
                         matched = true;
-                        glowIdx = gi;
+                        globalGoodLineIdx = gi;
                         break;
                     }
                 }
@@ -180,9 +180,9 @@ internal static class PriceRuleInterpreter
                         // The rule id is recorded as soon as the action is reached, even when its
                         // arguments fail to parse. That means MatchedAddGlobalGoodRules can list a
                         // rule that added nothing.
-                        cheapestAddRuleIds.Add(rule.numCode);
-                        var ctxG2 = glowIdx >= 0
-                            ? BuildContext(states, requests, unpaidDocumentsSum, partnerTurnoverSum, glowIdx, agg0)
+                        matchedAddGlobalGoodRuleIds.Add(rule.numCode);
+                        var ctxG2 = globalGoodLineIdx >= 0
+                            ? BuildContext(states, requests, unpaidDocumentsSum, partnerTurnoverSum, globalGoodLineIdx, agg0)
                             : ctxDoc;
                         if (TryParseAddGlobalGood(tr, ctxG2, out var gid, out var gQtty, out var pOut))
                         {
@@ -211,7 +211,7 @@ internal static class PriceRuleInterpreter
                         if (stopMessage != null)
                             break;
                         var ctxRow = BuildContext(states, requests, unpaidDocumentsSum, partnerTurnoverSum, ri, agg0);
-                        if (!EvaluateIfBody(rule.rule, ctxRow, states, requests))
+                        if (!EvaluateIfBody(rule.formula, ctxRow, states, requests))
                             continue;
                         ApplyLineThenClause(tr, states[ri], ctxRow, rule, messages);
                         AddAppliedRule(appliedRulesList, rule, "line", 0);
@@ -234,7 +234,7 @@ internal static class PriceRuleInterpreter
                 if (stopMessage != null)
                     break;
                 var ctx = BuildContext(states, requests, unpaidDocumentsSum, partnerTurnoverSum, i, agg0);
-                if (!EvaluateIfBody(rule.rule, ctx, states, requests))
+                if (!EvaluateIfBody(rule.formula, ctx, states, requests))
                     continue;
                 foreach (var action in thenActions)
                 {
@@ -281,7 +281,7 @@ internal static class PriceRuleInterpreter
             StopMessage = stopMessage,
             Messages = messages,
             AddedGoods = addedGoods,
-            MatchedAddGlobalGoodRules = cheapestAddRuleIds.OrderBy(x => x).ToList()
+            MatchedAddGlobalGoodRules = matchedAddGlobalGoodRuleIds.OrderBy(x => x).ToList()
         };
     }
 
@@ -289,7 +289,7 @@ internal static class PriceRuleInterpreter
     /// Each rule id is recorded once. The first effect reached wins; for example, a Message
     /// followed by a Note is recorded as "message".
     /// </summary>
-    private static void AddAppliedRule(List<PriceRuleMatch> list, (int numCode, string name, string rule, int priority) rule, string effect, double value)
+    private static void AddAppliedRule(List<PriceRuleMatch> list, (int numCode, string name, string formula, int priority) rule, string effect, double value)
     {
         if (list.Any(x => x.Id == rule.numCode))
             return;
@@ -305,7 +305,7 @@ internal static class PriceRuleInterpreter
 
     /// <summary>Одна строка: пакетный расчёт по единственному запросу, сообщения документа переносятся в ответ строки.</summary>
     public static PriceRulePreviewResponse RunSingle(
-        IReadOnlyList<(int numCode, string name, string rule, int priority)> rules,
+        IReadOnlyList<(int numCode, string name, string formula, int priority)> rules,
         PriceRulePreviewRequest request,
         double unpaidDocumentsSum,
         double partnerTurnoverSum)
@@ -334,7 +334,7 @@ internal static class PriceRuleInterpreter
     /// </summary>
     public static PriceRuleBatchPreviewResponse RunLiveForApp(
         string appKey,
-        IReadOnlyList<(int numCode, string name, string rule, int priority)> rules,
+        IReadOnlyList<(int numCode, string name, string formula, int priority)> rules,
         IReadOnlyList<PriceRulePreviewRequest> requests,
         double unpaidDocumentsSum,
         double partnerTurnoverSum)
@@ -625,7 +625,7 @@ internal static class PriceRuleInterpreter
         string thenTrim,
         LineState s,
         Dictionary<string, string> ctx,
-        (int numCode, string name, string rule, int priority) rule,
+        (int numCode, string name, string formula, int priority) rule,
         List<string> messages)
     {
         // The general expression form is tried first. The literal-only form below runs only when
@@ -1031,8 +1031,8 @@ internal static class PriceRuleInterpreter
         {
             rv = rnum.ToString(CultureInfo.InvariantCulture);
         }
-        var base0 = CompareValues(lv, rv, op, mapped);
-        return neg ? !base0 : base0;
+        var holds = CompareValues(lv, rv, op, mapped);
+        return neg ? !holds : holds;
     }
 
     /// <summary>
