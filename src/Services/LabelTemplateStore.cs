@@ -174,7 +174,7 @@ public static class LabelTemplateStore
     /// added.
     /// </summary>
     private static string ResolveDisplayName(
-        string kind, int num, string langExt, string name, string? content = null)
+        string kind, int num, string language, string name, string? content = null)
     {
         var titleFromHtml = TryHtmlTitle(content);
         // Pallet cards are always HTML, so their suffix is the fixed "(HTML)", not the language
@@ -188,18 +188,17 @@ public static class LabelTemplateStore
 
             // Without a title, only numbers 1 and 2 have a known size. Any other number gets a
             // generic text.
-            var palSize = num switch
+            return num switch
             {
                 1 => "PalletCard-1 — Палетна карта 100×80 (HTML)",
                 2 => "PalletCard-2 — Палетна карта 50×70 (HTML)",
                 _ => $"PalletCard-{num} — допълнителна палетна карта (HTML)"
             };
-            return palSize;
         }
 
         // For HTML labels the suffix is "(HTML bitmap)". TSPL/EPL labels use their language name
         // instead, for example "(TSPL)".
-        if (!string.IsNullOrEmpty(titleFromHtml) && langExt.Equals("HTML", StringComparison.OrdinalIgnoreCase))
+        if (!string.IsNullOrEmpty(titleFromHtml) && language.Equals("HTML", StringComparison.OrdinalIgnoreCase))
             return titleFromHtml.StartsWith(name, StringComparison.OrdinalIgnoreCase)
                 ? titleFromHtml + " (HTML bitmap)"
                 : $"{name} — {titleFromHtml} (HTML bitmap)";
@@ -208,8 +207,8 @@ public static class LabelTemplateStore
         // LoadAll.
         if (!string.IsNullOrEmpty(titleFromHtml))
             return titleFromHtml.StartsWith(name, StringComparison.OrdinalIgnoreCase)
-                ? titleFromHtml + $" ({langExt})"
-                : $"{name} — {titleFromHtml} ({langExt})";
+                ? titleFromHtml + $" ({language})"
+                : $"{name} — {titleFromHtml} ({language})";
 
         // Same size texts as DefaultDefinitions, so an untouched default label keeps the
         // DisplayName it was seeded with.
@@ -221,9 +220,9 @@ public static class LabelTemplateStore
             4 => "Производствен / тегловен — 50 × 70 мм",
             _ => "допълнителен"
         };
-        return langExt.Equals("HTML", StringComparison.OrdinalIgnoreCase)
+        return language.Equals("HTML", StringComparison.OrdinalIgnoreCase)
             ? $"{name} — {sizeLabel} (HTML bitmap)"
-            : $"{name} — {sizeLabel} ({langExt})";
+            : $"{name} — {sizeLabel} ({language})";
     }
 
     /// <summary>
