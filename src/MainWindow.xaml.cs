@@ -14,10 +14,8 @@ using System.Windows.Threading;
 using MobileDeviceManager.Data;
 using MobileDeviceManager.Models;
 using MobileDeviceManager.Services;
-using DrawingFont = System.Drawing.Font;
 using DrawingGraphics = System.Drawing.Graphics;
 using WinFormsNotifyIcon = System.Windows.Forms.NotifyIcon;
-using WinFormsStringFormat = System.Drawing.StringFormat;
 
 namespace MobileDeviceManager
 {
@@ -1338,12 +1336,12 @@ namespace MobileDeviceManager
             if (_trayIcon == null)
                 return;
             var running = IsApiRunning(this);
-            var tip = _apiListeningPort ?? GetConfiguredManagerPort();
+            var port = _apiListeningPort ?? GetConfiguredManagerPort();
             // The previous generated icon is disposed before it is replaced, so the GDI handles of
             // each redraw do not pile up.
             _trayIcon.Icon?.Dispose();
             _trayIcon.Icon = CreateApiStatusTrayIcon(running);
-            _trayIcon.Text = ProductBranding.TrayTooltip(running, tip);
+            _trayIcon.Text = ProductBranding.TrayTooltip(running, port);
         }
 
         /// <summary>Известие в областта за уведомления чрез иконата в трея; ако иконата не е създадена, тя се създава и става видима.</summary>

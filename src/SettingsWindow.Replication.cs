@@ -48,7 +48,7 @@ public partial class SettingsWindow
                     if (firstLeaf != null)
                         SelectSingleObjectLeaf(firstLeaf);
                     else
-                        ClearAllObjectLeafChecks(_repObjectTreeRoots!);
+                        ClearAllObjectLeafChecks(_repObjectTreeRoots);
                 }
             }
             else if (node.IsChecked)
@@ -59,7 +59,7 @@ public partial class SettingsWindow
             {
                 // Unchecking the only checked leaf leaves the node with no object, and any group
                 // check is cleared with it.
-                UncheckAllObjectGroupNodes(_repObjectTreeRoots!);
+                UncheckAllObjectGroupNodes(_repObjectTreeRoots);
             }
         }
         finally
@@ -74,8 +74,8 @@ public partial class SettingsWindow
 
     private void SelectSingleObjectLeaf(CheckableTreeNode leaf)
     {
-        ClearAllObjectLeafChecks(_repObjectTreeRoots!);
-        UncheckAllObjectGroupNodes(_repObjectTreeRoots!);
+        ClearAllObjectLeafChecks(_repObjectTreeRoots);
+        UncheckAllObjectGroupNodes(_repObjectTreeRoots);
         // Leaves that are disabled (owned by another node) or have a non-positive key are only
         // cleared, never checked. A call like that ends with nothing selected.
         if (leaf.IsEnabled && leaf.IntKey > 0)
@@ -85,10 +85,10 @@ public partial class SettingsWindow
     private void EnforceSingleCheckedObjectLeaf(CheckableTreeNode? prefer)
     {
         var leaves = new List<CheckableTreeNode>();
-        CollectCheckedObjectLeaves(_repObjectTreeRoots!, leaves);
+        CollectCheckedObjectLeaves(_repObjectTreeRoots, leaves);
         if (leaves.Count == 0)
         {
-            UncheckAllObjectGroupNodes(_repObjectTreeRoots!);
+            UncheckAllObjectGroupNodes(_repObjectTreeRoots);
             return;
         }
 
@@ -159,7 +159,7 @@ public partial class SettingsWindow
         {
             // The cascade uses the clicked node's new state. Disabled children keep their state,
             // but the recursion still descends into them.
-            SetRepGroupChildrenChecked(node.Children, node.IsChecked);
+            SetChildrenChecked(node.Children, node.IsChecked);
         }
         finally
         {
@@ -169,7 +169,7 @@ public partial class SettingsWindow
         CollectRepMapsFromUi(_selectedRepNode);
     }
 
-    private static void SetRepGroupChildrenChecked(IEnumerable<CheckableTreeNode> children, bool value)
+    private static void SetChildrenChecked(IEnumerable<CheckableTreeNode> children, bool value)
     {
         foreach (var n in children)
         {
@@ -177,7 +177,7 @@ public partial class SettingsWindow
             // parent check.
             if (n.IsEnabled)
                 n.IsChecked = value;
-            SetRepGroupChildrenChecked(n.Children, value);
+            SetChildrenChecked(n.Children, value);
         }
     }
 
@@ -448,7 +448,7 @@ public partial class SettingsWindow
             // still the selected one; a failed load or another node selected meanwhile leaves them.
             EnforceSingleCheckedObjectLeaf(null);
             if (loaded && _selectedRepNode == node)
-                node.ObjectIds = CollectCheckedObjectIds(_repObjectTreeRoots!)
+                node.ObjectIds = CollectCheckedObjectIds(_repObjectTreeRoots)
                     .Distinct()
                     .OrderBy(x => x)
                     .ToList();

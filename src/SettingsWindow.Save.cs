@@ -120,7 +120,7 @@ public partial class SettingsWindow : Window
     private void TrackedTreeCheck_Click(object sender, RoutedEventArgs e)
     {
         if (sender is System.Windows.Controls.CheckBox { DataContext: CheckableTreeNode node })
-            SetRepGroupChildrenChecked(node.Children, node.IsChecked);
+            SetChildrenChecked(node.Children, node.IsChecked);
         UpdateObjectsSummary();
         UpdatePartnerGroupsSummary();
     }

@@ -120,11 +120,11 @@ namespace MobileDeviceManager
                     .FirstOrDefault();
                 if (service != null)
                 {
-                    // If the id is not in allGroups, gg is the default tuple and its Name is null.
+                    // If the id is not in allGroups, dbGroup is the default tuple and its Name is null.
                     // IsLikelyServiceGroup then sees an empty name and returns true, so the node
                     // is renamed.
-                    var gg = allGroups.FirstOrDefault(g => g.Id == service.IntKey);
-                    if (IsLikelyServiceGroup(service.Key, gg.Name))
+                    var dbGroup = allGroups.FirstOrDefault(g => g.Id == service.IntKey);
+                    if (IsLikelyServiceGroup(service.Key, dbGroup.Name))
                     {
                         var suffix = service.Name.Contains("(заето:", StringComparison.Ordinal)
                             ? service.Name.Substring(service.Name.IndexOf(" (заето:", StringComparison.Ordinal))
