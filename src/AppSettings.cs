@@ -625,7 +625,7 @@ namespace MobileDeviceManager
         {
             // Falls back to the first node when none is flagged primary; with no nodes the Sql*
             // fields stay unchanged.
-            var primary = (SqlReplicationNodes ?? default)?.FirstOrDefault(n => n.IsPrimary) ?? SqlReplicationNodes?.FirstOrDefault();
+            var primary = SqlReplicationNodes?.FirstOrDefault(n => n.IsPrimary) ?? SqlReplicationNodes?.FirstOrDefault();
             if (primary == null)
                 return;
 

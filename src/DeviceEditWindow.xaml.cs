@@ -588,7 +588,7 @@ namespace MobileDeviceManager
         private void BtnSetPassword_Click(object sender, RoutedEventArgs e)
         {
             // Falls back to this window as owner when the application has no main window.
-            var owner = Application.Current.MainWindow ?? (Window)this;
+            var owner = Application.Current.MainWindow ?? this;
             new EditPasswordWindow { Owner = owner }.ShowDialog();
         }
 
